@@ -49,7 +49,7 @@ let private peerApi (deviceName: string) (vfs: IFileSystem) : PeerApi =
             }
       SharePath = fun path -> async.Return(path, Guid.NewGuid(), [ { Name = deviceName } ]) }
 
-let init (deps: Dependencies) =
+let init (deps: Dependencies) : CoreModel * ((CoreMsg -> unit) -> unit) list =
     let root = Path.Combine(Config.homeFolder (), "FileQuickie")
     Directory.CreateDirectory root |> ignore
     let vfs = new VFS((deps.FileSystemFactory root).Value)

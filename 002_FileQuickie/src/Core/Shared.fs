@@ -1,4 +1,4 @@
-module Shared
+namespace Shared
 
 type FileMetaData = { Size: int64 }
 
