@@ -64,7 +64,7 @@ namespace EtoApp.Gtk
                             // Without a usable system theme, icons come from the shared fallback
                             // provider instead of the theme lookup.
                             if (isIconThemeNull)
-                                return App.uiDependencies.GetIcon.InvokeFast(hexColor, icon);
+                                return FSharpFunc<string, Shared.Icon>.InvokeFast(App.uiDependencies.GetIcon, hexColor, icon);
 
                             // Theme icons are cached in iconDict, keyed through Program.GetIcon,
                             // so repeated requests reuse the same bitmap.

@@ -8,7 +8,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Cloudtoid.Interprocess;
 using FileQuickie;
-using FileQuickie.CoreTypes.IPCTypes;
+using static FileQuickie.CoreTypes.IPCTypes;
 using FileQuickie.Streams;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
@@ -233,6 +233,50 @@ internal static partial class ServiceUpdater
             this.pStreamServer = pStreamServer;
             this.sStreamClient = sStreamClient;
             this.arrayPool = arrayPool;
+        }
+
+        /// <summary>
+        /// Relays one stream until the client closes it or its session ends. The first byte of
+        /// each request on tmcs-&lt;id&gt; picks the step: 0 read (an int32 count follows),
+        /// 1 write (the payload follows), 2 set length (an int64 follows), 3 flush, 4 close (any
+        /// other byte closes too). Close has no reply; the others reply as their workflows write.
+        /// </summary>
+        internal void Invoke()
+        {
+            while (true)
+            {
+                ReadOnlyMemory<byte> msg;
+                try
+                {
+                    using var wait = new System.Threading.CancellationTokenSource(1000);
+                    msg = sStreamClient.Value.Dequeue(wait.Token);
+                }
+                catch (OperationCanceledException)
+                {
+                    // The session drops its streams from streamIds when it ends.
+                    bool open;
+                    lock (streamIds)
+                        open = streamIds.ContainsKey(streamId);
+                    if (open)
+                        continue;
+                    break;
+                }
+                FSharpFunc<Unit, FSharpAsync<Unit>> request = (msg.IsEmpty ? (byte)4 : msg.Span[0]) switch
+                {
+                    0 => new ReadAndRelayWorkflow(stream, pStreamServer, arrayPool, msg),
+                    1 => new PendingMessageState(stream, pStreamServer, msg),
+                    2 => new DelayedSetLength(stream, pStreamServer, msg),
+                    3 => new DelayedFlush(stream, pStreamServer),
+                    _ => null,
+                };
+                if (request == null)
+                    break;
+                FSharpAsync.RunSynchronously(request.Invoke(null), null, null);
+            }
+            stream.Dispose();
+            lock (streamIds)
+                streamIds.Remove(streamId);
+            StreamDisposer.Instance.Invoke(new Tuple<Lazy<IPublisher>, Lazy<ISubscriber>>(pStreamServer, sStreamClient));
         }
     }
 

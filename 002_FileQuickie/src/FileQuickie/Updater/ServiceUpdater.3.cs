@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Cloudtoid.Interprocess;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
-using CoreClient = FileQuickie.CoreTypes.ICoreClient<FileQuickie.CoreTypes.CoreModel, FileQuickie.CoreTypes.CoreMsg>;
 using CoreEvent = System.Tuple<FileQuickie.CoreTypes.CoreModel, FileQuickie.CoreTypes.CoreModel, FileQuickie.CoreTypes.CoreMsg>;
 using StreamPair = System.Tuple<System.Lazy<Cloudtoid.Interprocess.IPublisher>, System.Lazy<Cloudtoid.Interprocess.ISubscriber>>;
 using FileQuickieService = Service.FileQuickieService;
@@ -14,6 +13,8 @@ using FileQuickieFileSystem = Service.FileQuickieFileSystem;
 
 namespace FileQuickie.Updater
 {
+    using CoreClient = FileQuickie.CoreTypes.ICoreClient<FileQuickie.CoreTypes.CoreModel, FileQuickie.CoreTypes.CoreMsg>;
+
     internal static partial class ServiceUpdater
     {
         internal sealed partial class ResponseHandler : FSharpFunc<object, FSharpAsync<Unit>>

@@ -47,6 +47,11 @@ namespace FileQuickie.Updater
         internal sealed class WaitForInternetClosure : FSharpFunc<Unit, FSharpAsync<Unit>>
         {
             public Service.FileQuickieService @this;
+
+            internal WaitForInternetClosure(Service.FileQuickieService @this)
+            {
+                this.@this = @this;
+            }
             
             /// <summary>
             /// Binder after the ten-second sleep: it ignores its unit argument and begins a whole
@@ -74,6 +79,12 @@ namespace FileQuickie.Updater
         internal sealed class HandleConnectionResponseClosure : FSharpFunc<System.Net.Http.HttpResponseMessage, FSharpAsync<Unit>>
         {
             public Service.FileQuickieService @this;
+
+            internal HandleConnectionResponseClosure(Service.FileQuickieService @this)
+            {
+                this.@this = @this;
+            }
+
             public override FSharpAsync<Unit> Invoke(
               System.Net.Http.HttpResponseMessage response) {
               // The message is chosen and printed before the branch, so every attempt writes
@@ -114,11 +125,16 @@ namespace FileQuickie.Updater
         {
             public Service.FileQuickieService @this;
 
+            internal CheckConnectionClosure(Service.FileQuickieService @this)
+            {
+                this.@this = @this;
+            }
+
             public override FSharpAsync<Unit> Invoke(Unit unitVar) {
               // The GET is only issued when this closure is invoked, and a new HttpClient is
               // created for each attempt. The response is passed to the handler below without
               // being read.
-              FSharpAsync<System.Net.Http.HttpResponseMessage> computation1 = FSharpAsync.AwaitTask<System.Net.Http.HttpResponseMessage>(new System.Net.Http.HttpClient().GetAsync("https://app.connectivity.example"));
+              FSharpAsync<System.Net.Http.HttpResponseMessage> computation1 = FSharpAsync.AwaitTask<System.Net.Http.HttpResponseMessage>(new System.Net.Http.HttpClient().GetAsync(FileQuickie.Config.appUrl()));
               FSharpFunc<System.Net.Http.HttpResponseMessage, FSharpAsync<Unit>> binder = (FSharpFunc<System.Net.Http.HttpResponseMessage, FSharpAsync<Unit>>) new ServiceUpdater.HandleConnectionResponseClosure(this.@this);
               return AsyncPrimitives.MakeAsync<Unit>((FSharpFunc<AsyncActivation<Unit>, AsyncReturn>) new ServiceUpdater.AsyncBindResponseClosure(computation1, binder));
             }
@@ -128,6 +144,11 @@ namespace FileQuickie.Updater
         internal sealed class WaitForInternetRetryClosure : FSharpFunc<Unit, FSharpAsync<Unit>>
         {
             public Service.FileQuickieService @this;
+
+            internal WaitForInternetRetryClosure(Service.FileQuickieService @this)
+            {
+                this.@this = @this;
+            }
 
             /// <summary>
             /// Binder used to re-enter waitForInternet after a delay. Its unit argument is ignored.
@@ -155,6 +176,11 @@ namespace FileQuickie.Updater
         {
             public Service.FileQuickieService @this;
 
+            internal RetryOnExceptionClosure(Service.FileQuickieService @this)
+            {
+                this.@this = @this;
+            }
+
             /// <summary>
             /// The handler always returns Some, so every exception from an attempt counts as
             /// handled here and is passed with the service to ServiceUpdater.WaitForInternet
@@ -169,6 +195,12 @@ namespace FileQuickie.Updater
             public Service.FileQuickieService @this;
             public FSharpAsync<Unit> computation;
 
+            internal TryWithRetryClosure(Service.FileQuickieService @this, FSharpAsync<Unit> computation)
+            {
+                this.@this = @this;
+                this.computation = computation;
+            }
+
 
             public override AsyncReturn Invoke(AsyncActivation<Unit> ctxt) {
               // A failed GET, such as a DNS or socket error, raises an exception rather than
@@ -181,6 +213,11 @@ namespace FileQuickie.Updater
         internal sealed class CheckConnectionWorkflowClosure : FSharpFunc<Unit, FSharpAsync<Unit>>
         {
             public Service.FileQuickieService @this;
+
+            internal CheckConnectionWorkflowClosure(Service.FileQuickieService @this)
+            {
+                this.@this = @this;
+            }
 
             public override FSharpAsync<Unit> Invoke(Unit unitVar) {
               // Delay keeps the HttpClient call inside the TryWith. If GetAsync were called

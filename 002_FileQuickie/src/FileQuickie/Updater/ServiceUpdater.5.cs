@@ -46,6 +46,14 @@ namespace FileQuickie.Updater
 
       public string updaterScriptTmpPath;
 
+      internal StartUpdaterProcess(global::Service.FileQuickieService @this, string servicePath, global::System.IO.DirectoryInfo tmpDir, string updaterScriptTmpPath)
+      {
+        this.@this = @this;
+        this.servicePath = servicePath;
+        this.tmpDir = tmpDir;
+        this.updaterScriptTmpPath = updaterScriptTmpPath;
+      }
+
       public override global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit> Invoke(global::Microsoft.FSharp.Core.Unit unitVar)
       {
         global::System.Diagnostics.Process process = new global::System.Diagnostics.Process();
@@ -119,6 +127,13 @@ namespace FileQuickie.Updater
 
       public global::System.IO.DirectoryInfo tmpDir;
 
+      internal ExtractUpdateZip(global::Service.FileQuickieService @this, string servicePath, global::System.IO.DirectoryInfo tmpDir)
+      {
+        this.@this = @this;
+        this.servicePath = servicePath;
+        this.tmpDir = tmpDir;
+      }
+
       public override global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit> Invoke(global::System.IO.Stream zipUrlStream)
       {
         string str = global::System.IO.Path.Combine(this.tmpDir.FullName, "latestService.zip");
@@ -144,7 +159,7 @@ namespace FileQuickie.Updater
         global::Microsoft.FSharp.Core.PrintfFormat<global::Microsoft.FSharp.Core.FSharpFunc<string, global::Microsoft.FSharp.Core.Unit>, global::System.IO.TextWriter, global::Microsoft.FSharp.Core.Unit, global::Microsoft.FSharp.Core.Unit> formatter = tempLocationFormat;
         global::Microsoft.FSharp.Core.PrintfModule.PrintFormatLineToTextWriter<global::Microsoft.FSharp.Core.FSharpFunc<string, global::Microsoft.FSharp.Core.Unit>>(global::System.Console.Out, formatter).Invoke(destFileName);
         if (!global::System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(global::System.Runtime.InteropServices.OSPlatform.Windows))
-          global::FileQuickie.Updater.ServiceUpdater.oy(destFileName);
+          global::FileQuickie.Updater.ServiceUpdater.MakeExecutable(destFileName);
         global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit> computation1 = global::Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
         global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit> computation11 = global::Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<global::Microsoft.FSharp.Core.Unit>(new global::FileQuickie.Updater.ServiceUpdater.StartUpdaterProcess(this.@this, this.servicePath, this.tmpDir, destFileName));
         global::Microsoft.FSharp.Core.FSharpFunc<global::Microsoft.FSharp.Core.Unit, global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit>> part2 = new global::FileQuickie.Updater.ServiceUpdater.ReturnComputation(computation11);
@@ -189,6 +204,17 @@ namespace FileQuickie.Updater
       public string latestVersion;
 
       public string currentVersion;
+
+      internal DownloadUpdate(global::Service.FileQuickieService @this, global::FileQuickie.CoreTypes.StringStorage storage, string servicePath, string zipUrl, global::System.Net.Http.HttpClient client, string latestVersion, string currentVersion)
+      {
+        this.@this = @this;
+        this.storage = storage;
+        this.servicePath = servicePath;
+        this.zipUrl = zipUrl;
+        this.client = client;
+        this.latestVersion = latestVersion;
+        this.currentVersion = currentVersion;
+      }
 
       public override global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit> Invoke(global::Microsoft.FSharp.Core.Unit unitVar)
       {
@@ -269,10 +295,19 @@ namespace FileQuickie.Updater
 
       public global::System.Net.Http.HttpClient client;
 
+      internal CheckForUpdate(global::Service.FileQuickieService @this, global::FileQuickie.CoreTypes.StringStorage storage, string servicePath, string zipUrl, global::System.Net.Http.HttpClient client)
+      {
+        this.@this = @this;
+        this.storage = storage;
+        this.servicePath = servicePath;
+        this.zipUrl = zipUrl;
+        this.client = client;
+      }
+
       public override global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit> Invoke(string latestVersion)
       {
-        string filteredLatestVersion = global::System.String.Join<char>("", global::Microsoft.FSharp.Collections.ArrayModule.Filter<char>(global::FileQuickie.Updater.ServiceUpdater.ey.ps, latestVersion.ToCharArray()));
-        string currentVersion = global::System.String.Join<char>("", global::Microsoft.FSharp.Collections.ArrayModule.Filter<char>(global::FileQuickie.Updater.ServiceUpdater.ez.pt, "1.1.20231010".ToCharArray()));
+        string filteredLatestVersion = global::System.String.Join<char>("", global::Microsoft.FSharp.Collections.ArrayModule.Filter<char>(global::FileQuickie.Updater.ServiceUpdater.IdentifierCharPredicate.Instance, latestVersion.ToCharArray()));
+        string currentVersion = global::System.String.Join<char>("", global::Microsoft.FSharp.Collections.ArrayModule.Filter<char>(global::FileQuickie.Updater.ServiceUpdater.DottedNameCharPredicate.Instance, "1.1.20231010".ToCharArray()));
         global::Microsoft.FSharp.Core.PrintfFormat<global::Microsoft.FSharp.Core.FSharpFunc<string, global::Microsoft.FSharp.Core.Unit>, global::System.IO.TextWriter, global::Microsoft.FSharp.Core.Unit, global::Microsoft.FSharp.Core.Unit> versionFormat = new global::Microsoft.FSharp.Core.PrintfFormat<global::Microsoft.FSharp.Core.FSharpFunc<string, global::Microsoft.FSharp.Core.Unit>, global::System.IO.TextWriter, global::Microsoft.FSharp.Core.Unit, global::Microsoft.FSharp.Core.Unit, string>("Current Version: %s");
 
         global::Microsoft.FSharp.Core.PrintfFormat<global::Microsoft.FSharp.Core.FSharpFunc<string, global::Microsoft.FSharp.Core.Unit>, global::System.IO.TextWriter, global::Microsoft.FSharp.Core.Unit, global::Microsoft.FSharp.Core.Unit> formatter = versionFormat;
@@ -284,8 +319,8 @@ namespace FileQuickie.Updater
         global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit> computation1;
         if (!string.IsNullOrEmpty(lastUpdatePath) && lastUpdatePath.StartsWith(global::System.IO.Path.GetTempPath()) && global::System.IO.Directory.Exists(lastUpdatePath))
         {
-          global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit> previousUpdateStep = global::Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<global::Microsoft.FSharp.Core.Unit>(new global::FileQuickie.Updater.ServiceUpdater.fa(this.storage, lastUpdatePath));
-          computation1 = global::Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<global::Microsoft.FSharp.Core.Unit>(new global::FileQuickie.Updater.ServiceUpdater.fc(previousUpdateStep));
+          global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit> previousUpdateStep = global::Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<global::Microsoft.FSharp.Core.Unit>(new global::FileQuickie.Updater.ServiceUpdater.ClearLastUpdateClosure(this.storage, lastUpdatePath));
+          computation1 = global::Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<global::Microsoft.FSharp.Core.Unit>(new global::FileQuickie.Updater.ServiceUpdater.TryWithDefaultClosure(previousUpdateStep));
         }
         else
         {
@@ -318,21 +353,6 @@ namespace FileQuickie.Updater
       {
         return global::Microsoft.FSharp.Control.AsyncPrimitives.Bind<global::Microsoft.FSharp.Core.Unit, string>(ctxt, this.computation, this.binder);
       }
-    }
-
-    [global::System.Serializable]
-    internal sealed partial class FetchLatestVersion : global::Microsoft.FSharp.Core.FSharpFunc<global::System.Net.Http.HttpClient, global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit>>
-    {
-      [global::System.Diagnostics.DebuggerBrowsable(global::System.Diagnostics.DebuggerBrowsableState.Never)]
-      public global::Service.FileQuickieService @this;
-
-      public global::FileQuickie.CoreTypes.StringStorage storage;
-
-      public string apiEndpoint;
-
-      public string servicePath;
-
-      public string zipUrl;
     }
   }
 }

@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using FileQuickie.CoreTypes;
 using Service;
+using b.i;
 
 namespace FileQuickie.Updater
 {
@@ -79,7 +80,7 @@ namespace FileQuickie.Updater
                     throw new Exception("Architecture not supported");
                 }
 
-                string versionURI = $"https://downloads.fileportal.example/{platform}/{architecture}/latest/version.txt";
+                string versionURI = $"{FileQuickie.Config.downloadsUrl()}/{platform}/{architecture}/latest/version.txt";
                 string location = new FileInfo(Assembly.GetExecutingAssembly().Location).Directory.FullName;
 
                 string folder;
@@ -103,7 +104,7 @@ namespace FileQuickie.Updater
 
                 Console.WriteLine($"Service Location: {folder}");
 
-                string versionFileURI = $"https://downloads.fileportal.example/{platform}/{architecture}/latest/update.zip";
+                string versionFileURI = $"{FileQuickie.Config.downloadsUrl()}/{platform}/{architecture}/latest/update.zip";
 
                 using (HttpClient client = new HttpClient())
                 {
@@ -122,7 +123,7 @@ namespace FileQuickie.Updater
         {
             // The raw response text is passed on without parsing.
             string content = await client.GetStringAsync(apiEndpoint);
-            await CheckForUpdate(service, storage, servicePath, zipUrl, client, content);
+            await new CheckForUpdate(service, storage, servicePath, zipUrl, client).Invoke(content);
         }
     }
 }

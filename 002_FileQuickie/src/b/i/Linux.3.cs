@@ -31,8 +31,8 @@ namespace b.i {
                 // An empty listing and a non-empty one both complete with errno 0, so an empty
                 // folder is not reported as an error.
                 if (Results.Count == 0)
-                    return AsyncPrimitives.MakeAsync<Errno>(new ErrnoSuccessFunc(0));
-                return AsyncPrimitives.MakeAsync<Errno>(new ErrnoReturnFunc(0));
+                    return AsyncPrimitives.MakeAsync<Errno>(new ErrnoResult(0));
+                return AsyncPrimitives.MakeAsync<Errno>(new ErrnoSuccess(0));
             }
         }
 
@@ -68,7 +68,7 @@ namespace b.i {
                 } else {
                     // The loader runs only on a cache miss; a hit reuses the stored array without
                     // listing again.
-                    listing = @this.cacheListProvider.GetOrCreateAsync<EntryPair[]>(path, new CacheEntryLoader(@this, path).Invoke);
+                    listing = @this.GetCachedEntries(path);
                 }
                 var awaited = FSharpAsync.AwaitTask(listing);
                 var builder = new DirectoryEntryBuilder(@this, Results);

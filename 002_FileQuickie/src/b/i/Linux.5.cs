@@ -4,6 +4,7 @@ using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
 using Mono.Fuse.NETStandard;
 using Mono.Unix.Native;
+using Service;
 using System;
 
 namespace b.i

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Caching.Memory;
 using Mono.Unix;
 using Mono.Unix.Native;
+using Service;
 using Mono.Fuse.NETStandard;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Control;
@@ -66,6 +67,13 @@ namespace b.i
             public OpenedPathInfo fi;
             public FSharpRef<FSharpOption<IStream>> rentedStream;
 
+            internal ReleaseHandleAsync(Service.FileQuickieFileSystem @this, OpenedPathInfo fi, FSharpRef<FSharpOption<IStream>> rentedStream)
+            {
+                this.@this = @this;
+                this.fi = fi;
+                this.rentedStream = rentedStream;
+            }
+
             public override FSharpAsync<Errno> Invoke(Unit unitVar)
             {
                 // This holds the handle's context in a shared cell, so the continuation that
@@ -78,12 +86,12 @@ namespace b.i
                 if (this.@this.handles.TryGetValue(this.fi.Handle, out var current))
                 {
                     context.contents = current;
-                    // The stream is rented before the release body runs, and StoreRentedStream
-                    // keeps it in rentedStream, where the later step can dispose of it. The bind
+                    // The stream is rented before the release body runs, and StreamFlushStep keeps
+                    // it in rentedStream, flushes it and gives it back to the context. The bind
                     // below makes sure the rent finishes before the body starts.
                     FSharpAsync<IStream> rentStream = context.contents.RentStreamAsync();
-                    FSharpFunc<IStream, FSharpAsync<Unit>> keepStream = new StoreRentedStream(this.rentedStream, context);
-                    computation1 = AsyncPrimitives.MakeAsync(new BindRentedStream(rentStream, keepStream));
+                    FSharpFunc<IStream, FSharpAsync<Unit>> keepStream = new StreamFlushStep(this.rentedStream, context);
+                    computation1 = AsyncPrimitives.MakeAsync(new UnitBindStream(rentStream, keepStream));
                 }
                 else
                 {
@@ -92,7 +100,7 @@ namespace b.i
 
                 // The release body is delayed until the rent step finishes. It always runs,
                 // whether or not the handle was found.
-                FSharpAsync<Errno> computation2 = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(ReleaseHandleBody.Instance);
+                FSharpAsync<Errno> computation2 = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(ZeroErrnoResult.Instance);
                 FSharpFunc<Unit, FSharpAsync<Errno>> part2 = new ErrnoAsyncThunk(computation2);
                 return AsyncPrimitives.MakeAsync(new BindErrnoContinuation(computation1, part2));
             }
@@ -194,6 +202,12 @@ namespace b.i
         {
             public Service.FileQuickieFileSystem @this;
             public Path fileName;
+
+            internal ResolveFileExists(Service.FileQuickieFileSystem @this, Path fileName)
+            {
+                this.@this = @this;
+                this.fileName = fileName;
+            }
 
             /// <summary>
             /// The pair is always (directory exists, file exists). At most one of the two is ever
@@ -319,6 +333,12 @@ namespace b.i
             public Service.FileQuickieFileSystem @this;
             public Path fileName;
 
+            internal ResolveDirectoryExists(Service.FileQuickieFileSystem @this, Path fileName)
+            {
+                this.@this = @this;
+                this.fileName = fileName;
+            }
+
             /// <summary>
             /// This mirrors ResolveFileExists with the roles swapped. The pair order must still be
             /// (directory, file), so PairWithFileExists puts its own argument first.
@@ -358,6 +378,13 @@ namespace b.i
             public Service.FileQuickieFileSystem @this;
             public Path fileName;
             public ICacheEntry entry;
+
+            internal PathExistenceCheck(Service.FileQuickieFileSystem @this, Path fileName, ICacheEntry entry)
+            {
+                this.@this = @this;
+                this.fileName = fileName;
+                this.entry = entry;
+            }
 
             public override FSharpAsync<Tuple<bool, bool>> Invoke(Unit unitVar)
             {
@@ -431,6 +458,12 @@ namespace b.i
         {
             public Service.FileQuickieFileSystem @this;
             public Path fileName;
+
+            internal RemovePathAsync(Service.FileQuickieFileSystem @this, Path fileName)
+            {
+                this.@this = @this;
+                this.fileName = fileName;
+            }
 
             /// <summary>
             /// The removal runs in full before the result is produced, and the result is always 0.

@@ -9,6 +9,7 @@ using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Core.CompilerServices;
 using Mono.Unix.Native;
+using Service;
 
 namespace b.i
 {
@@ -42,6 +43,13 @@ namespace b.i
             public string fileName;
 
             public global::Microsoft.Extensions.Caching.Memory.ICacheEntry entry;
+
+            internal DelayedFileMetaLoader(global::Service.FileQuickieFileSystem @this, string fileName, global::Microsoft.Extensions.Caching.Memory.ICacheEntry entry)
+            {
+                this.@this = @this;
+                this.fileName = fileName;
+                this.entry = entry;
+            }
             
             /// <summary>
             /// Builds the load for one cache miss: FetchMetadata for fileName, wrapped in the error
@@ -70,6 +78,12 @@ namespace b.i
             public global::Service.FileQuickieFileSystem @this;
         
             public string fileName;
+
+            internal CacheEntryStarter(global::Service.FileQuickieFileSystem @this, string fileName)
+            {
+                this.@this = @this;
+                this.fileName = fileName;
+            }
 
             internal Task<global::Shared.FileMetaData> Invoke(ICacheEntry entry)
             {
@@ -217,6 +231,12 @@ namespace b.i
         
             public string fileName;
 
+            internal ExistenceToStat(global::Service.FileQuickieFileSystem @this, string fileName)
+            {
+                this.@this = @this;
+                this.fileName = fileName;
+            }
+
             public override FSharpAsync<FSharpOption<global::Mono.Unix.Native.Stat>> Invoke(global::System.Tuple<bool, bool> _arg5)
             {
                 bool isDir = _arg5.Item2;
@@ -295,6 +315,12 @@ namespace b.i
             public global::Service.FileQuickieFileSystem @this;
         
             public string path;
+
+            internal PathStatLoader(global::Service.FileQuickieFileSystem @this, string path)
+            {
+                this.@this = @this;
+                this.path = path;
+            }
 
             public override FSharpAsync<FSharpOption<global::Mono.Unix.Native.Stat>> Invoke(Unit unitVar)
             {

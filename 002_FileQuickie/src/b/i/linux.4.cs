@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Mono.Fuse.NETStandard;
 using Mono.Unix.Native;
+using Service;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
@@ -36,6 +37,8 @@ namespace b.i
                 var rStream = await context.RentStreamAsync();
                 try
                 {
+                    // A rented stream stands wherever its last user left it: seek to the requested byte.
+                    rStream.Position = offset;
                     var res = await rStream.ReadAsync(buffer.AsMemory());
                     return FSharpOption<int>.Some(res);
                 }

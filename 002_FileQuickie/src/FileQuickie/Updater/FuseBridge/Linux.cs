@@ -8,7 +8,7 @@ using Microsoft.FSharp.Core;
 using Mono.Unix.Native;
 using Shared;
 
-namespace FileQuickie.Updater.FuseBridge
+namespace b.i
 {
     internal static partial class Linux
     {
