@@ -2,9 +2,9 @@
 """Plain stand-in for FileQuickie's app web server (not served here), on 127.0.0.1.
 
 GET /        -> 200 (the service's connectivity wait).
-POST /login  -> JSON {"email", "password"} (names matched in any case: System.Net.Http.Json posts the
-                core's LoginModel camel-cased); 200 and a new token as plain text when they match an
-                entry of accounts.json beside this file, else 401.
+POST /login  -> the core's LoginModel as JSON {"Email", "Password"} (names matched in any case); 200 and a
+                new token as plain text when they match an entry of accounts.json beside this file,
+                else 401.
 Port: the first argument, else APP_SERVER_PORT, else 5080. Point the service at it with
 FILEQUICKIE_APP_URL=http://127.0.0.1:<port>.
 """

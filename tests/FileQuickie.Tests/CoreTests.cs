@@ -147,7 +147,7 @@ namespace FileQuickie.Tests
                         : FSharpList<FSharpFunc<FSharpFunc<int, Unit>, Unit>>.Empty)),
                 FuncConvert.FromAction<int>(_ => disposed = true));
             var seen = new System.Collections.Generic.List<Tuple<int, int, int>>();
-            client.Events.Subscribe(new Observer(seen.Add));
+            client.Events.Subscribe(new Observer<Tuple<int, int, int>>(seen.Add));
             client.Dispatch(5);
             Assert.Equal(6, client.Model);
             Assert.Equal(new[] { Tuple.Create(0, 5, 5), Tuple.Create(5, 6, 1) }, seen);
@@ -155,11 +155,11 @@ namespace FileQuickie.Tests
             Assert.True(disposed);
         }
 
-        private sealed class Observer : IObserver<Tuple<int, int, int>>
+        internal sealed class Observer<T> : IObserver<T>
         {
-            private readonly Action<Tuple<int, int, int>> next;
-            public Observer(Action<Tuple<int, int, int>> next) => this.next = next;
-            public void OnNext(Tuple<int, int, int> value) => next(value);
+            private readonly Action<T> next;
+            public Observer(Action<T> next) => this.next = next;
+            public void OnNext(T value) => next(value);
             public void OnError(Exception error) { }
             public void OnCompleted() { }
         }

@@ -24,51 +24,23 @@ namespace FileQuickie.Tests
     }
 
     /// <summary>
-    /// The service (the executable with --service, against a connectivity answer on 127.0.0.1) and
-    /// the window (Program.Main without arguments) on its own UI thread, driven through its input
-    /// and read from its output. Eto allows one application per process, so the window tests share it.
+    /// The window (Program.Main without arguments) on its own UI thread, over the tests' running
+    /// service, driven through its input and read from its output. Eto allows one application per
+    /// process, so the window tests share it.
     /// </summary>
     public sealed class RunningWindow : IDisposable
     {
-        internal readonly string Root = Path.Combine(TestHome.Folder, "FileQuickie");
-        readonly HttpListener appServer = new();
-        readonly Process service;
+        internal readonly string Root;
         readonly Thread ui;
         readonly TypedLines input = new();
         readonly StringBuilder output = new();
         readonly TextWriter consoleOut = Console.Out;
         readonly TextReader consoleIn = Console.In;
 
-        public RunningWindow()
+        internal RunningWindow(string root)
         {
-            Directory.CreateDirectory(Root);
+            Root = root;
             File.WriteAllText(Path.Combine(Root, "first.txt"), "first");
-
-            var port = new TcpListener(IPAddress.Loopback, 0);
-            port.Start();
-            string url = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/";
-            port.Stop();
-            appServer.Prefixes.Add(url);
-            appServer.Start();
-            new Thread(() =>
-            {
-                while (appServer.IsListening)
-                    try { appServer.GetContext().Response.Close(); }
-                    catch (HttpListenerException) { }
-            }) { IsBackground = true }.Start();
-
-            var start = new ProcessStartInfo("dotnet", $"exec {Path.Combine(AppContext.BaseDirectory, "FileQuickie.dll")} --service")
-            {
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
-            };
-            start.Environment["FILEQUICKIE_APP_URL"] = url;
-            service = Process.Start(start);
-            service.OutputDataReceived += (_, _) => { };
-            service.ErrorDataReceived += (_, _) => { };
-            service.BeginOutputReadLine();
-            service.BeginErrorReadLine();
-
             Console.SetIn(input);
             Console.SetOut(TextWriter.Synchronized(new StringWriter(output)));
             ui = new Thread(() => EtoApp.Gtk.Program.Main(new string[0])) { IsBackground = true };
@@ -94,8 +66,6 @@ namespace FileQuickie.Tests
             ui.Join(TimeSpan.FromSeconds(10));
             Console.SetOut(consoleOut);
             Console.SetIn(consoleIn);
-            service.Kill(true);
-            appServer.Stop();
         }
     }
 
@@ -114,15 +84,12 @@ namespace FileQuickie.Tests
         }
     }
 
-    [CollectionDefinition("window", DisableParallelization = true)]
-    public class WindowCollection : ICollectionFixture<RunningWindow> { }
-
-    [Collection("window")]
+    [Collection("service")]
     public class WindowTests
     {
         readonly RunningWindow window;
 
-        public WindowTests(RunningWindow window) => this.window = window;
+        public WindowTests(RunningService service) => window = service.Window;
 
         [Fact]
         public void WindowShowsToolbarAndRootEntriesAndRefreshListsANewFile()
@@ -137,32 +104,24 @@ namespace FileQuickie.Tests
         }
 
         [Fact]
-        public void DownloadManagerCopiesAFileAndReportsAMissingOneFailed()
+        public void DownloadOfTheSelectedFileArrivesInTheDownloadFolderOrShowsFailed()
         {
             byte[] bytes = new byte[3 * Config.chunkSize + 5];
             new Random(7).NextBytes(bytes);
             File.WriteAllBytes(Path.Combine(window.Root, "big.bin"), bytes);
-            string folder = Path.Combine(TestHome.Folder, "Downloads");
-            var deps = new DM.Types.DownloadDependencies(App.createCoreClientProxy(FuncConvert.FromFunc<Unit, string>(_ => folder)));
+            File.WriteAllText(Path.Combine(window.Root, "gone.txt"), "gone");
+            window.Type("click Refresh");
+            window.WaitFor("  gone.txt");
 
-            DM.Types.Model Download(string path)
-            {
-                var msgs = new BlockingCollection<DM.Types.Msg>();
-                var (model, commands) = DM.State.update(deps, DM.Types.Msg.NewDownload(path), DM.State.init(deps).Item1);
-                Assert.True(model.Downloads.Single().Item2.IsDownloading);
-                foreach (var command in commands)
-                    command.Invoke(FuncConvert.FromAction<DM.Types.Msg>(msgs.Add));
-                Assert.True(msgs.TryTake(out DM.Types.Msg result, TimeSpan.FromSeconds(30)));
-                return DM.State.update(deps, result, model).Item1;
-            }
+            window.Type("select big.bin");
+            window.Type("click Download");
+            window.WaitFor("big.bin: done (/media/albevex/big.bin)");
+            Assert.Equal(bytes, File.ReadAllBytes("/media/albevex/big.bin"));
 
-            var done = Download("/big.bin").Downloads.Single();
-            Assert.Equal(Path.Combine(folder, "big.bin"), ((DM.Types.DownloadState.Done)done.Item2).file);
-            Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(folder, "big.bin")));
-
-            Assert.True(Download("/missing.bin").Downloads.Single().Item2.IsFailed);
-            Assert.False(File.Exists(Path.Combine(folder, "missing.bin")));
-            deps.CoreClient.Dispose();
+            File.Delete(Path.Combine(window.Root, "gone.txt"));
+            window.Type("select gone.txt");
+            window.Type("click Download");
+            window.WaitFor("gone.txt: failed");
         }
 
         [Fact]

@@ -121,7 +121,7 @@ let create (getDownloadFolder: unit -> string) : ICoreClient<CoreModel, CoreMsg>
             member _.Delete path = (call "VFS" "Delete" path : Async<unit>) }
 
     let storage =
-        { Get = fun key -> run ((call "Storage" "Get" key) : Async<string>)
+        { Get = fun key -> run (call "Storage" "Get" key : Async<string option>) |> Option.toObj
           Set = fun key value -> run ((call "Storage" "Set" (key, value) : Async<unit>))
           Clear = fun () -> run ((call "Storage" "Clear" () : Async<unit>)) }
 
@@ -174,9 +174,9 @@ let create (getDownloadFolder: unit -> string) : ICoreClient<CoreModel, CoreMsg>
             match msg with
             | LoginAttempt (credentials, onFailed, onSucceeded) ->
                 async {
-                    match! (call "Core" "LoginAttempt" credentials : Async<string>) with
-                    | null -> onFailed ()
-                    | token -> onSucceeded token
+                    match! (call "Core" "LoginAttempt" credentials : Async<string option>) with
+                    | Some token -> onSucceeded token
+                    | None -> onFailed ()
                 }
                 |> Async.Start
             | other -> invalidArg "msg" (sprintf "%A is the service's own message" other)

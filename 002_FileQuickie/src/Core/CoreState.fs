@@ -3,7 +3,7 @@ module FileQuickie.CoreState
 open System
 open System.IO
 open System.Net.Http
-open System.Net.Http.Json
+open System.Text.Json
 open FSharp.Control
 open Shared
 open FileQuickie.Domain
@@ -65,7 +65,8 @@ let private login (storage: StringStorage) (credentials: LoginModel) onFailed (o
     async {
         try
             use client = new HttpClient()
-            let! response = client.PostAsJsonAsync(Config.appUrl().TrimEnd('/') + "/login", credentials) |> Async.AwaitTask
+            use body = new StringContent(JsonSerializer.Serialize credentials, Text.Encoding.UTF8, "application/json")
+            let! response = client.PostAsync(Config.appUrl().TrimEnd('/') + "/login", body) |> Async.AwaitTask
             let! token = response.Content.ReadAsStringAsync() |> Async.AwaitTask
             if response.IsSuccessStatusCode && not (String.IsNullOrEmpty credentials.Email) then
                 storage.Set "Token" token
