@@ -113,6 +113,8 @@ namespace EtoApp.Gtk
                     UpdateToolbar(coreClientProxy, null);
 
                     app.Run(app.MainForm);
+                    // Closing the window ends its session with the service.
+                    coreClientProxy.Dispose();
                     return 0;
                 }));
     }
