@@ -1,18 +1,15 @@
 using System;
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using System.Linq;
 using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
 using EtoApp;
 using FileQuickie.CoreTypes;
 using FileQuickie.Dependencies;
 using FileQuickie.Streams;
 using FSharp.Control;
 using Microsoft.FSharp.Core;
-using Shared;
 using Xunit;
 using static FileQuickie.Tests.CoreTests;
 
@@ -37,11 +34,7 @@ namespace FileQuickie.Tests
             return "/" + name;
         }
 
-        static void Eventually(Func<bool> condition)
-        {
-            for (var clock = Stopwatch.StartNew(); !condition(); Thread.Sleep(20))
-                Assert.True(clock.Elapsed < TimeSpan.FromSeconds(30), "Never happened");
-        }
+        static void Eventually(Func<bool> condition) => RunningService.Eventually(condition, 30, () => "Never happened");
 
         [Fact]
         public void SignInAnswersTheRightCallbackAndTheModelAndStorageFollow()

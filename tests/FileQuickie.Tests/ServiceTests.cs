@@ -3,21 +3,13 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
-using Cloudtoid.Interprocess;
 using FileQuickie.CoreTypes;
 using FileQuickie.Updater;
-using Microsoft.FSharp.Core;
 using Mono.Fuse.NETStandard;
 using Mono.Unix.Native;
 using Service;
-using Shared;
-using Thoth.Json.Net;
 using Xunit;
-using static FileQuickie.CoreTypes.IPCTypes;
 
 namespace FileQuickie.Tests
 {

@@ -40,8 +40,7 @@ namespace FileQuickie.Tests
             // the tests' own.
             Service.updating = true;
             FSharpAsync.StartAsTask(new ServiceUpdater.ServiceRunClosure(Service, stop.Token).Invoke(null), null, null);
-            for (var clock = Stopwatch.StartNew(); !Directory.Exists(Path.Combine(TestHome.Folder, "FileQuickieDrive")); Thread.Sleep(50))
-                Assert.True(clock.Elapsed < TimeSpan.FromSeconds(60), "The service never mounted its drive");
+            Eventually(() => Directory.Exists(Path.Combine(TestHome.Folder, "FileQuickieDrive")), 60, () => "The service never mounted its drive");
             window = new Lazy<RunningWindow>(() => new RunningWindow(Root));
         }
 
@@ -72,13 +71,24 @@ namespace FileQuickie.Tests
             return server;
         }
 
-        /// <summary>Runs the executable from the test's output with --service; its output gathers in the builder.</summary>
-        internal static Process StartService(string url, StringBuilder output, string folder = null)
+        /// <summary>Polls until the condition holds; fails with the message past the seconds given.</summary>
+        internal static void Eventually(Func<bool> condition, int seconds, Func<string> failure)
+        {
+            for (var clock = Stopwatch.StartNew(); !condition(); Thread.Sleep(20))
+                if (clock.Elapsed > TimeSpan.FromSeconds(seconds))
+                    Assert.Fail(failure());
+        }
+
+        /// <summary>
+        /// Runs the executable (from the folder, else the test's output) with --service; its output
+        /// gathers in the builder. The downloads address is the app server's unless one is given.
+        /// </summary>
+        internal static Process StartService(string url, StringBuilder output, string folder = null, string downloadsUrl = null)
         {
             var start = new ProcessStartInfo("dotnet", $"exec {Path.Combine(folder ?? AppContext.BaseDirectory, "FileQuickie.dll")} --service")
             { RedirectStandardOutput = true, RedirectStandardError = true };
             start.Environment["FILEQUICKIE_APP_URL"] = url;
-            start.Environment["FILEQUICKIE_DOWNLOADS_URL"] = url;
+            start.Environment["FILEQUICKIE_DOWNLOADS_URL"] = downloadsUrl ?? url;
             Process service = Process.Start(start);
             service.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
             service.BeginOutputReadLine();
@@ -86,14 +96,8 @@ namespace FileQuickie.Tests
             return service;
         }
 
-        internal static void WaitFor(StringBuilder output, params string[] lines)
-        {
-            for (var clock = Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromSeconds(90); Thread.Sleep(50))
-                lock (output)
-                    if (lines.All(output.ToString().Contains))
-                        return;
-            throw new TimeoutException($"Never printed {string.Join(", ", lines)}:\n{output}");
-        }
+        internal static void WaitFor(StringBuilder output, params string[] lines) =>
+            Eventually(() => { lock (output) return lines.All(output.ToString().Contains); }, 90, () => $"Never printed {string.Join(", ", lines)}:\n{output}");
 
         public void Dispose()
         {

@@ -1,10 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
-using System.Net.Http;
 using System.Text;
-using System.Threading;
+using System.Net.Http;
 using FileQuickie.CoreTypes;
 using FileQuickie.Updater;
 using Microsoft.Extensions.Hosting.Internal;
@@ -32,8 +30,7 @@ namespace FileQuickie.Tests
             string url = RunningService.FreeUrl();
             Process server = Process.Start(new ProcessStartInfo("bash", $"{Path.Combine(RunningService.Repo, "stubs", "update-site", "serve.sh")} {Path.Combine(folder, "site")} {new Uri(url).Port}") { RedirectStandardError = true });
             using var client = new HttpClient();
-            for (var clock = Stopwatch.StartNew(); !Answers(client, url); Thread.Sleep(50))
-                Assert.True(clock.Elapsed < TimeSpan.FromSeconds(30), "The site never answered");
+            RunningService.Eventually(() => Answers(client, url), 30, () => "The site never answered");
             return (url, Path.Combine(latest, "version.txt"), server);
         }
 
@@ -59,12 +56,7 @@ namespace FileQuickie.Tests
             string appUrl = RunningService.FreeUrl();
             Process appServer = RunningService.StartAppServer(appUrl);
             var output = new StringBuilder();
-            var start = new ProcessStartInfo("dotnet", $"exec {Path.Combine(copy, "FileQuickie.dll")} --service") { RedirectStandardOutput = true };
-            start.Environment["FILEQUICKIE_APP_URL"] = appUrl;
-            start.Environment["FILEQUICKIE_DOWNLOADS_URL"] = url;
-            Process service = Process.Start(start);
-            service.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-            service.BeginOutputReadLine();
+            Process service = RunningService.StartService(appUrl, output, copy, url);
             try
             {
                 RunningService.WaitFor(output, "Current Version: 1.1.20231010", "Latest Version: 1.2.0", "Service Location: " + copy, "Temp Location: ", "Script done, exiting app");

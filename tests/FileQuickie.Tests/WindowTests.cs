@@ -1,18 +1,13 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using EtoApp;
-using FileQuickie.CoreTypes;
 using Microsoft.FSharp.Core;
 using Xunit;
-using DM = Services.DownloadManager;
 
 namespace FileQuickie.Tests
 {
@@ -53,11 +48,9 @@ namespace FileQuickie.Tests
         /// <summary>Waits until the window has printed the text; gives everything printed.</summary>
         internal string WaitFor(string text)
         {
-            for (var clock = Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromSeconds(60); Thread.Sleep(50))
-                lock (output)
-                    if (output.ToString().Contains(text))
-                        return output.ToString();
-            throw new TimeoutException($"The window never showed {text}:\n{output}");
+            RunningService.Eventually(() => { lock (output) return output.ToString().Contains(text); }, 60, () => $"The window never showed {text}:\n{output}");
+            lock (output)
+                return output.ToString();
         }
 
         public void Dispose()
