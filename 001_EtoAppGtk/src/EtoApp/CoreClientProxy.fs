@@ -81,12 +81,15 @@ let create (getDownloadFolder: unit -> string) : ICoreClient<CoreModel, CoreMsg>
             return! Async.AwaitTask answer.Task
         }
 
-    let call property funcName args : Async<'T> =
+    /// Calls under the given id (a listing keeps one id for all its pages) and decodes the answer.
+    let callAt callBackId property funcName (args: string) : Async<'T> =
         async {
-            match! callWith (Guid.NewGuid()) property funcName (encode args) with
+            match! callWith callBackId property funcName args with
             | FuncSuccess (_, json) -> return decode<'T> json
             | other -> return failwithf "Unexpected answer %A" other
         }
+
+    let call property funcName args : Async<'T> = callAt (Guid.NewGuid()) property funcName (encode args)
 
     let run computation = Async.RunSynchronously computation
 
@@ -101,13 +104,10 @@ let create (getDownloadFolder: unit -> string) : ICoreClient<CoreModel, CoreMsg>
                 asyncSeq {
                     let mutable more = true
                     while more do
-                        match! callWith callBackId "VFS" "EnumerateEntries" args with
-                        | FuncSuccess (_, json) ->
-                            let page = decode<(string * EntryMetadata)[]> json
-                            more <- page.Length > 0
-                            for entry in page do
-                                yield entry
-                        | other -> failwithf "Unexpected answer %A" other
+                        let! (page: (string * EntryMetadata)[]) = callAt callBackId "VFS" "EnumerateEntries" args
+                        more <- page.Length > 0
+                        for entry in page do
+                            yield entry
                 }
             member _.OpenFile(path, create, truncate, append) =
                 async {
