@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading.Tasks;
 using System.Linq;
 using System.Text.Json;
+using Cloudtoid.Interprocess;
 using EtoApp;
 using FileQuickie.CoreTypes;
 using FileQuickie.Dependencies;
@@ -154,15 +155,18 @@ namespace FileQuickie.Tests
         }
 
         [Fact]
-        public void DisconnectEndsTheSession()
+        public void AStrayMessageLeavesTheServerListeningAndDisconnectEndsTheSession()
         {
+            // Only a 16-byte client id opens a session; anything else is passed over.
+            using (IPublisher stray = new QueueFactory().CreatePublisher(new QueueOptions("tmsl", 1048576L)))
+                Assert.True(stray.TryEnqueue(new byte[] { 1, 2, 3 }));
             Guid[] Clients()
             {
                 lock (service.Service.clients)
                     return service.Service.clients.Keys.ToArray();
             }
             Guid[] before = Clients();
-            var proxy = Connect();
+            var proxy = Task.Run(Connect).WaitAsync(TimeSpan.FromSeconds(30)).Result;
             Eventually(() => Clients().Except(before).Any());
             Guid session = Clients().Except(before).Single();
             proxy.Dispose();

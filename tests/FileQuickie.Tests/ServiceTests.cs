@@ -77,6 +77,7 @@ namespace FileQuickie.Tests
             Assert.Equal((Errno)0, drive.OnCreateHandle(dir + "/big.bin", created, FilePermissions.DEFFILEMODE));
             Assert.Equal((Errno)0, drive.OnWriteHandle(dir + "/big.bin", created, content[..6000], 0, out _));
             Assert.Equal((Errno)0, drive.OnWriteHandle(dir + "/big.bin", created, content[6000..], 6000, out _));
+            Assert.Equal((Errno)0, drive.OnWriteHandle(dir + "/big.bin", created, content[..100], 0, out _));
             Assert.Equal((Errno)0, drive.OnReleaseHandle(dir + "/big.bin", created));
             Assert.Equal(10000, GetAttr(drive, dir + "/big.bin").st_size);
             Assert.Equal(FilePermissions.S_IFDIR, GetAttr(drive, dir + "/sub").st_mode & FilePermissions.S_IFMT);

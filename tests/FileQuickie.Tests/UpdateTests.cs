@@ -103,6 +103,12 @@ namespace FileQuickie.Tests
                 Assert.False(Directory.Exists(lastUpdate));
                 Assert.Equal("", storage.Get.Invoke("LastUpdatePath"));
 
+                // An attempt while an update runs leaves that update's flag standing.
+                service.updating = true;
+                Attempt();
+                Assert.True(service.updating);
+                service.updating = false;
+
                 site.Kill(true);
                 site.WaitForExit();
                 Attempt();

@@ -108,8 +108,9 @@ namespace FileQuickie.Tests
 
             window.Type("select big.bin");
             window.Type("click Download");
-            window.WaitFor("big.bin: done (/media/albevex/big.bin)");
-            Assert.Equal(bytes, File.ReadAllBytes("/media/albevex/big.bin"));
+            string downloaded = Path.Combine(TestHome.Folder, "Downloads", "big.bin");
+            window.WaitFor($"big.bin: done ({downloaded})");
+            Assert.Equal(bytes, File.ReadAllBytes(downloaded));
 
             File.Delete(Path.Combine(window.Root, "gone.txt"));
             window.Type("select gone.txt");

@@ -148,15 +148,17 @@ namespace FileQuickie.Updater
                 {
                     // Created inside the try so a failure to open the queue is logged rather than
                     // thrown to the caller.
-                    ISubscriber subscriber = factory.CreateSubscriber(options);
+                    using ISubscriber subscriber = factory.CreateSubscriber(options);
                     Console.WriteLine("Server listening");
                     while (true)
                     {
                         // Blocks with no cancellation until a message arrives. The loop has no
                         // exit, so Invoke returns only after an exception reaches the catch below.
                         ReadOnlyMemory<byte> message = subscriber.Dequeue(CancellationToken.None);
-                        // Guid(ReadOnlySpan<byte>) requires exactly 16 bytes. Any other length
-                        // throws, which lands in the catch and stops listening for all clients.
+                        // Guid(ReadOnlySpan<byte>) requires exactly 16 bytes: a message of any other
+                        // length is no client id and is passed over.
+                        if (message.Length != 16)
+                            continue;
                         var clientId = new Guid(message.Span);
                         // Sessions run on the thread pool without being awaited, so the loop goes
                         // straight back to dequeueing. A session's exceptions never reach this

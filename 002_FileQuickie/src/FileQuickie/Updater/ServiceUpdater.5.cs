@@ -139,10 +139,16 @@ namespace FileQuickie.Updater
         string str = global::System.IO.Path.Combine(this.tmpDir.FullName, "latestService.zip");
         global::System.IO.DirectoryInfo extractDir = global::System.IO.Directory.CreateDirectory(global::System.IO.Path.Combine(this.tmpDir.FullName, "latestService"));
         global::System.IO.FileStream fs = global::System.IO.File.Create(str);
-        zipUrlStream.CopyTo(fs);
-        fs.Flush();
-        fs.Dispose();
-        zipUrlStream.Dispose();
+        try
+        {
+          zipUrlStream.CopyTo(fs);
+          fs.Flush();
+        }
+        finally
+        {
+          fs.Dispose();
+          zipUrlStream.Dispose();
+        }
         global::System.IO.Compression.ZipFile.ExtractToDirectory(str, extractDir.FullName, true);
         global::Microsoft.FSharp.Core.FSharpFunc<string, string> scriptNameFormat = global::Microsoft.FSharp.Core.PrintfModule.PrintFormatToStringThen<global::Microsoft.FSharp.Core.FSharpFunc<string, string>>(new global::Microsoft.FSharp.Core.PrintfFormat<global::Microsoft.FSharp.Core.FSharpFunc<string, string>, global::Microsoft.FSharp.Core.Unit, string, string, string>("updater.%s"));
         string extension = global::System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(global::System.Runtime.InteropServices.OSPlatform.Windows)

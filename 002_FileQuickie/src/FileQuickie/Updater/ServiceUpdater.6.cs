@@ -16,14 +16,17 @@ namespace FileQuickie.Updater
         {
             Console.WriteLine("Attempting Update: {0} {1} {2}", DateTime.Now.ToString(), service.updating ? "true" : "false", service.clients.Count);
 
-            // The flag is cleared in every case, even if ReportError itself throws.
+            // An attempt that finds an update running leaves its flag alone; otherwise the flag is
+            // cleared in every case, even if ReportError itself throws.
+            bool running = service.updating;
             try
             {
                 await DelayedUpdate(service, storage);
             }
             finally
             {
-                service.updating = false;
+                if (!running)
+                    service.updating = false;
             }
         }
 
@@ -46,8 +49,8 @@ namespace FileQuickie.Updater
             // So we don't update while other clients are connected
             if (service.clients.Count == 0 && !service.updating)
             {
-                // The flag is set before the first await. It is cleared only by UpdateAttempt's
-                // finally.
+                // The flag is set before the first await. It is cleared only by the finally of
+                // the UpdateAttempt that set it.
                 service.updating = true;
 
                 string platform;

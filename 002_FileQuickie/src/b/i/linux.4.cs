@@ -111,11 +111,14 @@ namespace b.i
             }
             else
             {
-                using var fileWriter = await ((FileQuickie.Dependencies.IFileSystem)@this.coreClient.Model.VFS).OpenFile(fileName, false, false, true);
+                using var fileWriter = await ((FileQuickie.Dependencies.IFileSystem)@this.coreClient.Model.VFS).OpenFile(fileName, false, false, false);
                 rentedStream = new FSharpRef<FSharpOption<FileQuickie.Streams.IStream>>(FSharpOption<FileQuickie.Streams.IStream>.Some(fileWriter));
                 await rentedStream.Value.Value.FlushAsync();
+                // Write at the requested byte, as the handle branch does.
+                fileWriter.Position = offset;
                 await fileWriter.WriteAsync(buffer.AsMemory());
                 await fileWriter.FlushAsync();
+                @this.removeAndParent(fileName);
             }
             return true;
         }
