@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using b.i;
+using FileQuickie.Updater.FuseBridge;
 using FileQuickie.CoreTypes;
 using FileQuickie.Streams;
 using Microsoft.Extensions.Caching.Memory;
@@ -13,7 +13,7 @@ using Mono.Unix.Native;
 namespace Service
 {
     /// <summary>
-    /// The drive: each FUSE operation runs its b.i.Linux workflow over the core's VFS and answers
+    /// The drive: each FUSE operation runs its FuseBridge.Linux workflow over the core's VFS and answers
     /// with an errno; a workflow that throws answers as Result.toErroNo maps an error.
     /// </summary>
     internal sealed class FileQuickieFileSystem : Mono.Fuse.NETStandard.FileSystem

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using b.i;
+using FileQuickie.Updater.FuseBridge;
 using FileQuickie.CoreTypes;
 using FileQuickie.Streams;
 using Microsoft.FSharp.Control;

@@ -20,7 +20,7 @@ using Path = System.String;
 using Owner = System.String;
 using Latest = System.Boolean;
 
-namespace b.i
+namespace FileQuickie.Updater.FuseBridge
 {
     internal static partial class Linux
     {

@@ -1,4 +1,4 @@
-namespace b.i;
+namespace FileQuickie.Updater.FuseBridge;
 
 using FileQuickie.Dependencies;
 using Shared;

@@ -11,7 +11,7 @@ using Microsoft.FSharp.Core.CompilerServices;
 using Mono.Unix.Native;
 using Service;
 
-namespace b.i
+namespace FileQuickie.Updater.FuseBridge
 {
     static partial class Linux
     {
@@ -31,7 +31,7 @@ namespace b.i
             /// </summary>
             public override AsyncReturn Invoke(AsyncActivation<global::Shared.FileMetaData> ctxt)
             {
-                return AsyncPrimitives.TryWith<global::Shared.FileMetaData>(ctxt, computation, (FSharpFunc<global::System.Exception, FSharpOption<FSharpAsync<global::Shared.FileMetaData>>>)new i.Linux.MetadataErrorHandler(entry));
+                return AsyncPrimitives.TryWith<global::Shared.FileMetaData>(ctxt, computation, (FSharpFunc<global::System.Exception, FSharpOption<FSharpAsync<global::Shared.FileMetaData>>>)new Linux.MetadataErrorHandler(entry));
             }
         }
 
@@ -60,8 +60,8 @@ namespace b.i
                 global::Service.FileQuickieFileSystem @this = this.@this;
                 string fileName = this.fileName;
                 global::Microsoft.Extensions.Caching.Memory.ICacheEntry entry = this.entry;
-                FSharpAsync<global::Shared.FileMetaData> result = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<global::Shared.FileMetaData>(new i.Linux.FetchMetadata(@this, fileName, entry));
-                return AsyncPrimitives.MakeAsync<global::Shared.FileMetaData>((FSharpFunc<AsyncActivation<global::Shared.FileMetaData>, AsyncReturn>)new i.Linux.ComputationTryWith(entry, result));
+                FSharpAsync<global::Shared.FileMetaData> result = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<global::Shared.FileMetaData>(new Linux.FetchMetadata(@this, fileName, entry));
+                return AsyncPrimitives.MakeAsync<global::Shared.FileMetaData>((FSharpFunc<AsyncActivation<global::Shared.FileMetaData>, AsyncReturn>)new Linux.ComputationTryWith(entry, result));
             }
         }
 
@@ -89,7 +89,7 @@ namespace b.i
             {
                 global::Service.FileQuickieFileSystem @this = this.@this;
                 string fileName = this.fileName;
-                FSharpAsync<global::Shared.FileMetaData> result = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<global::Shared.FileMetaData>(new i.Linux.DelayedFileMetaLoader(@this, fileName, entry));
+                FSharpAsync<global::Shared.FileMetaData> result = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<global::Shared.FileMetaData>(new Linux.DelayedFileMetaLoader(@this, fileName, entry));
                 // No token is passed, so the default cancellation token applies. The load starts
                 // on the calling thread, and GetOrCreateAsync awaits this task before storing its
                 // result.
@@ -157,7 +157,7 @@ namespace b.i
                 {
                     // A null FSharpOption is F#'s None.
                     result = null;
-                    return AsyncPrimitives.MakeAsync((FSharpFunc<AsyncActivation<FSharpOption<global::Mono.Unix.Native.Stat>>, AsyncReturn>)new i.Linux.StatOptionSuccess(result));
+                    return AsyncPrimitives.MakeAsync((FSharpFunc<AsyncActivation<FSharpOption<global::Mono.Unix.Native.Stat>>, AsyncReturn>)new Linux.StatOptionSuccess(result));
                 }
                 
                 // A regular file with mode 0777, one link and its size taken from fInfo.Size.
@@ -168,13 +168,13 @@ namespace b.i
                         st_nlink = (ulong)1, st_size = fInfo.Size
                 };
                 result = FSharpOption<global::Mono.Unix.Native.Stat>.Some(stat);
-                return AsyncPrimitives.MakeAsync((FSharpFunc<AsyncActivation<FSharpOption<global::Mono.Unix.Native.Stat>>,AsyncReturn>)new i.Linux.StatOptionSuccessCopy(result));
+                return AsyncPrimitives.MakeAsync((FSharpFunc<AsyncActivation<FSharpOption<global::Mono.Unix.Native.Stat>>,AsyncReturn>)new Linux.StatOptionSuccessCopy(result));
             }
             
             /// <summary>
             /// FileMetaToStat holds no state, so one shared instance serves every lookup.
             /// </summary>
-            internal static readonly i.Linux.FileMetaToStat Instance = new i.Linux.FileMetaToStat();
+            internal static readonly Linux.FileMetaToStat Instance = new Linux.FileMetaToStat();
         }
         
         /// <summary>
@@ -253,7 +253,7 @@ namespace b.i
                         st_nlink = (ulong)2
                     };
                     result = FSharpOption<global::Mono.Unix.Native.Stat>.Some(stat);
-                    return AsyncPrimitives.MakeAsync((FSharpFunc<AsyncActivation<FSharpOption<global::Mono.Unix.Native.Stat>>, AsyncReturn>)new i.Linux.StatOptionResult(result));
+                    return AsyncPrimitives.MakeAsync((FSharpFunc<AsyncActivation<FSharpOption<global::Mono.Unix.Native.Stat>>, AsyncReturn>)new Linux.StatOptionResult(result));
                 }
                 // Reached only when Item1 is false. A true Item2 sends the path to the
                 // file-metadata cache. When both flags are false the result is None, and the path
@@ -266,14 +266,14 @@ namespace b.i
                     // CacheEntryStarter.
                     FSharpAsync<global::Shared.FileMetaData> computation = global::Microsoft.FSharp.Control.FSharpAsync
                     .AwaitTask<global::Shared.FileMetaData>(global::Microsoft.Extensions.Caching.Memory.CacheExtensions
-                        .GetOrCreateAsync<global::Shared.FileMetaData>((global::Microsoft.Extensions.Caching.Memory.IMemoryCache)this.@this.cacheInfoProvider, (object)fileName, (global::System.Func<global::Microsoft.Extensions.Caching.Memory.ICacheEntry, global::System.Threading.Tasks.Task<global::Shared.FileMetaData>>)new global::System.Func<global::Microsoft.Extensions.Caching.Memory.ICacheEntry, global::System.Threading.Tasks.Task<global::Shared.FileMetaData>>(new global::b.i.Linux.CacheEntryStarter(this.@this, this.fileName).Invoke)));
-                    FSharpFunc<global::Shared.FileMetaData, FSharpAsync<FSharpOption<global::Mono.Unix.Native.Stat>>> instance = i.Linux.FileMetaToStat.Instance;
-                    return AsyncPrimitives.MakeAsync((FSharpFunc<AsyncActivation<FSharpOption<global::Mono.Unix.Native.Stat>>, AsyncReturn>)new i.Linux.StatBindContinuation(computation, instance));
+                        .GetOrCreateAsync<global::Shared.FileMetaData>((global::Microsoft.Extensions.Caching.Memory.IMemoryCache)this.@this.cacheInfoProvider, (object)fileName, (global::System.Func<global::Microsoft.Extensions.Caching.Memory.ICacheEntry, global::System.Threading.Tasks.Task<global::Shared.FileMetaData>>)new global::System.Func<global::Microsoft.Extensions.Caching.Memory.ICacheEntry, global::System.Threading.Tasks.Task<global::Shared.FileMetaData>>(new Linux.CacheEntryStarter(this.@this, this.fileName).Invoke)));
+                    FSharpFunc<global::Shared.FileMetaData, FSharpAsync<FSharpOption<global::Mono.Unix.Native.Stat>>> instance = Linux.FileMetaToStat.Instance;
+                    return AsyncPrimitives.MakeAsync((FSharpFunc<AsyncActivation<FSharpOption<global::Mono.Unix.Native.Stat>>, AsyncReturn>)new Linux.StatBindContinuation(computation, instance));
                 }
                 else
                 {
                     result = null;
-                    return AsyncPrimitives.MakeAsync((FSharpFunc<AsyncActivation<FSharpOption<global::Mono.Unix.Native.Stat>>, AsyncReturn>)new i.Linux.StatOptionResult2(result));
+                    return AsyncPrimitives.MakeAsync((FSharpFunc<AsyncActivation<FSharpOption<global::Mono.Unix.Native.Stat>>, AsyncReturn>)new Linux.StatOptionResult2(result));
                 }
             }
         }
@@ -332,9 +332,9 @@ namespace b.i
                 // runs only on a miss.
                 FSharpAsync<global::System.Tuple<bool, bool>> computation = global::Microsoft.FSharp.Control.FSharpAsync
                     .AwaitTask<global::System.Tuple<bool, bool>>((global::System.Threading.Tasks.Task<global::System.Tuple<bool, bool>>)global::Microsoft.Extensions.Caching.Memory.CacheExtensions
-                        .GetOrCreateAsync<global::System.Tuple<bool, bool>>((global::Microsoft.Extensions.Caching.Memory.IMemoryCache)@this.cacheEntryExistsProvider, (object)text, (global::System.Func<global::Microsoft.Extensions.Caching.Memory.ICacheEntry, global::System.Threading.Tasks.Task<global::System.Tuple<bool, bool>>>)new global::System.Func<global::Microsoft.Extensions.Caching.Memory.ICacheEntry, global::System.Threading.Tasks.Task<global::System.Tuple<bool, bool>>>(new global::b.i.Linux.StartExistenceCheck(@this, text).Invoke)));
-                FSharpFunc<global::System.Tuple<bool, bool>, FSharpAsync<FSharpOption<global::Mono.Unix.Native.Stat>>> binder = new i.Linux.ExistenceToStat(@this, text);
-                return AsyncPrimitives.MakeAsync((FSharpFunc<AsyncActivation<FSharpOption<global::Mono.Unix.Native.Stat>>, AsyncReturn>)new i.Linux.ExistenceBindContinuation(computation, binder));
+                        .GetOrCreateAsync<global::System.Tuple<bool, bool>>((global::Microsoft.Extensions.Caching.Memory.IMemoryCache)@this.cacheEntryExistsProvider, (object)text, (global::System.Func<global::Microsoft.Extensions.Caching.Memory.ICacheEntry, global::System.Threading.Tasks.Task<global::System.Tuple<bool, bool>>>)new global::System.Func<global::Microsoft.Extensions.Caching.Memory.ICacheEntry, global::System.Threading.Tasks.Task<global::System.Tuple<bool, bool>>>(new Linux.StartExistenceCheck(@this, text).Invoke)));
+                FSharpFunc<global::System.Tuple<bool, bool>, FSharpAsync<FSharpOption<global::Mono.Unix.Native.Stat>>> binder = new Linux.ExistenceToStat(@this, text);
+                return AsyncPrimitives.MakeAsync((FSharpFunc<AsyncActivation<FSharpOption<global::Mono.Unix.Native.Stat>>, AsyncReturn>)new Linux.ExistenceBindContinuation(computation, binder));
             }
         }
 
@@ -380,7 +380,7 @@ namespace b.i
                 // sliding window, an entry created at t=0 and read at t=7 lives until at least
                 // t=17, and one left unread for 10 s expires.
                 entry.SlidingExpiration = timeSpan;
-                return AsyncPrimitives.MakeAsync((FSharpFunc<AsyncActivation<global::Shared.FileMetaData>, AsyncReturn>)new i.Linux.FileMetaSuccess(fInfo));
+                return AsyncPrimitives.MakeAsync((FSharpFunc<AsyncActivation<global::Shared.FileMetaData>, AsyncReturn>)new Linux.FileMetaSuccess(fInfo));
             }
         }
 
@@ -406,7 +406,7 @@ namespace b.i
                 global::Shared.FileMetaData fInfo = this.fInfo;
                 // SlidingExpirationLoader awaits nothing, so StartImmediateAsTask completes the
                 // task on the calling thread. The given fInfo is stored unchanged, null included.
-                FSharpAsync<global::Shared.FileMetaData> result = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<global::Shared.FileMetaData>(new i.Linux.SlidingExpirationLoader(fInfo, entry));
+                FSharpAsync<global::Shared.FileMetaData> result = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<global::Shared.FileMetaData>(new Linux.SlidingExpirationLoader(fInfo, entry));
                 return FSharpAsync.StartImmediateAsTask<global::Shared.FileMetaData>(result, (FSharpOption<CancellationToken>)null);
             }
         }
@@ -516,7 +516,7 @@ namespace b.i
             /// </summary>
             internal bool Invoke(ref ResumableStateMachine<TaskStateMachineData<Tuple<string, global::Shared.EntryMetadata>[]>> sm)
             {
-                return ResumableCode.WhileDynamic<TaskStateMachineData<Tuple<string, global::Shared.EntryMetadata>[]>>(ref sm, new i.Linux.EntryEnumeratorMoveNext(Enumerator), this.body);
+                return ResumableCode.WhileDynamic<TaskStateMachineData<Tuple<string, global::Shared.EntryMetadata>[]>>(ref sm, new Linux.EntryEnumeratorMoveNext(Enumerator), this.body);
             }
         }
 

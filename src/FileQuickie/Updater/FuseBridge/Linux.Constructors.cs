@@ -14,7 +14,7 @@ using Shared;
 using EntryPair = System.Tuple<string, Shared.EntryMetadata>;
 using EntryCode = Microsoft.FSharp.Core.CompilerServices.ResumableCode<Microsoft.FSharp.Control.TaskStateMachineData<System.Tuple<string, Shared.EntryMetadata>[]>, Microsoft.FSharp.Core.Unit>;
 
-namespace b.i
+namespace FileQuickie.Updater.FuseBridge
 {
     internal static partial class Linux
     {

@@ -9,7 +9,7 @@ using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
 
-namespace b.i
+namespace FileQuickie.Updater.FuseBridge
 {
     internal static partial class Linux
     {

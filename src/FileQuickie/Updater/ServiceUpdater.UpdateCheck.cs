@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using FileQuickie.CoreTypes;
 using Service;
-using b.i;
+using FileQuickie.Updater.FuseBridge;
 
 namespace FileQuickie.Updater
 {

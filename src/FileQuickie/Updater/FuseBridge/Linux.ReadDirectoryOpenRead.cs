@@ -13,7 +13,7 @@ using Service;
 using Shared;
 using EntryPair = System.Tuple<string, Shared.EntryMetadata>;
 
-namespace b.i {
+namespace FileQuickie.Updater.FuseBridge {
     static partial class Linux {
         internal sealed partial class DirectoryEntryBuilder : FSharpFunc<EntryPair[], FSharpAsync<Errno>> {
             public override FSharpAsync<Errno> Invoke (EntryPair[] entries) {

@@ -7,7 +7,7 @@ using Mono.Unix.Native;
 using Service;
 using System;
 
-namespace b.i
+namespace FileQuickie.Updater.FuseBridge
 {
 	/// <summary>
 	/// Another implementation of FileQuickie FileSystem interface

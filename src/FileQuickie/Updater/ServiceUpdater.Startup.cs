@@ -4,7 +4,7 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using b.i;
+using FileQuickie.Updater.FuseBridge;
 using Cloudtoid.Interprocess;
 using FileQuickie.CoreTypes;
 using FileQuickie.Dependencies;

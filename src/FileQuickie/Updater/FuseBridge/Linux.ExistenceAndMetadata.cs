@@ -8,7 +8,7 @@ using Microsoft.FSharp.Core;
 using Mono.Unix.Native;
 using Shared;
 
-namespace b.i
+namespace FileQuickie.Updater.FuseBridge
 {
     internal static partial class Linux
     {
