@@ -14,7 +14,7 @@ namespace Service
 {
     /// <summary>
     /// The drive: each FUSE operation runs its FuseBridge.Linux workflow over the core's VFS and answers
-    /// with an errno; a workflow that throws answers as Result.toErroNo maps an error.
+    /// with an errno; a workflow that throws answers as Result.toErrno maps an error.
     /// </summary>
     internal sealed class FileQuickieFileSystem : Mono.Fuse.NETStandard.FileSystem
     {
@@ -62,13 +62,13 @@ namespace Service
 
         private static FSharpAsync<T> Delay<T>(FSharpFunc<Unit, FSharpAsync<T>> workflow) => ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(workflow);
 
-        private static Errno ErrnoOf(FSharpResult<Errno, Exception> res) => res.IsOk ? res.ResultValue : Result.toErroNo(res);
+        private static Errno ErrnoOf(FSharpResult<Errno, Exception> res) => res.IsOk ? res.ResultValue : Result.toErrno(res);
 
         public override Errno OnGetPathStatus(string path, out Stat stat)
         {
             FSharpResult<FSharpOption<Stat>, Exception> res = Run(Delay(new Linux.PathStatLoader(this, path)));
             stat = res.IsOk && res.ResultValue != null ? res.ResultValue.Value : default;
-            return res.IsOk && res.ResultValue == null ? Errno.ENOENT : Result.toErroNo(res);
+            return res.IsOk && res.ResultValue == null ? Errno.ENOENT : Result.toErrno(res);
         }
 
         public override Errno OnReadDirectory(string directory, OpenedPathInfo info, out IEnumerable<DirectoryEntry> paths)
@@ -84,14 +84,14 @@ namespace Service
         {
             FSharpResult<FSharpOption<int>, Exception> res = Run(() => Linux.readAsync(this, file, info, buf, offset));
             bytesRead = res.IsOk ? res.ResultValue.Value : 0;
-            return Result.toErroNo(res);
+            return Result.toErrno(res);
         }
 
         public override Errno OnWriteHandle(string file, OpenedPathInfo info, byte[] buf, long offset, out int bytesWritten)
         {
             FSharpResult<bool, Exception> res = Run(() => Linux.writeAsync(this, file, info, buf, offset));
             bytesWritten = res.IsOk ? buf.Length : 0;
-            return Result.toErroNo(res);
+            return Result.toErrno(res);
         }
 
         public override Errno OnCreateHandle(string file, OpenedPathInfo info, FilePermissions mode) => ErrnoOf(Run(Delay(new Linux.CreateFileOperation(this, file))));

@@ -8,7 +8,7 @@ namespace Service
     /// </summary>
     public static class Result
     {
-        public static Errno toErroNo<TOk, TError>(FSharpResult<TOk, TError> res)
+        public static Errno toErrno<TOk, TError>(FSharpResult<TOk, TError> res)
         {
             return res.IsError ? Errno.ENOENT : default(Errno);
         }

@@ -85,11 +85,11 @@ namespace FileQuickie.Updater
         /// <summary>
         /// Completes the async at once with the stored value, scheduling no further work.
         /// </summary>
-        internal sealed class ValueReturn2 : FSharpFunc<AsyncActivation<object>, AsyncReturn>
+        internal sealed class BoxedValueReturn : FSharpFunc<AsyncActivation<object>, AsyncReturn>
         {
             public object value;
 
-            internal ValueReturn2(object value)
+            internal BoxedValueReturn(object value)
             {
                 this.value = value;
             }
@@ -115,7 +115,7 @@ namespace FileQuickie.Updater
             public override FSharpAsync<object> Invoke(T res)
             {
                 object boxed = res;
-                return AsyncPrimitives.MakeAsync<object>(new ValueReturn2(boxed));
+                return AsyncPrimitives.MakeAsync<object>(new BoxedValueReturn(boxed));
             }
         }
 

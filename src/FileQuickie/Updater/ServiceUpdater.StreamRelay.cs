@@ -18,10 +18,10 @@ namespace FileQuickie.Updater;
 
 internal static partial class ServiceUpdater
 {
-    internal sealed partial class PendingMessageState : FSharpFunc<Unit, FSharpAsync<Unit>>
+    internal sealed partial class DelayedWrite : FSharpFunc<Unit, FSharpAsync<Unit>>
     {
         [DebuggerNonUserCode]
-        internal PendingMessageState(IStream stream, Lazy<IPublisher> pStreamServer, ReadOnlyMemory<byte> msg)
+        internal DelayedWrite(IStream stream, Lazy<IPublisher> pStreamServer, ReadOnlyMemory<byte> msg)
         {
             this.stream = stream;
             this.pStreamServer = pStreamServer;
@@ -30,8 +30,8 @@ internal static partial class ServiceUpdater
 
         public override FSharpAsync<Unit> Invoke(Unit unitVar)
         {
-            var computation = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new SendHeaderWorkflow(stream, pStreamServer, msg));
-            return AsyncPrimitives.MakeAsync(new RunAsyncActivation(pStreamServer, computation));
+            var computation = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new WritePayloadWorkflow(stream, pStreamServer, msg));
+            return AsyncPrimitives.MakeAsync(new TryWithWriteErrorSignal(pStreamServer, computation));
         }
     }
 
@@ -137,12 +137,12 @@ internal static partial class ServiceUpdater
     }
 
     [Serializable]
-    internal sealed class EnqueueErrorHandler2 : FSharpFunc<Exception, FSharpOption<FSharpAsync<Unit>>>
+    internal sealed class ReadErrorHandler : FSharpFunc<Exception, FSharpOption<FSharpAsync<Unit>>>
     {
         public Lazy<IPublisher> pStreamServer;
 
         [DebuggerNonUserCode]
-        internal EnqueueErrorHandler2(Lazy<IPublisher> pStreamServer)
+        internal ReadErrorHandler(Lazy<IPublisher> pStreamServer)
         {
             this.pStreamServer = pStreamServer;
         }
@@ -174,7 +174,7 @@ internal static partial class ServiceUpdater
 
         public override AsyncReturn Invoke(AsyncActivation<Unit> ctxt)
         {
-            return AsyncPrimitives.TryWith(ctxt, computation, new EnqueueErrorHandler2(pStreamServer));
+            return AsyncPrimitives.TryWith(ctxt, computation, new ReadErrorHandler(pStreamServer));
         }
     }
 
@@ -264,7 +264,7 @@ internal static partial class ServiceUpdater
                 FSharpFunc<Unit, FSharpAsync<Unit>> request = (msg.IsEmpty ? (byte)4 : msg.Span[0]) switch
                 {
                     0 => new ReadAndRelayWorkflow(stream, pStreamServer, arrayPool, msg),
-                    1 => new PendingMessageState(stream, pStreamServer, msg),
+                    1 => new DelayedWrite(stream, pStreamServer, msg),
                     2 => new DelayedSetLength(stream, pStreamServer, msg),
                     3 => new DelayedFlush(stream, pStreamServer),
                     _ => null,
@@ -328,13 +328,13 @@ internal static partial class ServiceUpdater
     }
 
     [Serializable]
-    internal sealed class ReturnComputation2 : FSharpFunc<Unit, FSharpAsync<Unit>>
+    internal sealed class ReturnRegistration : FSharpFunc<Unit, FSharpAsync<Unit>>
     {
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         public FSharpAsync<Unit> computation2;
 
         [DebuggerNonUserCode]
-        internal ReturnComputation2(FSharpAsync<Unit> computation2)
+        internal ReturnRegistration(FSharpAsync<Unit> computation2)
         {
             this.computation2 = computation2;
         }
@@ -424,9 +424,9 @@ internal static partial class ServiceUpdater
                     FSharpAsync1 = ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
                 }
                 var register = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new RegisterStreamContinuation(pServer, streamIds, callBackId, stream, streamId, pStreamServer, sStreamClient));
-                // The queue setup step runs first and registration second. ReturnComputation2 only
+                // The queue setup step runs first and registration second. ReturnRegistration only
                 // hands back the already built registration workflow.
-                return AsyncPrimitives.MakeAsync(new SequenceWorkflow(FSharpAsync1, new ReturnComputation2(register)));
+                return AsyncPrimitives.MakeAsync(new SequenceWorkflow(FSharpAsync1, new ReturnRegistration(register)));
             }
             // A null result is sent as the literal "null". Otherwise an encoder is generated for
             // the runtime type, using the extra coders from Config.

@@ -222,14 +222,14 @@ internal static partial class ServiceUpdater
     }
   }
   [Serializable]
-  internal sealed class BindAsyncStepB : FSharpFunc<AsyncActivation<Unit>, AsyncReturn>
+  internal sealed class BindSetLengthStep : FSharpFunc<AsyncActivation<Unit>, AsyncReturn>
   {
       [global::System.Diagnostics.DebuggerBrowsableAttribute(global::System.Diagnostics.DebuggerBrowsableState.Never)]
       public FSharpAsync<Unit> computation;
       [global::System.Diagnostics.DebuggerBrowsableAttribute(global::System.Diagnostics.DebuggerBrowsableState.Never)]
       public FSharpFunc<Unit, FSharpAsync<Unit>> binder;
       [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-      internal BindAsyncStepB(FSharpAsync<Unit> computation, FSharpFunc<Unit, FSharpAsync<Unit>> binder)
+      internal BindSetLengthStep(FSharpAsync<Unit> computation, FSharpFunc<Unit, FSharpAsync<Unit>> binder)
       {
         this.computation = computation;
         this.binder = binder;
@@ -265,15 +265,15 @@ internal static partial class ServiceUpdater
       }
       FSharpAsync<Unit> computation = this.stream.SetLengthAsync(len);
       FSharpFunc<Unit, FSharpAsync<Unit>> binder = new AckEnqueue(this.pStreamServer);
-      return global::Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<Unit>(new BindAsyncStepB(computation, binder));
+      return global::Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<Unit>(new BindSetLengthStep(computation, binder));
     }
   }
   [Serializable]
-  internal sealed class EnqueueErrorHandlerB : FSharpFunc<Exception, FSharpOption<FSharpAsync<Unit>>>
+  internal sealed class SetLengthErrorHandler : FSharpFunc<Exception, FSharpOption<FSharpAsync<Unit>>>
   {
     public Lazy<IPublisher> pStreamServer;
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    internal EnqueueErrorHandlerB(Lazy<IPublisher> pStreamServer)
+    internal SetLengthErrorHandler(Lazy<IPublisher> pStreamServer)
     {
       this.pStreamServer = pStreamServer;
     }
@@ -284,20 +284,20 @@ internal static partial class ServiceUpdater
     }
   }
   [Serializable]
-  internal sealed class TryWithErrorSignalB : FSharpFunc<AsyncActivation<Unit>, AsyncReturn>
+  internal sealed class TryWithSetLengthErrorSignal : FSharpFunc<AsyncActivation<Unit>, AsyncReturn>
   {
       public Lazy<IPublisher> pStreamServer;
       [global::System.Diagnostics.DebuggerBrowsableAttribute(global::System.Diagnostics.DebuggerBrowsableState.Never)]
       public FSharpAsync<Unit> computation;
       [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-      internal TryWithErrorSignalB(Lazy<IPublisher> pStreamServer, FSharpAsync<Unit> computation)
+      internal TryWithSetLengthErrorSignal(Lazy<IPublisher> pStreamServer, FSharpAsync<Unit> computation)
       {
         this.pStreamServer = pStreamServer;
         this.computation = computation;
       }
       public override AsyncReturn Invoke(AsyncActivation<Unit> ctxt)
       {
-        return AsyncPrimitives.TryWith<Unit>(ctxt, this.computation, new EnqueueErrorHandlerB(this.pStreamServer));
+        return AsyncPrimitives.TryWith<Unit>(ctxt, this.computation, new SetLengthErrorHandler(this.pStreamServer));
       }
   }
   [Serializable]
@@ -319,15 +319,15 @@ internal static partial class ServiceUpdater
       // SetLengthAsync is then caught by the TryWith below and answered with byte 1, not thrown to
       // the caller.
       FSharpAsync<Unit> computation = Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(new SetStreamLengthFromMessage(this.stream, this.pStreamServer, this.msg));
-      return global::Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<Unit>(new TryWithErrorSignalB(this.pStreamServer, computation));
+      return global::Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<Unit>(new TryWithSetLengthErrorSignal(this.pStreamServer, computation));
     }
   }
   [Serializable]
-  internal sealed class AckEnqueueFinal : FSharpFunc<Unit, FSharpAsync<Unit>>
+  internal sealed class AckWriteEnqueue : FSharpFunc<Unit, FSharpAsync<Unit>>
   {
     public Lazy<IPublisher> pStreamServer;
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    internal AckEnqueueFinal(Lazy<IPublisher> pStreamServer)
+    internal AckWriteEnqueue(Lazy<IPublisher> pStreamServer)
     {
       this.pStreamServer = pStreamServer;
     }
@@ -338,14 +338,14 @@ internal static partial class ServiceUpdater
     }
   }
   [Serializable]
-  internal sealed class BindAsyncStepC : FSharpFunc<AsyncActivation<Unit>, AsyncReturn>
+  internal sealed class BindWriteStep : FSharpFunc<AsyncActivation<Unit>, AsyncReturn>
   {
       [global::System.Diagnostics.DebuggerBrowsableAttribute(global::System.Diagnostics.DebuggerBrowsableState.Never)]
       public FSharpAsync<Unit> computation;
       [global::System.Diagnostics.DebuggerBrowsableAttribute(global::System.Diagnostics.DebuggerBrowsableState.Never)]
       public FSharpFunc<Unit, FSharpAsync<Unit>> binder;
       [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-      internal BindAsyncStepC(FSharpAsync<Unit> computation, FSharpFunc<Unit, FSharpAsync<Unit>> binder)
+      internal BindWriteStep(FSharpAsync<Unit> computation, FSharpFunc<Unit, FSharpAsync<Unit>> binder)
       {
         this.computation = computation;
         this.binder = binder;
@@ -356,13 +356,13 @@ internal static partial class ServiceUpdater
       }
   }
   [Serializable]
-  internal sealed class SendHeaderWorkflow : FSharpFunc<Unit, FSharpAsync<Unit>>
+  internal sealed class WritePayloadWorkflow : FSharpFunc<Unit, FSharpAsync<Unit>>
   {
     public IStream stream;
     public Lazy<IPublisher> pStreamServer;
     public ReadOnlyMemory<byte> msg;
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    internal SendHeaderWorkflow(IStream stream, Lazy<IPublisher> pStreamServer, ReadOnlyMemory<byte> msg)
+    internal WritePayloadWorkflow(IStream stream, Lazy<IPublisher> pStreamServer, ReadOnlyMemory<byte> msg)
     {
       this.stream = stream;
       this.pStreamServer = pStreamServer;
@@ -373,16 +373,16 @@ internal static partial class ServiceUpdater
       // Everything after the first byte is written as the payload. A one-byte message writes
       // nothing but is still answered with 0. An empty msg makes Slice(1) throw.
       FSharpAsync<Unit> computation = this.stream.WriteAsync(this.msg.Slice(1));
-      FSharpFunc<Unit, FSharpAsync<Unit>> binder = new AckEnqueueFinal(this.pStreamServer);
-      return global::Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<Unit>(new BindAsyncStepC(computation, binder));
+      FSharpFunc<Unit, FSharpAsync<Unit>> binder = new AckWriteEnqueue(this.pStreamServer);
+      return global::Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<Unit>(new BindWriteStep(computation, binder));
     }
   }
   [Serializable]
-  internal sealed class EnqueueErrorHandlerC : FSharpFunc<Exception, FSharpOption<FSharpAsync<Unit>>>
+  internal sealed class WriteErrorHandler : FSharpFunc<Exception, FSharpOption<FSharpAsync<Unit>>>
   {
     public Lazy<IPublisher> pStreamServer;
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    internal EnqueueErrorHandlerC(Lazy<IPublisher> pStreamServer)
+    internal WriteErrorHandler(Lazy<IPublisher> pStreamServer)
     {
       this.pStreamServer = pStreamServer;
     }
@@ -393,24 +393,24 @@ internal static partial class ServiceUpdater
     }
   }
   [Serializable]
-  internal sealed class RunAsyncActivation : FSharpFunc<AsyncActivation<Unit>, AsyncReturn>
+  internal sealed class TryWithWriteErrorSignal : FSharpFunc<AsyncActivation<Unit>, AsyncReturn>
   {
       public Lazy<IPublisher> pStreamServer;
       [global::System.Diagnostics.DebuggerBrowsableAttribute(global::System.Diagnostics.DebuggerBrowsableState.Never)]
       public FSharpAsync<Unit> computation;
       [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-      internal RunAsyncActivation(Lazy<IPublisher> pStreamServer, FSharpAsync<Unit> computation)
+      internal TryWithWriteErrorSignal(Lazy<IPublisher> pStreamServer, FSharpAsync<Unit> computation)
       {
         this.pStreamServer = pStreamServer;
         this.computation = computation;
       }
       public override AsyncReturn Invoke(AsyncActivation<Unit> ctxt)
       {
-        return AsyncPrimitives.TryWith<Unit>(ctxt, this.computation, new EnqueueErrorHandlerC(this.pStreamServer));
+        return AsyncPrimitives.TryWith<Unit>(ctxt, this.computation, new WriteErrorHandler(this.pStreamServer));
       }
   }
   [Serializable]
-  internal sealed partial class PendingMessageState : FSharpFunc<Unit, FSharpAsync<Unit>>
+  internal sealed partial class DelayedWrite : FSharpFunc<Unit, FSharpAsync<Unit>>
   {
     /// <summary>
     /// These hold the stream, the lazily created reply publisher and the raw request message that

@@ -205,7 +205,7 @@ namespace FileQuickie.Updater.FuseBridge
         }
 
         /// <summary>
-        /// The handle branch of ReadOperation: writes buffer at offset on the stream the handle
+        /// The handle branch of WriteOperation: writes buffer at offset on the stream the handle
         /// lent, gives the stream back and drops the cached entries, as writeAsync does.
         /// </summary>
         internal sealed class OpenStreamFlushOperation : FSharpFunc<IStream, FSharpAsync<bool>>

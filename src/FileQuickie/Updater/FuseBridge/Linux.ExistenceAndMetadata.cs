@@ -86,18 +86,18 @@ namespace FileQuickie.Updater.FuseBridge
             }
         }
 
-        internal sealed class PairWithDirectoryExists2 : FSharpFunc<bool, FSharpAsync<Tuple<bool, bool>>>
+        internal sealed class PairWithCheckedDirectory : FSharpFunc<bool, FSharpAsync<Tuple<bool, bool>>>
         {
             public bool dExists;
 
-            internal PairWithDirectoryExists2(bool dExists)
+            internal PairWithCheckedDirectory(bool dExists)
             {
                 this.dExists = dExists;
             }
 
             /// <summary>
             /// The pair is always ordered (dExists, fExists), matching the order
-            /// PairWithFileExists2 builds.
+            /// PairWithCheckedFile builds.
             /// </summary>
             public override FSharpAsync<Tuple<bool, bool>> Invoke(bool fExists)
             {
@@ -109,12 +109,12 @@ namespace FileQuickie.Updater.FuseBridge
         /// <summary>
         /// Runs the file check, then hands its result to the binder that builds the pair.
         /// </summary>
-        internal sealed class BindDirectoryExistsPair2 : FSharpFunc<AsyncActivation<Tuple<bool, bool>>, AsyncReturn>
+        internal sealed class BindFileCheckAfterDirectory : FSharpFunc<AsyncActivation<Tuple<bool, bool>>, AsyncReturn>
         {
             public FSharpAsync<bool> computation;
             public FSharpFunc<bool, FSharpAsync<Tuple<bool, bool>>> binder;
 
-            internal BindDirectoryExistsPair2(FSharpAsync<bool> computation, FSharpFunc<bool, FSharpAsync<Tuple<bool, bool>>> binder)
+            internal BindFileCheckAfterDirectory(FSharpAsync<bool> computation, FSharpFunc<bool, FSharpAsync<Tuple<bool, bool>>> binder)
             {
                 this.computation = computation;
                 this.binder = binder;
@@ -148,8 +148,8 @@ namespace FileQuickie.Updater.FuseBridge
                 {
                     fileCheck = ((IFileSystem)this.@this.coreClient.Model.VFS).FileExists(fileName);
                 }
-                FSharpFunc<bool, FSharpAsync<Tuple<bool, bool>>> binder = new PairWithDirectoryExists2(dExists);
-                return AsyncPrimitives.MakeAsync<Tuple<bool, bool>>(new BindDirectoryExistsPair2(fileCheck, binder));
+                FSharpFunc<bool, FSharpAsync<Tuple<bool, bool>>> binder = new PairWithCheckedDirectory(dExists);
+                return AsyncPrimitives.MakeAsync<Tuple<bool, bool>>(new BindFileCheckAfterDirectory(fileCheck, binder));
             }
         }
 
@@ -173,9 +173,9 @@ namespace FileQuickie.Updater.FuseBridge
         /// <summary>
         /// Same behaviour as FalseActivation, used on the file-first path.
         /// </summary>
-        internal sealed class FalseActivationAlt : FSharpFunc<AsyncActivation<bool>, AsyncReturn>
+        internal sealed class FileFirstFalseActivation : FSharpFunc<AsyncActivation<bool>, AsyncReturn>
         {
-            internal FalseActivationAlt()
+            internal FileFirstFalseActivation()
             {
             }
 
@@ -184,28 +184,28 @@ namespace FileQuickie.Updater.FuseBridge
                 return AsyncActivation<bool>.Success(ctxt, false);
             }
 
-            internal static readonly FalseActivationAlt Instance = new FalseActivationAlt();
+            internal static readonly FileFirstFalseActivation Instance = new FileFirstFalseActivation();
         }
 
-        internal sealed class DelayedFalseAlt : FSharpFunc<Unit, FSharpAsync<bool>>
+        internal sealed class FileFirstDelayedFalse : FSharpFunc<Unit, FSharpAsync<bool>>
         {
-            internal DelayedFalseAlt()
+            internal FileFirstDelayedFalse()
             {
             }
 
             public override FSharpAsync<bool> Invoke(Unit unitVar)
             {
-                return AsyncPrimitives.MakeAsync<bool>(FalseActivationAlt.Instance);
+                return AsyncPrimitives.MakeAsync<bool>(FileFirstFalseActivation.Instance);
             }
 
-            internal static readonly DelayedFalseAlt Instance = new DelayedFalseAlt();
+            internal static readonly FileFirstDelayedFalse Instance = new FileFirstDelayedFalse();
         }
 
-        internal sealed class TupleResultAlt : FSharpFunc<AsyncActivation<Tuple<bool, bool>>, AsyncReturn>
+        internal sealed class FileFirstTupleResult : FSharpFunc<AsyncActivation<Tuple<bool, bool>>, AsyncReturn>
         {
             public Tuple<bool, bool> value;
 
-            internal TupleResultAlt(Tuple<bool, bool> value)
+            internal FileFirstTupleResult(Tuple<bool, bool> value)
             {
                 this.value = value;
             }
@@ -216,23 +216,23 @@ namespace FileQuickie.Updater.FuseBridge
             }
         }
 
-        internal sealed class PairWithFileExists2 : FSharpFunc<bool, FSharpAsync<Tuple<bool, bool>>>
+        internal sealed class PairWithCheckedFile : FSharpFunc<bool, FSharpAsync<Tuple<bool, bool>>>
         {
             public bool fExists;
 
-            internal PairWithFileExists2(bool fExists)
+            internal PairWithCheckedFile(bool fExists)
             {
                 this.fExists = fExists;
             }
 
             /// <summary>
-            /// Builds the pair in the same (dExists, fExists) order as PairWithDirectoryExists2,
+            /// Builds the pair in the same (dExists, fExists) order as PairWithCheckedDirectory,
             /// though here the file was checked first.
             /// </summary>
             public override FSharpAsync<Tuple<bool, bool>> Invoke(bool dExists)
             {
                 Tuple<bool, bool> pair = new Tuple<bool, bool>(dExists, fExists);
-                return AsyncPrimitives.MakeAsync<Tuple<bool, bool>>(new TupleResultAlt(pair));
+                return AsyncPrimitives.MakeAsync<Tuple<bool, bool>>(new FileFirstTupleResult(pair));
             }
         }
 
@@ -268,13 +268,13 @@ namespace FileQuickie.Updater.FuseBridge
                 // CheckFileAfterDirectory.
                 if (fExists)
                 {
-                    directoryCheck = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<bool>(DelayedFalseAlt.Instance);
+                    directoryCheck = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<bool>(FileFirstDelayedFalse.Instance);
                 }
                 else
                 {
                     directoryCheck = ((IFileSystem)this.@this.coreClient.Model.VFS).DirectoryExists(fileName);
                 }
-                FSharpFunc<bool, FSharpAsync<Tuple<bool, bool>>> binder = new PairWithFileExists2(fExists);
+                FSharpFunc<bool, FSharpAsync<Tuple<bool, bool>>> binder = new PairWithCheckedFile(fExists);
                 return AsyncPrimitives.MakeAsync<Tuple<bool, bool>>(new BindDirectoryFilePair(directoryCheck, binder));
             }
         }

@@ -123,13 +123,13 @@ namespace FileQuickie.Updater.FuseBridge
         /// Same as StatOptionSuccess; it is used for the regular-file result.
         /// </summary>
         [global::System.Serializable]
-        internal sealed class StatOptionSuccessCopy : FSharpFunc<global::Microsoft.FSharp.Control.AsyncActivation<FSharpOption<global::Mono.Unix.Native.Stat>>, global::Microsoft.FSharp.Control.AsyncReturn>
+        internal sealed class FileStatSuccess : FSharpFunc<global::Microsoft.FSharp.Control.AsyncActivation<FSharpOption<global::Mono.Unix.Native.Stat>>, global::Microsoft.FSharp.Control.AsyncReturn>
         {
             [global::System.Diagnostics.DebuggerBrowsable(global::System.Diagnostics.DebuggerBrowsableState.Never)]
             public FSharpOption<global::Mono.Unix.Native.Stat> value;
             
             [global::System.Diagnostics.DebuggerNonUserCode]
-            internal StatOptionSuccessCopy(FSharpOption<global::Mono.Unix.Native.Stat> value)
+            internal FileStatSuccess(FSharpOption<global::Mono.Unix.Native.Stat> value)
             {
                 this.value = value;
             }
@@ -168,7 +168,7 @@ namespace FileQuickie.Updater.FuseBridge
                         st_nlink = (ulong)1, st_size = fInfo.Size
                 };
                 result = FSharpOption<global::Mono.Unix.Native.Stat>.Some(stat);
-                return AsyncPrimitives.MakeAsync((FSharpFunc<AsyncActivation<FSharpOption<global::Mono.Unix.Native.Stat>>,AsyncReturn>)new Linux.StatOptionSuccessCopy(result));
+                return AsyncPrimitives.MakeAsync((FSharpFunc<AsyncActivation<FSharpOption<global::Mono.Unix.Native.Stat>>,AsyncReturn>)new Linux.FileStatSuccess(result));
             }
             
             /// <summary>
@@ -207,13 +207,13 @@ namespace FileQuickie.Updater.FuseBridge
         /// Same as StatOptionSuccess; it is used when neither existence flag is set.
         /// </summary>
         [Serializable]
-        internal sealed class StatOptionResult2 : FSharpFunc<AsyncActivation<FSharpOption<global::Mono.Unix.Native.Stat>>, AsyncReturn>
+        internal sealed class MissingStatResult : FSharpFunc<AsyncActivation<FSharpOption<global::Mono.Unix.Native.Stat>>, AsyncReturn>
         {
             [global::System.Diagnostics.DebuggerBrowsable(global::System.Diagnostics.DebuggerBrowsableState.Never)]
             public FSharpOption<global::Mono.Unix.Native.Stat> value;
             
             [global::System.Diagnostics.DebuggerNonUserCode]
-            internal StatOptionResult2(FSharpOption<global::Mono.Unix.Native.Stat> value)
+            internal MissingStatResult(FSharpOption<global::Mono.Unix.Native.Stat> value)
             {
                 this.value = value;
             }
@@ -273,7 +273,7 @@ namespace FileQuickie.Updater.FuseBridge
                 else
                 {
                     result = null;
-                    return AsyncPrimitives.MakeAsync((FSharpFunc<AsyncActivation<FSharpOption<global::Mono.Unix.Native.Stat>>, AsyncReturn>)new Linux.StatOptionResult2(result));
+                    return AsyncPrimitives.MakeAsync((FSharpFunc<AsyncActivation<FSharpOption<global::Mono.Unix.Native.Stat>>, AsyncReturn>)new Linux.MissingStatResult(result));
                 }
             }
         }

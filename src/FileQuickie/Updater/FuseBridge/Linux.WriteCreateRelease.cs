@@ -150,7 +150,7 @@ namespace FileQuickie.Updater.FuseBridge
 				AsyncPrimitives.Bind(ctxt, computation, binder);
 		}
 
-		internal sealed partial class ReadOperation : FSharpFunc<Unit, FSharpAsync<bool>>
+		internal sealed partial class WriteOperation : FSharpFunc<Unit, FSharpAsync<bool>>
 		{
 			public Service.FileQuickieFileSystem @this;
 			public string path;
@@ -160,7 +160,7 @@ namespace FileQuickie.Updater.FuseBridge
 			public FSharpRef<FSharpOption<IStream>> rentedStream;
 
 			/// <summary>
-			/// Despite the class name, this writes buffer at offset. It returns true once the data
+			/// Writes buffer at offset. It returns true once the data
 			/// is flushed and the stream disposed; failures surface as exceptions, never as false.
 			/// </summary>
 			public override FSharpAsync<bool> Invoke(Unit unitVar)
@@ -187,11 +187,11 @@ namespace FileQuickie.Updater.FuseBridge
 			}
 		}
 
-		internal sealed class ErrnoResult2 : FSharpFunc<AsyncActivation<Errno>, AsyncReturn>
+		internal sealed class CreatedErrnoResult : FSharpFunc<AsyncActivation<Errno>, AsyncReturn>
 		{
 			public Errno value;
 
-			internal ErrnoResult2(Errno value)
+			internal CreatedErrnoResult(Errno value)
 			{
 				this.value = value;
 			}
@@ -211,7 +211,7 @@ namespace FileQuickie.Updater.FuseBridge
 				// Zero is the success Errno. This step is reached only when the create did not
 				// throw.
 				Errno errno = 0;
-				return AsyncPrimitives.MakeAsync<Errno>(new ErrnoResult2(errno));
+				return AsyncPrimitives.MakeAsync<Errno>(new CreatedErrnoResult(errno));
 			}
 		}
 
