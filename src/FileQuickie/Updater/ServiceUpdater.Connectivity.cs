@@ -20,7 +20,7 @@ namespace FileQuickie.Updater
             {
                 this.computation = computation;
             }
-            public override AsyncReturn Invoke(AsyncActivation<Unit> ctxt) => AsyncPrimitives.TryWith(ctxt, this.computation, (FSharpFunc<Exception, FSharpOption<FSharpAsync<Unit>>>)ServiceUpdater.ExceptionHandler.Instance);
+            public override AsyncReturn Invoke(AsyncActivation<Unit> ctxt) => AsyncPrimitives.TryWith(ctxt, this.computation, ExceptionHandler.Instance);
         }
         
         [Serializable]
@@ -38,8 +38,8 @@ namespace FileQuickie.Updater
             public override FSharpAsync<Unit> Invoke(Unit unitVar) {
               // Delay postpones building the StartupSequence until the async is started, so
               // anything it throws while being built is caught by the TryWith below.
-              FSharpAsync<Unit> computation = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>((FSharpFunc<Unit, FSharpAsync<Unit>>)new ServiceUpdater.StartupSequence(this.FileService, CancelToken));
-              return AsyncPrimitives.MakeAsync<Unit>((FSharpFunc<AsyncActivation<Unit>, AsyncReturn>)new ServiceUpdater.AsyncTryWithClosure(computation));
+              FSharpAsync<Unit> computation = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(new ServiceUpdater.StartupSequence(this.FileService, CancelToken));
+              return AsyncPrimitives.MakeAsync<Unit>(new ServiceUpdater.AsyncTryWithClosure(computation));
             }
         }
         
@@ -72,7 +72,7 @@ namespace FileQuickie.Updater
                 this.computation = computation;
                 this.binder = binder;
             }
-            public override AsyncReturn Invoke(AsyncActivation<Unit> ctxt) => (AsyncReturn) AsyncPrimitives.Bind(ctxt, this.computation, this.binder);
+            public override AsyncReturn Invoke(AsyncActivation<Unit> ctxt) => AsyncPrimitives.Bind(ctxt, this.computation, this.binder);
         }
         
         [Serializable]
@@ -100,8 +100,8 @@ namespace FileQuickie.Updater
               // The sleep is 10000 ms, which is ten seconds between attempts. FSharpAsync.Sleep
               // waits without blocking a thread.
               FSharpAsync<Unit> computation = FSharpAsync.Sleep(10000);
-            FSharpFunc<Unit, FSharpAsync<Unit>> binder = (FSharpFunc<Unit, FSharpAsync<Unit>>) new ServiceUpdater.WaitForInternetClosure(this.@this);
-            return AsyncPrimitives.MakeAsync<Unit>((FSharpFunc<AsyncActivation<Unit>, AsyncReturn>) new ServiceUpdater.AsyncBindClosure(computation, binder));
+            FSharpFunc<Unit, FSharpAsync<Unit>> binder = new ServiceUpdater.WaitForInternetClosure(this.@this);
+            return AsyncPrimitives.MakeAsync<Unit>(new ServiceUpdater.AsyncBindClosure(computation, binder));
           }
         }
         
@@ -117,7 +117,7 @@ namespace FileQuickie.Updater
                 this.computation = computation;
                 this.binder = binder;
             }
-            public override AsyncReturn Invoke(AsyncActivation<Unit> ctxt) => (AsyncReturn) AsyncPrimitives.Bind(ctxt, this.computation, this.binder);
+            public override AsyncReturn Invoke(AsyncActivation<Unit> ctxt) => AsyncPrimitives.Bind(ctxt, this.computation, this.binder);
         }
         
         [Serializable]
@@ -135,8 +135,8 @@ namespace FileQuickie.Updater
               // created for each attempt. The response is passed to the handler below without
               // being read.
               FSharpAsync<System.Net.Http.HttpResponseMessage> computation1 = FSharpAsync.AwaitTask<System.Net.Http.HttpResponseMessage>(new System.Net.Http.HttpClient().GetAsync(FileQuickie.Config.appUrl()));
-              FSharpFunc<System.Net.Http.HttpResponseMessage, FSharpAsync<Unit>> binder = (FSharpFunc<System.Net.Http.HttpResponseMessage, FSharpAsync<Unit>>) new ServiceUpdater.HandleConnectionResponseClosure(this.@this);
-              return AsyncPrimitives.MakeAsync<Unit>((FSharpFunc<AsyncActivation<Unit>, AsyncReturn>) new ServiceUpdater.AsyncBindResponseClosure(computation1, binder));
+              FSharpFunc<System.Net.Http.HttpResponseMessage, FSharpAsync<Unit>> binder = new ServiceUpdater.HandleConnectionResponseClosure(this.@this);
+              return AsyncPrimitives.MakeAsync<Unit>(new ServiceUpdater.AsyncBindResponseClosure(computation1, binder));
             }
         }
         
@@ -168,7 +168,7 @@ namespace FileQuickie.Updater
                 this.computation = computation;
                 this.binder = binder;
             }
-            public override AsyncReturn Invoke(AsyncActivation<Unit> ctxt) => (AsyncReturn) AsyncPrimitives.Bind(ctxt, this.computation, this.binder);
+            public override AsyncReturn Invoke(AsyncActivation<Unit> ctxt) => AsyncPrimitives.Bind(ctxt, this.computation, this.binder);
         }
         
         [Serializable]
@@ -205,7 +205,7 @@ namespace FileQuickie.Updater
             public override AsyncReturn Invoke(AsyncActivation<Unit> ctxt) {
               // A failed GET, such as a DNS or socket error, raises an exception rather than
               // returning a response. That exception is routed to the retry handler.
-              return AsyncPrimitives.TryWith(ctxt, this.computation, (FSharpFunc<Exception, FSharpOption<FSharpAsync<Unit>>>) new ServiceUpdater.RetryOnExceptionClosure(this.@this));
+              return AsyncPrimitives.TryWith(ctxt, this.computation, new ServiceUpdater.RetryOnExceptionClosure(this.@this));
             }
         }
         
@@ -222,8 +222,8 @@ namespace FileQuickie.Updater
             public override FSharpAsync<Unit> Invoke(Unit unitVar) {
               // Delay keeps the HttpClient call inside the TryWith. If GetAsync were called
               // eagerly, an exception it threw synchronously would bypass the retry handler.
-              FSharpAsync<Unit> computation = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>((FSharpFunc<Unit, FSharpAsync<Unit>>) new ServiceUpdater.CheckConnectionClosure(this.@this));
-              return AsyncPrimitives.MakeAsync<Unit>((FSharpFunc<AsyncActivation<Unit>, AsyncReturn>) new ServiceUpdater.TryWithRetryClosure(this.@this, computation));
+              FSharpAsync<Unit> computation = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(new ServiceUpdater.CheckConnectionClosure(this.@this));
+              return AsyncPrimitives.MakeAsync<Unit>(new ServiceUpdater.TryWithRetryClosure(this.@this, computation));
             }
         }
         
@@ -252,7 +252,7 @@ namespace FileQuickie.Updater
             {
                 this.Inner = inner;
             }
-            public override FSharpFunc<int, Unit> Invoke(bool arg20) => (FSharpFunc<int, Unit>) new ServiceUpdater.IntActionWrapper(this.Inner.Invoke(arg20));
+            public override FSharpFunc<int, Unit> Invoke(bool arg20) => new ServiceUpdater.IntActionWrapper(this.Inner.Invoke(arg20));
         }
         
         [Serializable]
@@ -264,7 +264,7 @@ namespace FileQuickie.Updater
             {
                 this.Inner = inner;
             }
-            public override FSharpFunc<bool, FSharpFunc<int, Unit>> Invoke(string arg10) => (FSharpFunc<bool, FSharpFunc<int, Unit>>) new ServiceUpdater.BoolIntActionWrapper(this.Inner.Invoke(arg10));
+            public override FSharpFunc<bool, FSharpFunc<int, Unit>> Invoke(string arg10) => new ServiceUpdater.BoolIntActionWrapper(this.Inner.Invoke(arg10));
         }
         
         [Serializable]
@@ -288,7 +288,7 @@ namespace FileQuickie.Updater
             {
                 this.Inner = inner;
             }
-            public override FSharpFunc<string, string> Invoke(string arg10) => (FSharpFunc<string, string>) new ServiceUpdater.StringToStringWrapper(this.Inner.Invoke(arg10));
+            public override FSharpFunc<string, string> Invoke(string arg10) => new ServiceUpdater.StringToStringWrapper(this.Inner.Invoke(arg10));
         }
         
         [Serializable]
@@ -312,7 +312,7 @@ namespace FileQuickie.Updater
             {
                 this.Inner = inner;
             }
-            public override FSharpFunc<string, string> Invoke(string arg10) => (FSharpFunc<string, string>) new ServiceUpdater.StringFuncWrapper(this.Inner.Invoke(arg10));
+            public override FSharpFunc<string, string> Invoke(string arg10) => new ServiceUpdater.StringFuncWrapper(this.Inner.Invoke(arg10));
         }
         
         [Serializable]
@@ -400,7 +400,7 @@ namespace FileQuickie.Updater
             /// Any exception from the wrapped computation, including one from Directory.Delete,
             /// ends in ExceptionHandlerClosure.
             /// </summary>
-            public override AsyncReturn Invoke(AsyncActivation<Unit> ctxt) => AsyncPrimitives.TryWith(ctxt, this.computation, (FSharpFunc<Exception, FSharpOption<FSharpAsync<Unit>>>) ServiceUpdater.ExceptionHandlerClosure.Instance);
+            public override AsyncReturn Invoke(AsyncActivation<Unit> ctxt) => AsyncPrimitives.TryWith(ctxt, this.computation, ExceptionHandlerClosure.Instance);
         }
         
         [Serializable]

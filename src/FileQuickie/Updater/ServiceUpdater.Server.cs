@@ -188,7 +188,7 @@ namespace FileQuickie.Updater
             public override Unit Invoke(Unit unitVar0)
             {
                 Console.WriteLine("Cancelled");
-                ((IDisposable)coreClient).Dispose();
+                coreClient.Dispose();
                 return null;
             }
         }
@@ -271,7 +271,7 @@ namespace FileQuickie.Updater
             public override Unit Invoke(EventArgs args)
             {
                 Console.WriteLine("Stopping Core");
-                ((IDisposable)coreClient).Dispose();
+                coreClient.Dispose();
                 Console.WriteLine("Stopped");
                 return null;
             }
@@ -352,7 +352,7 @@ namespace FileQuickie.Updater
             public override Unit Invoke(EventArgs args)
             {
                 Console.WriteLine("Unmounting");
-                ((IDisposable)FileService).Dispose();
+                FileService.Dispose();
                 Console.WriteLine("Unmounted");
                 return null;
             }

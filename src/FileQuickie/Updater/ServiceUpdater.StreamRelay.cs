@@ -124,7 +124,7 @@ internal static partial class ServiceUpdater
             }
             // Negative counts are rejected and larger ones are capped at Config.chunkSize. With a
             // chunk size of 4096, a request for 10000 reads only 4096 bytes.
-            numBytes = (int)Math.Min(numBytes, Config.chunkSize);
+            numBytes = Math.Min(numBytes, Config.chunkSize);
             // Rent may return an array longer than numBytes. Only the first numBytes are read
             // into, so the rest of the array keeps whatever it held before.
             byte[] buffer = arrayPool.Rent(numBytes);

@@ -106,7 +106,7 @@ internal static partial class ServiceUpdater
     {
       // Each reply is a single byte: 0 for success, 1 for failure. TryEnqueue reports a full queue
       // through its return value, which is not acted on here.
-      bool tmp = this.pStreamServer.Value.TryEnqueue(new byte[]{(byte) 0});
+      bool tmp = this.pStreamServer.Value.TryEnqueue(new byte[]{ 0 });
       return Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
     }
   }
@@ -165,7 +165,7 @@ internal static partial class ServiceUpdater
     /// </summary>
     public override FSharpOption<FSharpAsync<Unit>> Invoke(Exception exn)
     {
-      bool tmp = this.pStreamServer.Value.TryEnqueue(new byte[]{(byte) 1});
+      bool tmp = this.pStreamServer.Value.TryEnqueue(new byte[]{ 1 });
       return FSharpOption<FSharpAsync<Unit>>.Some(Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Zero());
     }
   }
@@ -217,7 +217,7 @@ internal static partial class ServiceUpdater
     }
     public override FSharpAsync<Unit> Invoke(Unit _arg17)
     {
-      bool tmp = this.pStreamServer.Value.TryEnqueue(new byte[]{(byte) 0});
+      bool tmp = this.pStreamServer.Value.TryEnqueue(new byte[]{ 0 });
       return Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
     }
   }
@@ -279,7 +279,7 @@ internal static partial class ServiceUpdater
     }
     public override FSharpOption<FSharpAsync<Unit>> Invoke(Exception exn)
     {
-      bool tmp = this.pStreamServer.Value.TryEnqueue((new byte[]{(byte) 1}));
+      bool tmp = this.pStreamServer.Value.TryEnqueue((new byte[]{ 1 }));
       return FSharpOption<FSharpAsync<Unit>>.Some(Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Zero());
     }
   }
@@ -333,7 +333,7 @@ internal static partial class ServiceUpdater
     }
     public override FSharpAsync<Unit> Invoke(Unit _arg19)
     {
-      bool tmp = this.pStreamServer.Value.TryEnqueue((new byte[]{(byte) 0}));
+      bool tmp = this.pStreamServer.Value.TryEnqueue((new byte[]{ 0 }));
       return Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
     }
   }
@@ -388,7 +388,7 @@ internal static partial class ServiceUpdater
     }
     public override FSharpOption<FSharpAsync<Unit>> Invoke(Exception exn)
     {
-      bool tmp = this.pStreamServer.Value.TryEnqueue((new byte[]{(byte) 1}));
+      bool tmp = this.pStreamServer.Value.TryEnqueue((new byte[]{ 1 }));
       return FSharpOption<FSharpAsync<Unit>>.Some(Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Zero());
     }
   }

@@ -31,7 +31,7 @@ namespace FileQuickie.Updater.FuseBridge
             /// </summary>
             public override AsyncReturn Invoke(AsyncActivation<global::Shared.FileMetaData> ctxt)
             {
-                return AsyncPrimitives.TryWith<global::Shared.FileMetaData>(ctxt, computation, (FSharpFunc<global::System.Exception, FSharpOption<FSharpAsync<global::Shared.FileMetaData>>>)new Linux.MetadataErrorHandler(entry));
+                return AsyncPrimitives.TryWith<global::Shared.FileMetaData>(ctxt, computation, new Linux.MetadataErrorHandler(entry));
             }
         }
 
@@ -61,7 +61,7 @@ namespace FileQuickie.Updater.FuseBridge
                 string fileName = this.fileName;
                 global::Microsoft.Extensions.Caching.Memory.ICacheEntry entry = this.entry;
                 FSharpAsync<global::Shared.FileMetaData> result = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<global::Shared.FileMetaData>(new Linux.FetchMetadata(@this, fileName, entry));
-                return AsyncPrimitives.MakeAsync<global::Shared.FileMetaData>((FSharpFunc<AsyncActivation<global::Shared.FileMetaData>, AsyncReturn>)new Linux.ComputationTryWith(entry, result));
+                return AsyncPrimitives.MakeAsync<global::Shared.FileMetaData>(new Linux.ComputationTryWith(entry, result));
             }
         }
 
@@ -157,7 +157,7 @@ namespace FileQuickie.Updater.FuseBridge
                 {
                     // A null FSharpOption is F#'s None.
                     result = null;
-                    return AsyncPrimitives.MakeAsync((FSharpFunc<AsyncActivation<FSharpOption<global::Mono.Unix.Native.Stat>>, AsyncReturn>)new Linux.StatOptionSuccess(result));
+                    return AsyncPrimitives.MakeAsync(new Linux.StatOptionSuccess(result));
                 }
                 
                 // A regular file with mode 0777, one link and its size taken from fInfo.Size.
@@ -165,10 +165,10 @@ namespace FileQuickie.Updater.FuseBridge
                 global::Mono.Unix.Native.Stat stat = new global::Mono.Unix.Native.Stat
                 {
                         st_mode = (FilePermissions.S_IFREG | NativeConvert.FromOctalPermissionString("0777")),
-                        st_nlink = (ulong)1, st_size = fInfo.Size
+                        st_nlink = 1, st_size = fInfo.Size
                 };
                 result = FSharpOption<global::Mono.Unix.Native.Stat>.Some(stat);
-                return AsyncPrimitives.MakeAsync((FSharpFunc<AsyncActivation<FSharpOption<global::Mono.Unix.Native.Stat>>,AsyncReturn>)new Linux.FileStatSuccess(result));
+                return AsyncPrimitives.MakeAsync(new Linux.FileStatSuccess(result));
             }
             
             /// <summary>
@@ -250,10 +250,10 @@ namespace FileQuickie.Updater.FuseBridge
                     Stat stat = new global::Mono.Unix.Native.Stat
                     {
                         st_mode = (FilePermissions.S_IFDIR | NativeConvert.FromOctalPermissionString("0777")),
-                        st_nlink = (ulong)2
+                        st_nlink = 2
                     };
                     result = FSharpOption<global::Mono.Unix.Native.Stat>.Some(stat);
-                    return AsyncPrimitives.MakeAsync((FSharpFunc<AsyncActivation<FSharpOption<global::Mono.Unix.Native.Stat>>, AsyncReturn>)new Linux.StatOptionResult(result));
+                    return AsyncPrimitives.MakeAsync(new Linux.StatOptionResult(result));
                 }
                 // Reached only when Item1 is false. A true Item2 sends the path to the
                 // file-metadata cache. When both flags are false the result is None, and the path
@@ -266,14 +266,14 @@ namespace FileQuickie.Updater.FuseBridge
                     // CacheEntryStarter.
                     FSharpAsync<global::Shared.FileMetaData> computation = global::Microsoft.FSharp.Control.FSharpAsync
                     .AwaitTask<global::Shared.FileMetaData>(global::Microsoft.Extensions.Caching.Memory.CacheExtensions
-                        .GetOrCreateAsync<global::Shared.FileMetaData>((global::Microsoft.Extensions.Caching.Memory.IMemoryCache)this.@this.cacheInfoProvider, (object)fileName, (global::System.Func<global::Microsoft.Extensions.Caching.Memory.ICacheEntry, global::System.Threading.Tasks.Task<global::Shared.FileMetaData>>)new global::System.Func<global::Microsoft.Extensions.Caching.Memory.ICacheEntry, global::System.Threading.Tasks.Task<global::Shared.FileMetaData>>(new Linux.CacheEntryStarter(this.@this, this.fileName).Invoke)));
+                        .GetOrCreateAsync<global::Shared.FileMetaData>(@this.cacheInfoProvider, fileName, new global::System.Func<global::Microsoft.Extensions.Caching.Memory.ICacheEntry, global::System.Threading.Tasks.Task<global::Shared.FileMetaData>>(new Linux.CacheEntryStarter(this.@this, this.fileName).Invoke)));
                     FSharpFunc<global::Shared.FileMetaData, FSharpAsync<FSharpOption<global::Mono.Unix.Native.Stat>>> instance = Linux.FileMetaToStat.Instance;
-                    return AsyncPrimitives.MakeAsync((FSharpFunc<AsyncActivation<FSharpOption<global::Mono.Unix.Native.Stat>>, AsyncReturn>)new Linux.StatBindContinuation(computation, instance));
+                    return AsyncPrimitives.MakeAsync(new Linux.StatBindContinuation(computation, instance));
                 }
                 else
                 {
                     result = null;
-                    return AsyncPrimitives.MakeAsync((FSharpFunc<AsyncActivation<FSharpOption<global::Mono.Unix.Native.Stat>>, AsyncReturn>)new Linux.MissingStatResult(result));
+                    return AsyncPrimitives.MakeAsync(new Linux.MissingStatResult(result));
                 }
             }
         }
@@ -332,9 +332,9 @@ namespace FileQuickie.Updater.FuseBridge
                 // runs only on a miss.
                 FSharpAsync<global::System.Tuple<bool, bool>> computation = global::Microsoft.FSharp.Control.FSharpAsync
                     .AwaitTask<global::System.Tuple<bool, bool>>((global::System.Threading.Tasks.Task<global::System.Tuple<bool, bool>>)global::Microsoft.Extensions.Caching.Memory.CacheExtensions
-                        .GetOrCreateAsync<global::System.Tuple<bool, bool>>((global::Microsoft.Extensions.Caching.Memory.IMemoryCache)@this.cacheEntryExistsProvider, (object)text, (global::System.Func<global::Microsoft.Extensions.Caching.Memory.ICacheEntry, global::System.Threading.Tasks.Task<global::System.Tuple<bool, bool>>>)new global::System.Func<global::Microsoft.Extensions.Caching.Memory.ICacheEntry, global::System.Threading.Tasks.Task<global::System.Tuple<bool, bool>>>(new Linux.StartExistenceCheck(@this, text).Invoke)));
+                        .GetOrCreateAsync<global::System.Tuple<bool, bool>>(@this.cacheEntryExistsProvider, text, new global::System.Func<global::Microsoft.Extensions.Caching.Memory.ICacheEntry, global::System.Threading.Tasks.Task<global::System.Tuple<bool, bool>>>(new Linux.StartExistenceCheck(@this, text).Invoke)));
                 FSharpFunc<global::System.Tuple<bool, bool>, FSharpAsync<FSharpOption<global::Mono.Unix.Native.Stat>>> binder = new Linux.ExistenceToStat(@this, text);
-                return AsyncPrimitives.MakeAsync((FSharpFunc<AsyncActivation<FSharpOption<global::Mono.Unix.Native.Stat>>, AsyncReturn>)new Linux.ExistenceBindContinuation(computation, binder));
+                return AsyncPrimitives.MakeAsync(new Linux.ExistenceBindContinuation(computation, binder));
             }
         }
 
@@ -380,7 +380,7 @@ namespace FileQuickie.Updater.FuseBridge
                 // sliding window, an entry created at t=0 and read at t=7 lives until at least
                 // t=17, and one left unread for 10 s expires.
                 entry.SlidingExpiration = timeSpan;
-                return AsyncPrimitives.MakeAsync((FSharpFunc<AsyncActivation<global::Shared.FileMetaData>, AsyncReturn>)new Linux.FileMetaSuccess(fInfo));
+                return AsyncPrimitives.MakeAsync(new Linux.FileMetaSuccess(fInfo));
             }
         }
 
@@ -407,7 +407,7 @@ namespace FileQuickie.Updater.FuseBridge
                 // SlidingExpirationLoader awaits nothing, so StartImmediateAsTask completes the
                 // task on the calling thread. The given fInfo is stored unchanged, null included.
                 FSharpAsync<global::Shared.FileMetaData> result = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<global::Shared.FileMetaData>(new Linux.SlidingExpirationLoader(fInfo, entry));
-                return FSharpAsync.StartImmediateAsTask<global::Shared.FileMetaData>(result, (FSharpOption<CancellationToken>)null);
+                return FSharpAsync.StartImmediateAsTask<global::Shared.FileMetaData>(result, null);
             }
         }
 
@@ -487,7 +487,7 @@ namespace FileQuickie.Updater.FuseBridge
             /// </summary>
             public override bool Invoke(Unit unitVar0)
             {
-                return ((System.Collections.IEnumerator)Enumerator).MoveNext();
+                return Enumerator.MoveNext();
             }
         }
         

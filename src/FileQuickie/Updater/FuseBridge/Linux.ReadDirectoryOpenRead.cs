@@ -110,7 +110,7 @@ namespace FileQuickie.Updater.FuseBridge {
                 var cleanedPath = ServiceHelper.fileNameCleaner(@this.coreClient.Model, path);
                 // random.Next() gives a non-negative int, so handles are never negative; an
                 // exception from Add is mapped to an errno by the TryWith wrapper.
-                Info.Handle = (nint)@this.random.Next();
+                Info.Handle = @this.random.Next();
                 @this.handles.Add(Info.Handle, new ServiceHelper.Context(cleanedPath, new OpenFileAsync(@this, cleanedPath)));
                 return AsyncPrimitives.MakeAsync<Errno>(new ErrnoResult(0));
             }

@@ -62,7 +62,7 @@ namespace FileQuickie.Updater.FuseBridge
 			/// </summary>
 			public override FSharpAsync<bool> Invoke(Unit unitVar)
 			{
-				((IDisposable)Stream).Dispose();
+				Stream.Dispose();
 				// Refreshing after dispose means later lookups of fileName and its parent see the
 				// new size.
 				this.@this.removeAndParent(fileName);
