@@ -17,7 +17,7 @@ namespace EtoApp.Gtk
         /// Looks the icon up in the GTK icon theme and tints its shape with the hex colour; each
         /// theme's icons are cached in iconDict. The theme's Changed signal calls Helper.onThemechange.
         /// </summary>
-        static Bitmap GetIcon(Dictionary<string, Bitmap> iconDict, string hexColor, Shared.Icon icon, Unit unitVar)
+        static Bitmap GetIcon(Dictionary<string, Bitmap> iconDict, string hexColor, Shared.Icon icon, Unit _)
         {
             global::Gtk.IconTheme theme = global::Gtk.IconTheme.Default;
             if (!themeChangeHooked)
@@ -49,7 +49,7 @@ namespace EtoApp.Gtk
         }
 
         /// <summary>Sets the images of the main form's toolbar for the current theme.</summary>
-        static void UpdateToolbar(ICoreClient<CoreModel, CoreMsg> coreClient, Unit unitVar)
+        static void UpdateToolbar(ICoreClient<CoreModel, CoreMsg> coreClient, Unit _)
         {
             foreach (ToolItem item in Application.Instance.MainForm.ToolBar.Items)
                 if (item.Tag is Shared.Icon icon)

@@ -25,7 +25,7 @@ namespace EtoApp.Gtk
                 FuncConvert.FromFunc<string[], int>(args => Service.Program.main(args)),
                 FuncConvert.FromFunc<Unit, int>(_ =>
                 {
-                    string GetDownloadFolder(Unit unitVar0) => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+                    string GetDownloadFolder(Unit _) => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
                     ICoreClient<CoreModel, CoreMsg> coreClientProxy = App.createCoreClientProxy(FuncConvert.FromFunc<Unit, string>(GetDownloadFolder));
                     Services.DownloadManager.Types.DownloadDependencies downloadDependencies = new(coreClientProxy);
                     // The download manager runs as its own client over the same core proxy, so its
@@ -56,7 +56,7 @@ namespace EtoApp.Gtk
                                 // available; any exception is treated the same as a null theme.
                                 isIconThemeNull = Equals(global::Gtk.IconTheme.Default, null);
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
                                 isIconThemeNull = true;
                             }

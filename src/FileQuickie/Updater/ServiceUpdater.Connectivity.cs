@@ -35,7 +35,7 @@ namespace FileQuickie.Updater
                 this.FileService = fileService;
                 this.CancelToken = cancelToken;
             }
-            public override FSharpAsync<Unit> Invoke(Unit unitVar) {
+            public override FSharpAsync<Unit> Invoke(Unit _) {
               // Delay postpones building the StartupSequence until the async is started, so
               // anything it throws while being built is caught by the TryWith below.
               FSharpAsync<Unit> computation = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(new ServiceUpdater.StartupSequence(this.FileService, CancelToken));
@@ -57,7 +57,7 @@ namespace FileQuickie.Updater
             /// Binder after the ten-second sleep: it ignores its unit argument and begins a whole
             /// new connectivity wait.
             /// </summary>
-            public override FSharpAsync<Unit> Invoke(Unit _arg2) => this.@this.waitForInternet();
+            public override FSharpAsync<Unit> Invoke(Unit _) => this.@this.waitForInternet();
         }
         
         [Serializable]
@@ -130,7 +130,7 @@ namespace FileQuickie.Updater
                 this.@this = @this;
             }
 
-            public override FSharpAsync<Unit> Invoke(Unit unitVar) {
+            public override FSharpAsync<Unit> Invoke(Unit _) {
               // The GET is only issued when this closure is invoked, and a new HttpClient is
               // created for each attempt. The response is passed to the handler below without
               // being read.
@@ -153,7 +153,7 @@ namespace FileQuickie.Updater
             /// <summary>
             /// Binder used to re-enter waitForInternet after a delay. Its unit argument is ignored.
             /// </summary>
-            public override FSharpAsync<Unit> Invoke(Unit _arg4) => this.@this.waitForInternet();
+            public override FSharpAsync<Unit> Invoke(Unit _) => this.@this.waitForInternet();
         }
         
         [Serializable]
@@ -219,7 +219,7 @@ namespace FileQuickie.Updater
                 this.@this = @this;
             }
 
-            public override FSharpAsync<Unit> Invoke(Unit unitVar) {
+            public override FSharpAsync<Unit> Invoke(Unit _) {
               // Delay keeps the HttpClient call inside the TryWith. If GetAsync were called
               // eagerly, an exception it threw synchronously would bypass the retry handler.
               FSharpAsync<Unit> computation = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(new ServiceUpdater.CheckConnectionClosure(this.@this));
@@ -240,7 +240,7 @@ namespace FileQuickie.Updater
             /// The curried wrappers only forward each argument to Inner one at a time. They add no
             /// behaviour, and each one returns another wrapper until the last argument.
             /// </summary>
-            public override Unit Invoke(int arg30) => this.Inner.Invoke(arg30);
+            public override Unit Invoke(int arg) => this.Inner.Invoke(arg);
         }
         
         [Serializable]
@@ -252,7 +252,7 @@ namespace FileQuickie.Updater
             {
                 this.Inner = inner;
             }
-            public override FSharpFunc<int, Unit> Invoke(bool arg20) => new ServiceUpdater.IntActionWrapper(this.Inner.Invoke(arg20));
+            public override FSharpFunc<int, Unit> Invoke(bool arg) => new ServiceUpdater.IntActionWrapper(this.Inner.Invoke(arg));
         }
         
         [Serializable]
@@ -264,7 +264,7 @@ namespace FileQuickie.Updater
             {
                 this.Inner = inner;
             }
-            public override FSharpFunc<bool, FSharpFunc<int, Unit>> Invoke(string arg10) => new ServiceUpdater.BoolIntActionWrapper(this.Inner.Invoke(arg10));
+            public override FSharpFunc<bool, FSharpFunc<int, Unit>> Invoke(string arg) => new ServiceUpdater.BoolIntActionWrapper(this.Inner.Invoke(arg));
         }
         
         [Serializable]
@@ -276,7 +276,7 @@ namespace FileQuickie.Updater
             {
                 this.Inner = inner;
             }
-            public override string Invoke(string arg20) => this.Inner.Invoke(arg20);
+            public override string Invoke(string arg) => this.Inner.Invoke(arg);
         }
         
         [Serializable]
@@ -288,7 +288,7 @@ namespace FileQuickie.Updater
             {
                 this.Inner = inner;
             }
-            public override FSharpFunc<string, string> Invoke(string arg10) => new ServiceUpdater.StringToStringWrapper(this.Inner.Invoke(arg10));
+            public override FSharpFunc<string, string> Invoke(string arg) => new ServiceUpdater.StringToStringWrapper(this.Inner.Invoke(arg));
         }
         
         [Serializable]
@@ -300,7 +300,7 @@ namespace FileQuickie.Updater
             {
                 this.Inner = inner;
             }
-            public override string Invoke(string arg20) => this.Inner.Invoke(arg20);
+            public override string Invoke(string arg) => this.Inner.Invoke(arg);
         }
         
         [Serializable]
@@ -312,7 +312,7 @@ namespace FileQuickie.Updater
             {
                 this.Inner = inner;
             }
-            public override FSharpFunc<string, string> Invoke(string arg10) => new ServiceUpdater.StringFuncWrapper(this.Inner.Invoke(arg10));
+            public override FSharpFunc<string, string> Invoke(string arg) => new ServiceUpdater.StringFuncWrapper(this.Inner.Invoke(arg));
         }
         
         [Serializable]
@@ -356,7 +356,7 @@ namespace FileQuickie.Updater
                 this.storage = storage;
                 this.lastUpdatePath = lastUpdatePath;
             }
-            public override FSharpAsync<Unit> Invoke(Unit unitVar) {
+            public override FSharpAsync<Unit> Invoke(Unit _) {
               // Deletes the previous update's folder and then clears its stored path. A failure is
               // reported by the handler wrapped around this computation.
               PrintfFormat<Unit, TextWriter, Unit, Unit, Unit> format = new PrintfFormat<Unit, TextWriter, Unit, Unit, Unit>("Deleting last update");

@@ -8,10 +8,10 @@ namespace FileQuickie.Updater
             /// Applies the first string and returns the remaining four-string function, wrapped so
             /// the rest can be applied one argument at a time.
             /// </summary>
-            public override global::Microsoft.FSharp.Core.FSharpFunc<string, global::Microsoft.FSharp.Core.FSharpFunc<string, global::Microsoft.FSharp.Core.FSharpFunc<string, global::Microsoft.FSharp.Core.FSharpFunc<string, string>>>> Invoke(string arg10)
+            public override global::Microsoft.FSharp.Core.FSharpFunc<string, global::Microsoft.FSharp.Core.FSharpFunc<string, global::Microsoft.FSharp.Core.FSharpFunc<string, global::Microsoft.FSharp.Core.FSharpFunc<string, string>>>> Invoke(string arg)
             {
-                global::Microsoft.FSharp.Core.FSharpFunc<string, global::Microsoft.FSharp.Core.FSharpFunc<string, global::Microsoft.FSharp.Core.FSharpFunc<string, global::Microsoft.FSharp.Core.FSharpFunc<string, string>>>> clo4 = this.Closure.Invoke(arg10);
-                return new StringCurry4(clo4);
+                global::Microsoft.FSharp.Core.FSharpFunc<string, global::Microsoft.FSharp.Core.FSharpFunc<string, global::Microsoft.FSharp.Core.FSharpFunc<string, global::Microsoft.FSharp.Core.FSharpFunc<string, string>>>> next = this.Closure.Invoke(arg);
+                return new StringCurry4(next);
             }
         }
 
@@ -91,12 +91,11 @@ namespace FileQuickie.Updater
             }
             public override global::Microsoft.FSharp.Core.Unit Invoke(global::System.Tuple<global::FileQuickie.CoreTypes.CoreModel, global::FileQuickie.CoreTypes.CoreModel, global::FileQuickie.CoreTypes.CoreMsg> tupledArg)
             {
-                global::FileQuickie.CoreTypes.CoreModel item1 = tupledArg.Item1;
                 global::FileQuickie.CoreTypes.CoreModel newModel = tupledArg.Item2;
-                global::FileQuickie.CoreTypes.CoreMsg item3 = tupledArg.Item3;
+                global::FileQuickie.CoreTypes.CoreMsg msg = tupledArg.Item3;
                 // Clients always receive the whole model in each Events message, not only what
                 // changed.
-                global::FileQuickie.CoreTypes.IPCTypes.IPCServerMessage ipcMessage = global::FileQuickie.CoreTypes.IPCTypes.IPCServerMessage.NewEvents(global::FileQuickie.CoreTypes.IPCTypes.coreModelToIPC(newModel), item3);
+                global::FileQuickie.CoreTypes.IPCTypes.IPCServerMessage ipcMessage = global::FileQuickie.CoreTypes.IPCTypes.IPCServerMessage.NewEvents(global::FileQuickie.CoreTypes.IPCTypes.coreModelToIPC(newModel), msg);
                 try
                 {
                     // clients is a plain Dictionary that is being enumerated. Adding or removing a
@@ -107,12 +106,11 @@ namespace FileQuickie.Updater
                     {
                         while (enumerator.MoveNext())
                         {
-                            global::System.Tuple<global::Cloudtoid.Interprocess.IPublisher, global::Cloudtoid.Interprocess.ISubscriber> current = enumerator.Current;
-                            global::Cloudtoid.Interprocess.IPublisher item2 = current.Item1;
+                            global::Cloudtoid.Interprocess.IPublisher publisher = enumerator.Current.Item1;
                             // The JSON is indented by four spaces and uses the extra coders from
                             // Config.extra, so readers must decode with matching coders. On .NET
                             // 6, Encoding.Default is UTF-8.
-                            bool enqueued = item2.TryEnqueue(global::System.Text.Encoding.Default.GetBytes(global::Thoth.Json.Net.Encode.Auto.toString<global::FileQuickie.CoreTypes.IPCTypes.IPCServerMessage>(0x04, ipcMessage, null, global::Microsoft.FSharp.Core.FSharpOption<global::Thoth.Json.Net.ExtraCoders>.Some(global::FileQuickie.Config.extra), null)));
+                            publisher.TryEnqueue(global::System.Text.Encoding.Default.GetBytes(global::Thoth.Json.Net.Encode.Auto.toString<global::FileQuickie.CoreTypes.IPCTypes.IPCServerMessage>(0x04, ipcMessage, null, global::Microsoft.FSharp.Core.FSharpOption<global::Thoth.Json.Net.ExtraCoders>.Some(global::FileQuickie.Config.extra), null)));
                         }
                     }
                     finally
@@ -122,12 +120,9 @@ namespace FileQuickie.Updater
                         enumerator.Dispose();
                     }
                 }
-                catch (global::System.Exception exception)
+                catch (global::System.Exception)
                 {
-                    object wrappedException = exception is global::System.Runtime.CompilerServices.RuntimeWrappedException
-                        ? ((global::System.Runtime.CompilerServices.RuntimeWrappedException)exception).WrappedException
-                        : exception;
-                    global::System.Exception e = (global::System.Exception)wrappedException;
+                    // A failed send ends this broadcast; it is not reported.
                 }
                 return null;
             }
@@ -213,7 +208,7 @@ namespace FileQuickie.Updater
             /// Dispatches one call to a remote peer's API by function name. propertyName must begin
             /// with "Peer:".
             /// </summary>
-            public override global::Microsoft.FSharp.Control.FSharpAsync<object> Invoke(global::Microsoft.FSharp.Core.Unit unitVar)
+            public override global::Microsoft.FSharp.Control.FSharpAsync<object> Invoke(global::Microsoft.FSharp.Core.Unit _)
             {
                 // The prefix is dropped by length only and its text is never compared. A
                 // propertyName shorter than five characters makes Substring throw
@@ -259,10 +254,9 @@ namespace FileQuickie.Updater
                 }
                 // Binding to ReturnAsync passes the boxed result through unchanged. The peer call
                 // itself runs only when the returned async is started.
-                global::Microsoft.FSharp.Control.FSharpAsync<object> computation = call;
                 global::Microsoft.FSharp.Core.FSharpFunc<object, global::Microsoft.FSharp.Control.FSharpAsync<object>> binder = ReturnAsync.ReturnAsyncInstance;
                 return global::Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<object>(
-                    new BindAsync(computation, binder));
+                    new BindAsync(call, binder));
             }
         }
 
@@ -303,33 +297,32 @@ namespace FileQuickie.Updater
             /// only hands back a value already computed, so Set and Clear take effect even if that
             /// async is never started.
             /// </summary>
-            public override global::Microsoft.FSharp.Control.FSharpAsync<object> Invoke(global::Microsoft.FSharp.Core.Unit unitVar)
+            public override global::Microsoft.FSharp.Control.FSharpAsync<object> Invoke(global::Microsoft.FSharp.Core.Unit _)
             {
                 global::FileQuickie.CoreTypes.StringStorage stringStorage = coreClient.Model.Dependencies.Storage;
-                object obj;
+                object result;
                 if (string.Equals(funcName, "Get"))
                 {
-                    obj = stringStorage.Get.Invoke(global::FileQuickie.Updater.ServiceUpdater.DecodeOrFail<string>(args, args));
+                    result = stringStorage.Get.Invoke(global::FileQuickie.Updater.ServiceUpdater.DecodeOrFail<string>(args, args));
                 }
                 else if (string.Equals(funcName, "Set"))
                 {
                     global::System.Tuple<string, string> tupledArg = global::FileQuickie.Updater.ServiceUpdater.DecodeOrFail<global::System.Tuple<string, string>>(args, args);
                     // Set is curried over key and value, and InvokeFast applies both in one step.
                     // Item1 of the decoded tuple is passed first.
-                    obj = global::Microsoft.FSharp.Core.FSharpFunc<string, string>.InvokeFast<global::Microsoft.FSharp.Core.Unit>(stringStorage.Set, tupledArg.Item1, tupledArg.Item2);
+                    result = global::Microsoft.FSharp.Core.FSharpFunc<string, string>.InvokeFast<global::Microsoft.FSharp.Core.Unit>(stringStorage.Set, tupledArg.Item1, tupledArg.Item2);
                 }
                 else if (string.Equals(funcName, "Clear"))
                 {
                     // F# represents unit as null, so this applies Clear to ().
-                    obj = stringStorage.Clear.Invoke(null);
+                    result = stringStorage.Clear.Invoke(null);
                 }
                 else
                 {
                     // Unknown names fail with MatchFailureException before any storage access.
                     throw new global::Microsoft.FSharp.Core.MatchFailureException("C:\\Users\\devuser\\source\\repos\\SAFEFileQuickie\\src\\Service\\Service.Linux\\..\\Service\\FileQuickieService.fs", 0x1a4, 0x42);
                 }
-                object value = obj;
-                return global::Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<object>(new ResultReturn(value));
+                return global::Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<object>(new ResultReturn(result));
             }
         }
 
@@ -365,7 +358,7 @@ namespace FileQuickie.Updater
             {
                 this.page = page;
             }
-            public override global::Microsoft.FSharp.Control.FSharpAsync<object> Invoke(global::Microsoft.FSharp.Core.Unit unitVar)
+            public override global::Microsoft.FSharp.Control.FSharpAsync<object> Invoke(global::Microsoft.FSharp.Core.Unit _)
             {
                 return global::Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<object>(new ValueReturn(page));
             }
@@ -384,7 +377,7 @@ namespace FileQuickie.Updater
             {
                 this.computation2 = computation2;
             }
-            public override global::Microsoft.FSharp.Control.FSharpAsync<object> Invoke(global::Microsoft.FSharp.Core.Unit unitVar0)
+            public override global::Microsoft.FSharp.Control.FSharpAsync<object> Invoke(global::Microsoft.FSharp.Core.Unit _)
             {
                 return computation2;
             }
@@ -438,7 +431,7 @@ namespace FileQuickie.Updater
                 // empty fetch after it removes the id.
                 if (page.Length == 0)
                 {
-                    bool flag = sequenceIds.Remove(callBackId);
+                    sequenceIds.Remove(callBackId);
                     part1 = global::Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
                 }
                 else
@@ -502,25 +495,25 @@ namespace FileQuickie.Updater
                 this.pageNum = pageNum;
                 this.seq = seq;
             }
-            public override global::Microsoft.FSharp.Control.FSharpAsync<object> Invoke(global::Microsoft.FSharp.Core.Unit unitVar)
+            public override global::Microsoft.FSharp.Control.FSharpAsync<object> Invoke(global::Microsoft.FSharp.Core.Unit _)
             {
                 // The page size defaults to 100 when the caller passes no size in args[1]. A None
                 // option arrives as null, and DefaultValue substitutes the default.
-                int num = 0x64;
+                int defaultPageSize = 100;
                 // args[1] must hold an FSharpOption<int> or null. Any other boxed type makes this
                 // cast throw InvalidCastException before anything is fetched.
-                global::Microsoft.FSharp.Core.FSharpOption<int> arg00 = (global::Microsoft.FSharp.Core.FSharpOption<int>)args[0x01];
-                int defaultArg = global::Microsoft.FSharp.Core.OptionModule.DefaultValue<int>(num, arg00);
+                global::Microsoft.FSharp.Core.FSharpOption<int> requestedPageSize = (global::Microsoft.FSharp.Core.FSharpOption<int>)args[1];
+                int pageSize = global::Microsoft.FSharp.Core.OptionModule.DefaultValue<int>(defaultPageSize, requestedPageSize);
                 // Pages are cut by offset. With the default size and pageNum 2, the sequence skips
                 // 200 items and takes the next 100, which are items 200 to 299. A last partial
                 // page is shorter than the size, and a page past the end comes back empty.
                 global::Microsoft.FSharp.Control.FSharpAsync<global::System.Tuple<string, global::Shared.EntryMetadata>[]> computation = global::FSharp.Control.AsyncSeq
                     .toArrayAsync<global::System.Tuple<string, global::Shared.EntryMetadata>>(
                         global::FSharp.Control.AsyncSeq
-                            .take<global::System.Tuple<string, global::Shared.EntryMetadata>>(defaultArg,
+                            .take<global::System.Tuple<string, global::Shared.EntryMetadata>>(pageSize,
                                 global::FSharp.Control.AsyncSeq
                                     .skip<global::System.Tuple<string, global::Shared.EntryMetadata>>(
-                                        pageNum.contents * defaultArg,
+                                        pageNum.contents * pageSize,
                                         seq.contents)));
                 // The callback gets the same pageNum and seq references. It reads their contents
                 // when the page arrives, so it advances from the number used for this page unless
@@ -560,7 +553,7 @@ namespace FileQuickie.Updater
             {
                 this.res = res;
             }
-            public override global::Microsoft.FSharp.Control.FSharpAsync<object> Invoke(global::Microsoft.FSharp.Core.Unit unitVar)
+            public override global::Microsoft.FSharp.Control.FSharpAsync<object> Invoke(global::Microsoft.FSharp.Core.Unit _)
             {
                 return global::Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<object>(new ResultAsyncReturn(res));
             }
@@ -578,7 +571,7 @@ namespace FileQuickie.Updater
             {
                 this.Sink = sink;
             }
-            public override global::Microsoft.FSharp.Core.Unit Invoke(global::Microsoft.FSharp.Core.Unit unitVar0)
+            public override global::Microsoft.FSharp.Core.Unit Invoke(global::Microsoft.FSharp.Core.Unit _)
             {
                 // Sink receives a null string here, so whatever Sink is must accept null.
                 return Sink.Invoke(null);

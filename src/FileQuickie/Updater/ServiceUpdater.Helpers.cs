@@ -52,9 +52,8 @@ namespace FileQuickie.Updater
             return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
         }
 
-        internal static FSharpAsync<Unit> WaitForInternet(FileQuickieService @this, Exception exception)
+        internal static FSharpAsync<Unit> WaitForInternet(FileQuickieService service, Exception exception)
         {
-            FileQuickieService service = @this;
             var format = new PrintfFormat<Unit, TextWriter, Unit, Unit>("Waiting for internet connection...");
             // The format has no holes, so the line is written as soon as this method is called,
             // not when the returned async runs. The same holds for the Report methods.
@@ -114,8 +113,7 @@ namespace FileQuickie.Updater
 
             public override FSharpAsync<object> Invoke(T res)
             {
-                object boxed = res;
-                return AsyncPrimitives.MakeAsync<object>(new BoxedValueReturn(boxed));
+                return AsyncPrimitives.MakeAsync<object>(new BoxedValueReturn(res));
             }
         }
 
@@ -149,7 +147,7 @@ namespace FileQuickie.Updater
                 this.Source = source;
             }
 
-            public override FSharpAsync<object> Invoke(Unit unitVar)
+            public override FSharpAsync<object> Invoke(Unit _)
             {
                 FSharpFunc<T, FSharpAsync<object>> binder = ObjectBinder<T>.Instance;
                 return AsyncPrimitives.MakeAsync<object>(new BindContinuation<T>(Source, binder));
@@ -295,7 +293,7 @@ namespace FileQuickie.Updater
             {
             }
 
-            public override string Invoke(Unit unitVar0)
+            public override string Invoke(Unit _)
             {
                 var format = new PrintfFormat<FSharpFunc<string, string>, Unit, string, string>("%s");
                 return ExtraTopLevelOperators.PrintFormatToString(format).Invoke(Environment.MachineName);
@@ -324,7 +322,7 @@ namespace FileQuickie.Updater
             {
             }
 
-            public override string Invoke(Unit unitVar0)
+            public override string Invoke(Unit _)
             {
                 return "";
             }

@@ -69,7 +69,7 @@ namespace FileQuickie.Updater
                 this.asyncRes = asyncRes;
             }
 
-            public override FSharpAsync<Unit> Invoke(Unit unitVar)
+            public override FSharpAsync<Unit> Invoke(Unit _)
             {
                 var handler = new ResponseHandler(factory, pServer, streamIds, callBackId);
                 // The handler is built on each start, so every run of the delayed async gets a
@@ -185,7 +185,7 @@ namespace FileQuickie.Updater
                 this.coreClient = coreClient;
             }
 
-            public override Unit Invoke(Unit unitVar0)
+            public override Unit Invoke(Unit _)
             {
                 Console.WriteLine("Cancelled");
                 coreClient.Dispose();
@@ -367,7 +367,7 @@ namespace FileQuickie.Updater
                 this.timer = timer;
             }
 
-            public override FSharpAsync<Unit> Invoke(Unit unitVar)
+            public override FSharpAsync<Unit> Invoke(Unit _)
             {
                 // Holding the timer reference until this step runs keeps it reachable for the
                 // duration of the workflow.

@@ -71,7 +71,7 @@ namespace FileQuickie.Updater
                 this.CancelToken = cancelToken;
             }
 
-            public override FSharpAsync<Unit> Invoke(Unit unitVar) => FSharpAsync.AwaitTask(RunAsync());
+            public override FSharpAsync<Unit> Invoke(Unit _) => FSharpAsync.AwaitTask(RunAsync());
 
             private async Task RunAsync()
             {
@@ -99,7 +99,7 @@ namespace FileQuickie.Updater
             /// Mounts the drive on ~/FileQuickieDrive and serves it until it is unmounted: at
             /// process exit, or when Stop is called.
             /// </summary>
-            public override FSharpAsync<Unit> Invoke(Unit unitVar)
+            public override FSharpAsync<Unit> Invoke(Unit _)
             {
                 var fileService = new FileQuickieFileSystem(coreClient) { MountPoint = Path.Combine(Config.homeFolder(), "FileQuickieDrive") };
                 Directory.CreateDirectory(fileService.MountPoint);

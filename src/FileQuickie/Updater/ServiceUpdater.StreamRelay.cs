@@ -28,7 +28,7 @@ internal static partial class ServiceUpdater
             this.msg = msg;
         }
 
-        public override FSharpAsync<Unit> Invoke(Unit unitVar)
+        public override FSharpAsync<Unit> Invoke(Unit _)
         {
             var computation = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new WritePayloadWorkflow(stream, pStreamServer, msg));
             return AsyncPrimitives.MakeAsync(new TryWithWriteErrorSignal(pStreamServer, computation));
@@ -57,9 +57,9 @@ internal static partial class ServiceUpdater
             // Each chunk is three enqueues in this order: a zero marker byte, the read count, then
             // the whole rented buffer. The buffer can be longer than the count, so the receiver
             // must trust the count and not the buffer length.
-            bool result = pStreamServer.Value.TryEnqueue(new byte[1]);
-            result = pStreamServer.Value.TryEnqueue(BitConverter.GetBytes(read));
-            result = pStreamServer.Value.TryEnqueue(buffer);
+            pStreamServer.Value.TryEnqueue(new byte[1]);
+            pStreamServer.Value.TryEnqueue(BitConverter.GetBytes(read));
+            pStreamServer.Value.TryEnqueue(buffer);
             // The buffer goes back to the pool only after all three enqueues, so it must not be
             // touched once this line has run.
             arrayPool.Return(buffer);
@@ -111,7 +111,7 @@ internal static partial class ServiceUpdater
             this.msg = msg;
         }
 
-        public override FSharpAsync<Unit> Invoke(Unit unitVar)
+        public override FSharpAsync<Unit> Invoke(Unit _)
         {
             // The message holds one leading byte and then a 4-byte count read in machine byte
             // order. Fewer than 4 bytes after the first makes ToInt32 throw, and that throw is
@@ -152,7 +152,7 @@ internal static partial class ServiceUpdater
             // The byte 1 separates a failure from the zero marker in front of a data chunk.
             // Returning Some swallows the exception, so the relay workflow completes normally
             // after reporting it.
-            bool result = pStreamServer.Value.TryEnqueue(new byte[1] { 1 });
+            pStreamServer.Value.TryEnqueue(new byte[1] { 1 });
             return FSharpOption<FSharpAsync<Unit>>.Some(ExtraTopLevelOperators.DefaultAsyncBuilder.Zero());
         }
     }
@@ -198,7 +198,7 @@ internal static partial class ServiceUpdater
             this.msg = msg;
         }
 
-        public override FSharpAsync<Unit> Invoke(Unit unitVar)
+        public override FSharpAsync<Unit> Invoke(Unit _)
         {
             FSharpAsync<Unit> computation = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new ReadChunkWorkflow(stream, pStreamServer, arrayPool, msg));
             // The try-with covers the whole read, including the count check. Any exception there
@@ -309,7 +309,7 @@ internal static partial class ServiceUpdater
             this.sStreamClient = sStreamClient;
         }
 
-        public override FSharpAsync<Unit> Invoke(Unit unitVar)
+        public override FSharpAsync<Unit> Invoke(Unit _)
         {
             // The stream is registered before the relay task starts and before the client gets the
             // stream id, so a client acting on that id finds it present. Add throws on a duplicate
@@ -318,11 +318,11 @@ internal static partial class ServiceUpdater
             // Each stream gets its own pool, so buffers are never shared between streams.
             var arrayPool = ArrayPool<byte>.Create();
             // The relay task is not awaited and runs independently of this workflow.
-            var task = Task.Run(new Action(new RelayContext(streamIds, stream, streamId, pStreamServer, sStreamClient, arrayPool).Invoke));
+            Task.Run(new Action(new RelayContext(streamIds, stream, streamId, pStreamServer, sStreamClient, arrayPool).Invoke));
             var success = IPCServerMessage.NewFuncSuccessStream(callBackId, streamId);
             // The success message carrying the stream id goes out only after registration and
             // after the relay has started.
-            bool result = pServer.TryEnqueue(Encoding.Default.GetBytes(Encode.Auto.toString<IPCServerMessage>(4, success, null, FSharpOption<ExtraCoders>.Some(Config.extra), null)));
+            pServer.TryEnqueue(Encoding.Default.GetBytes(Encode.Auto.toString<IPCServerMessage>(4, success, null, FSharpOption<ExtraCoders>.Some(Config.extra), null)));
             return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
         }
     }
@@ -339,7 +339,7 @@ internal static partial class ServiceUpdater
             this.computation2 = computation2;
         }
 
-        public override FSharpAsync<Unit> Invoke(Unit unitVar0)
+        public override FSharpAsync<Unit> Invoke(Unit _)
         {
             return computation2;
         }
@@ -391,7 +391,7 @@ internal static partial class ServiceUpdater
             this.res = res;
         }
 
-        public override FSharpAsync<Unit> Invoke(Unit unitVar)
+        public override FSharpAsync<Unit> Invoke(Unit _)
         {
             // The null check must come before GetType, which would throw on null.
             if (res != null && typeof(IStream).IsAssignableFrom(res.GetType()))
@@ -406,34 +406,33 @@ internal static partial class ServiceUpdater
                 // The 6400L literal keeps the product in long. With a chunk size of 65536 the
                 // capacity is 419,430,400 bytes, which would not overflow, but larger chunk sizes
                 // could exceed the int range.
-                var opts = new QueueOptions(serverQueueName, 6400L * Config.chunkSize);
-                var optsWin = new QueueOptions(clientQueueName, 6400L * Config.chunkSize);
-                Lazy<IPublisher> pStreamServer = LazyExtensions.Create(new CreatePublisher(factory, opts));
-                Lazy<ISubscriber> sStreamClient = LazyExtensions.Create(new CreateSubscriber(factory, optsWin));
-                FSharpAsync<Unit> FSharpAsync1;
+                var serverOptions = new QueueOptions(serverQueueName, 6400L * Config.chunkSize);
+                var clientOptions = new QueueOptions(clientQueueName, 6400L * Config.chunkSize);
+                Lazy<IPublisher> pStreamServer = LazyExtensions.Create(new CreatePublisher(factory, serverOptions));
+                Lazy<ISubscriber> sStreamClient = LazyExtensions.Create(new CreateSubscriber(factory, clientOptions));
+                FSharpAsync<Unit> queueSetup;
                 // On Windows both queues are created here, before registration. On other platforms
                 // they stay lazy until their Value is first read.
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
                 {
-                    IPublisher pub = pStreamServer.Value;
-                    ISubscriber _ = sStreamClient.Value;
-                    FSharpAsync1 = ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
+                    LazyExtensions.Force(pStreamServer);
+                    LazyExtensions.Force(sStreamClient);
+                    queueSetup = ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
                 }
                 else
                 {
-                    FSharpAsync1 = ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
+                    queueSetup = ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
                 }
                 var register = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new RegisterStreamContinuation(pServer, streamIds, callBackId, stream, streamId, pStreamServer, sStreamClient));
                 // The queue setup step runs first and registration second. ReturnRegistration only
                 // hands back the already built registration workflow.
-                return AsyncPrimitives.MakeAsync(new SequenceWorkflow(FSharpAsync1, new ReturnRegistration(register)));
+                return AsyncPrimitives.MakeAsync(new SequenceWorkflow(queueSetup, new ReturnRegistration(register)));
             }
             // A null result is sent as the literal "null". Otherwise an encoder is generated for
             // the runtime type, using the extra coders from Config.
-            string text = ((!(res == null)) ? Encode.toString(4, Encode.AutoModule.LowLevel.generateEncoderCached<object>(res.GetType(), null, FSharpOption<ExtraCoders>.Some(Config.extra), null).Invoke(res)) : "null");
-            string text2 = text;
-            var success = IPCServerMessage.NewFuncSuccess(callBackId, text2);
-            bool result = pServer.TryEnqueue(Encoding.Default.GetBytes(Encode.Auto.toString<IPCServerMessage>(4, success, null, FSharpOption<ExtraCoders>.Some(Config.extra), null)));
+            string json = (res != null ? Encode.toString(4, Encode.AutoModule.LowLevel.generateEncoderCached<object>(res.GetType(), null, FSharpOption<ExtraCoders>.Some(Config.extra), null).Invoke(res)) : "null");
+            var success = IPCServerMessage.NewFuncSuccess(callBackId, json);
+            pServer.TryEnqueue(Encoding.Default.GetBytes(Encode.Auto.toString<IPCServerMessage>(4, success, null, FSharpOption<ExtraCoders>.Some(Config.extra), null)));
             return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
         }
     }

@@ -15,9 +15,9 @@ internal static partial class ServiceUpdater
   internal sealed partial class SinkWrapper : FSharpFunc<string, Unit>
   {
       [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-      internal SinkWrapper(FSharpFunc<string, Unit> s)
+      internal SinkWrapper(FSharpFunc<string, Unit> sink)
       {
-        this.Sink = s;
+        this.Sink = sink;
       }
       /// <summary>
       /// Forwards each token to the wrapped sink unchanged and returns whatever that sink returns.
@@ -40,12 +40,10 @@ internal static partial class ServiceUpdater
     }
     public override Unit Invoke(Tuple<FSharpFunc<string, Unit>, FSharpFunc<Exception, Unit>, FSharpFunc<OperationCanceledException, Unit>> tupledArg)
     {
-      FSharpFunc<string, Unit> s = tupledArg.Item1;
-      FSharpFunc<Exception, Unit> arg10_ = tupledArg.Item2;
-      FSharpFunc<OperationCanceledException, Unit> arg20_ = tupledArg.Item3;
-      // The decoded LoginModel and both wrappers around s go with the message to the core client.
-      // This call only dispatches and returns unit, which is null in compiled F#.
-      coreClient.Dispatch(CoreMsg.NewLoginAttempt(ServiceUpdater.DecodeOrFail<LoginModel>(args, args), new UnitSink(s), new SinkWrapper(s)));
+      FSharpFunc<string, Unit> success = tupledArg.Item1;
+      // The decoded LoginModel and both wrappers around success go with the message to the core
+      // client. This call only dispatches and returns unit, which is null in compiled F#.
+      coreClient.Dispatch(CoreMsg.NewLoginAttempt(ServiceUpdater.DecodeOrFail<LoginModel>(args, args), new UnitSink(success), new SinkWrapper(success)));
       return null;
     }
   }
@@ -64,7 +62,7 @@ internal static partial class ServiceUpdater
       this.factory = factory;
       this.streamServerOptions = streamServerOptions;
     }
-    public override IPublisher Invoke(Unit unitVar)
+    public override IPublisher Invoke(Unit _)
     {
       return this.factory.CreatePublisher(this.streamServerOptions);
     }
@@ -84,7 +82,7 @@ internal static partial class ServiceUpdater
       this.factory = factory;
       this.streamClientOptions = streamClientOptions;
     }
-    public override ISubscriber Invoke(Unit unitVar)
+    public override ISubscriber Invoke(Unit _)
     {
       return this.factory.CreateSubscriber(this.streamClientOptions);
     }
@@ -102,11 +100,11 @@ internal static partial class ServiceUpdater
     {
       this.pStreamServer = pStreamServer;
     }
-    public override FSharpAsync<Unit> Invoke(Unit _arg15)
+    public override FSharpAsync<Unit> Invoke(Unit _)
     {
       // Each reply is a single byte: 0 for success, 1 for failure. TryEnqueue reports a full queue
       // through its return value, which is not acted on here.
-      bool tmp = this.pStreamServer.Value.TryEnqueue(new byte[]{ 0 });
+      this.pStreamServer.Value.TryEnqueue(new byte[]{ 0 });
       return Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
     }
   }
@@ -141,7 +139,7 @@ internal static partial class ServiceUpdater
       this.stream = stream;
       this.pStreamServer = pStreamServer;
     }
-    public override FSharpAsync<Unit> Invoke(Unit unitVar)
+    public override FSharpAsync<Unit> Invoke(Unit _)
     {
       FSharpAsync<Unit> computation = this.stream.FlushAsync();
       // The success byte is sent only after FlushAsync completes. Because this enqueue sits inside
@@ -165,7 +163,7 @@ internal static partial class ServiceUpdater
     /// </summary>
     public override FSharpOption<FSharpAsync<Unit>> Invoke(Exception exn)
     {
-      bool tmp = this.pStreamServer.Value.TryEnqueue(new byte[]{ 1 });
+      this.pStreamServer.Value.TryEnqueue(new byte[]{ 1 });
       return FSharpOption<FSharpAsync<Unit>>.Some(Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Zero());
     }
   }
@@ -198,7 +196,7 @@ internal static partial class ServiceUpdater
       this.stream = stream;
       this.pStreamServer = pStreamServer;
     }
-    public override FSharpAsync<Unit> Invoke(Unit unitVar)
+    public override FSharpAsync<Unit> Invoke(Unit _)
     {
       // Delay defers the FlushAsync call until the workflow runs, so an exception raised while
       // starting the flush still reaches the error handler.
@@ -215,9 +213,9 @@ internal static partial class ServiceUpdater
     {
       this.pStreamServer = pStreamServer;
     }
-    public override FSharpAsync<Unit> Invoke(Unit _arg17)
+    public override FSharpAsync<Unit> Invoke(Unit _)
     {
-      bool tmp = this.pStreamServer.Value.TryEnqueue(new byte[]{ 0 });
+      this.pStreamServer.Value.TryEnqueue(new byte[]{ 0 });
       return Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
     }
   }
@@ -252,7 +250,7 @@ internal static partial class ServiceUpdater
       this.pStreamServer = pStreamServer;
       this.msg = msg;
     }
-    public override FSharpAsync<Unit> Invoke(Unit unitVar)
+    public override FSharpAsync<Unit> Invoke(Unit _)
     {
       long len;
       {
@@ -279,7 +277,7 @@ internal static partial class ServiceUpdater
     }
     public override FSharpOption<FSharpAsync<Unit>> Invoke(Exception exn)
     {
-      bool tmp = this.pStreamServer.Value.TryEnqueue((new byte[]{ 1 }));
+      this.pStreamServer.Value.TryEnqueue(new byte[]{ 1 });
       return FSharpOption<FSharpAsync<Unit>>.Some(Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Zero());
     }
   }
@@ -313,7 +311,7 @@ internal static partial class ServiceUpdater
       this.pStreamServer = pStreamServer;
       this.msg = msg;
     }
-    public override FSharpAsync<Unit> Invoke(Unit unitVar)
+    public override FSharpAsync<Unit> Invoke(Unit _)
     {
       // Delay makes the length parsing run inside the async workflow. A short message or a failing
       // SetLengthAsync is then caught by the TryWith below and answered with byte 1, not thrown to
@@ -331,9 +329,9 @@ internal static partial class ServiceUpdater
     {
       this.pStreamServer = pStreamServer;
     }
-    public override FSharpAsync<Unit> Invoke(Unit _arg19)
+    public override FSharpAsync<Unit> Invoke(Unit _)
     {
-      bool tmp = this.pStreamServer.Value.TryEnqueue((new byte[]{ 0 }));
+      this.pStreamServer.Value.TryEnqueue(new byte[]{ 0 });
       return Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
     }
   }
@@ -368,7 +366,7 @@ internal static partial class ServiceUpdater
       this.pStreamServer = pStreamServer;
       this.msg = msg;
     }
-    public override FSharpAsync<Unit> Invoke(Unit unitVar)
+    public override FSharpAsync<Unit> Invoke(Unit _)
     {
       // Everything after the first byte is written as the payload. A one-byte message writes
       // nothing but is still answered with 0. An empty msg makes Slice(1) throw.
@@ -388,7 +386,7 @@ internal static partial class ServiceUpdater
     }
     public override FSharpOption<FSharpAsync<Unit>> Invoke(Exception exn)
     {
-      bool tmp = this.pStreamServer.Value.TryEnqueue((new byte[]{ 1 }));
+      this.pStreamServer.Value.TryEnqueue(new byte[]{ 1 });
       return FSharpOption<FSharpAsync<Unit>>.Some(Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Zero());
     }
   }

@@ -4,7 +4,7 @@ namespace FileQuickie.Updater
   {
     internal sealed partial class ExitAfterScriptContinuation : global::Microsoft.FSharp.Core.FSharpFunc<global::Microsoft.FSharp.Core.Unit, global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit>>
     {
-      public override global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit> Invoke(global::Microsoft.FSharp.Core.Unit _arg9)
+      public override global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit> Invoke(global::Microsoft.FSharp.Core.Unit _)
       {
         global::Microsoft.FSharp.Core.PrintfFormat<global::Microsoft.FSharp.Core.Unit, global::System.IO.TextWriter, global::Microsoft.FSharp.Core.Unit, global::Microsoft.FSharp.Core.Unit> message = new global::Microsoft.FSharp.Core.PrintfFormat<global::Microsoft.FSharp.Core.Unit, global::System.IO.TextWriter, global::Microsoft.FSharp.Core.Unit, global::Microsoft.FSharp.Core.Unit, global::Microsoft.FSharp.Core.Unit>("Script done, exiting app");
 
@@ -54,7 +54,7 @@ namespace FileQuickie.Updater
         this.updaterScriptTmpPath = updaterScriptTmpPath;
       }
 
-      public override global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit> Invoke(global::Microsoft.FSharp.Core.Unit unitVar)
+      public override global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit> Invoke(global::Microsoft.FSharp.Core.Unit _)
       {
         global::System.Diagnostics.Process process = new global::System.Diagnostics.Process();
         process.StartInfo.UseShellExecute = false;
@@ -65,14 +65,12 @@ namespace FileQuickie.Updater
         global::Microsoft.FSharp.Core.PrintfFormat<global::Microsoft.FSharp.Core.Unit, global::System.IO.TextWriter, global::Microsoft.FSharp.Core.Unit, global::Microsoft.FSharp.Core.Unit> message = new global::Microsoft.FSharp.Core.PrintfFormat<global::Microsoft.FSharp.Core.Unit, global::System.IO.TextWriter, global::Microsoft.FSharp.Core.Unit, global::Microsoft.FSharp.Core.Unit, global::Microsoft.FSharp.Core.Unit>("Starting");
 
         global::Microsoft.FSharp.Core.PrintfModule.PrintFormatLineToTextWriter<global::Microsoft.FSharp.Core.Unit>(global::System.Console.Out, message);
-        bool started = process.Start();
+        process.Start();
         message = new global::Microsoft.FSharp.Core.PrintfFormat<global::Microsoft.FSharp.Core.Unit, global::System.IO.TextWriter, global::Microsoft.FSharp.Core.Unit, global::Microsoft.FSharp.Core.Unit, global::Microsoft.FSharp.Core.Unit>("Started");
         global::Microsoft.FSharp.Core.PrintfModule.PrintFormatLineToTextWriter<global::Microsoft.FSharp.Core.Unit>(global::System.Console.Out, message);
         if (global::System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(global::System.Runtime.InteropServices.OSPlatform.Linux))
         {
-          global::System.Diagnostics.Process waitedProcess = process;
-          global::System.Threading.CancellationToken cancellationToken = default(global::System.Threading.CancellationToken);
-          global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit> computation = global::Microsoft.FSharp.Control.FSharpAsync.AwaitTask(waitedProcess.WaitForExitAsync(cancellationToken));
+          global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit> computation = global::Microsoft.FSharp.Control.FSharpAsync.AwaitTask(process.WaitForExitAsync());
           global::Microsoft.FSharp.Core.FSharpFunc<global::Microsoft.FSharp.Core.Unit, global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit>> part2 = new global::FileQuickie.Updater.ServiceUpdater.ExitAfterScriptContinuation(this.@this);
           return global::Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<global::Microsoft.FSharp.Core.Unit>(new global::FileQuickie.Updater.ServiceUpdater.BindActivation(computation, part2));
         }
@@ -91,7 +89,7 @@ namespace FileQuickie.Updater
         this.computation2 = computation2;
       }
 
-      public override global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit> Invoke(global::Microsoft.FSharp.Core.Unit unitVar0)
+      public override global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit> Invoke(global::Microsoft.FSharp.Core.Unit _)
       {
         return this.computation2;
       }
@@ -136,9 +134,9 @@ namespace FileQuickie.Updater
 
       public override global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit> Invoke(global::System.IO.Stream zipUrlStream)
       {
-        string str = global::System.IO.Path.Combine(this.tmpDir.FullName, "latestService.zip");
+        string zipPath = global::System.IO.Path.Combine(this.tmpDir.FullName, "latestService.zip");
         global::System.IO.DirectoryInfo extractDir = global::System.IO.Directory.CreateDirectory(global::System.IO.Path.Combine(this.tmpDir.FullName, "latestService"));
-        global::System.IO.FileStream fs = global::System.IO.File.Create(str);
+        global::System.IO.FileStream fs = global::System.IO.File.Create(zipPath);
         try
         {
           zipUrlStream.CopyTo(fs);
@@ -149,26 +147,24 @@ namespace FileQuickie.Updater
           fs.Dispose();
           zipUrlStream.Dispose();
         }
-        global::System.IO.Compression.ZipFile.ExtractToDirectory(str, extractDir.FullName, true);
+        global::System.IO.Compression.ZipFile.ExtractToDirectory(zipPath, extractDir.FullName, true);
         global::Microsoft.FSharp.Core.FSharpFunc<string, string> scriptNameFormat = global::Microsoft.FSharp.Core.PrintfModule.PrintFormatToStringThen<global::Microsoft.FSharp.Core.FSharpFunc<string, string>>(new global::Microsoft.FSharp.Core.PrintfFormat<global::Microsoft.FSharp.Core.FSharpFunc<string, string>, global::Microsoft.FSharp.Core.Unit, string, string, string>("updater.%s"));
         string extension = global::System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(global::System.Runtime.InteropServices.OSPlatform.Windows)
           ? "bat"
           : "sh";
-        string dest = scriptNameFormat.Invoke(extension);
+        string scriptName = scriptNameFormat.Invoke(extension);
         string scriptSourcePath = global::System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(global::System.Runtime.InteropServices.OSPlatform.OSX)
-          ? global::System.IO.Path.Combine(this.servicePath, "Contents/Resources", dest)
-          : global::System.IO.Path.Combine(this.servicePath, dest);
-        string sourceFileName = scriptSourcePath;
-        string destFileName = global::System.IO.Path.Combine(this.tmpDir.FullName, dest);
-        global::System.IO.File.Copy(sourceFileName, destFileName);
+          ? global::System.IO.Path.Combine(this.servicePath, "Contents/Resources", scriptName)
+          : global::System.IO.Path.Combine(this.servicePath, scriptName);
+        string destFileName = global::System.IO.Path.Combine(this.tmpDir.FullName, scriptName);
+        global::System.IO.File.Copy(scriptSourcePath, destFileName);
         global::Microsoft.FSharp.Core.PrintfFormat<global::Microsoft.FSharp.Core.FSharpFunc<string, global::Microsoft.FSharp.Core.Unit>, global::System.IO.TextWriter, global::Microsoft.FSharp.Core.Unit, global::Microsoft.FSharp.Core.Unit, string> tempLocationFormat = new global::Microsoft.FSharp.Core.PrintfFormat<global::Microsoft.FSharp.Core.FSharpFunc<string, global::Microsoft.FSharp.Core.Unit>, global::System.IO.TextWriter, global::Microsoft.FSharp.Core.Unit, global::Microsoft.FSharp.Core.Unit, string>("Temp Location: %s");
-        global::Microsoft.FSharp.Core.PrintfFormat<global::Microsoft.FSharp.Core.FSharpFunc<string, global::Microsoft.FSharp.Core.Unit>, global::System.IO.TextWriter, global::Microsoft.FSharp.Core.Unit, global::Microsoft.FSharp.Core.Unit> formatter = tempLocationFormat;
-        global::Microsoft.FSharp.Core.PrintfModule.PrintFormatLineToTextWriter<global::Microsoft.FSharp.Core.FSharpFunc<string, global::Microsoft.FSharp.Core.Unit>>(global::System.Console.Out, formatter).Invoke(destFileName);
+        global::Microsoft.FSharp.Core.PrintfModule.PrintFormatLineToTextWriter<global::Microsoft.FSharp.Core.FSharpFunc<string, global::Microsoft.FSharp.Core.Unit>>(global::System.Console.Out, tempLocationFormat).Invoke(destFileName);
         if (!global::System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(global::System.Runtime.InteropServices.OSPlatform.Windows))
           global::FileQuickie.Updater.ServiceUpdater.MakeExecutable(destFileName);
         global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit> computation1 = global::Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
-        global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit> computation11 = global::Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<global::Microsoft.FSharp.Core.Unit>(new global::FileQuickie.Updater.ServiceUpdater.StartUpdaterProcess(this.@this, this.servicePath, this.tmpDir, destFileName));
-        global::Microsoft.FSharp.Core.FSharpFunc<global::Microsoft.FSharp.Core.Unit, global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit>> part2 = new global::FileQuickie.Updater.ServiceUpdater.ReturnComputation(computation11);
+        global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit> startUpdater = global::Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<global::Microsoft.FSharp.Core.Unit>(new global::FileQuickie.Updater.ServiceUpdater.StartUpdaterProcess(this.@this, this.servicePath, this.tmpDir, destFileName));
+        global::Microsoft.FSharp.Core.FSharpFunc<global::Microsoft.FSharp.Core.Unit, global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit>> part2 = new global::FileQuickie.Updater.ServiceUpdater.ReturnComputation(startUpdater);
         return global::Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<global::Microsoft.FSharp.Core.Unit>(new global::FileQuickie.Updater.ServiceUpdater.BindThenPart(computation1, part2));
       }
     }
@@ -222,16 +218,14 @@ namespace FileQuickie.Updater
         this.currentVersion = currentVersion;
       }
 
-      public override global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit> Invoke(global::Microsoft.FSharp.Core.Unit unitVar)
+      public override global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit> Invoke(global::Microsoft.FSharp.Core.Unit _)
       {
         if (!string.Equals(this.latestVersion, this.currentVersion))
         {
           string version = this.storage.Get.Invoke("LastUpdate");
-          long ticks = 0L;
-          global::System.DateTime parsedDate = long.TryParse(this.storage.Get.Invoke("LastUpdateOn"), out ticks)
+          global::System.DateTime lastUpdateDate = long.TryParse(this.storage.Get.Invoke("LastUpdateOn"), out long ticks)
             ? new global::System.DateTime(ticks)
             : global::System.DateTime.MinValue;
-          global::System.DateTime lastUpdateDate = parsedDate;
           if (string.Equals(version, this.latestVersion) && global::System.DateTime.Compare(lastUpdateDate.AddDays(1.0), global::System.DateTime.Now) >= 0)
             return global::Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
           global::Microsoft.FSharp.Core.FSharpFunc<string, string>.InvokeFast<global::Microsoft.FSharp.Core.Unit>(this.storage.Set, "LastUpdate", this.latestVersion);
@@ -260,7 +254,7 @@ namespace FileQuickie.Updater
         this.computation2 = computation2;
       }
 
-      public override global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit> Invoke(global::Microsoft.FSharp.Core.Unit unitVar0)
+      public override global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit> Invoke(global::Microsoft.FSharp.Core.Unit _)
       {
         return this.computation2;
       }
@@ -316,11 +310,9 @@ namespace FileQuickie.Updater
         string currentVersion = global::System.String.Join<char>("", global::Microsoft.FSharp.Collections.ArrayModule.Filter<char>(global::FileQuickie.Updater.ServiceUpdater.DottedNameCharPredicate.Instance, "1.1.20231010".ToCharArray()));
         global::Microsoft.FSharp.Core.PrintfFormat<global::Microsoft.FSharp.Core.FSharpFunc<string, global::Microsoft.FSharp.Core.Unit>, global::System.IO.TextWriter, global::Microsoft.FSharp.Core.Unit, global::Microsoft.FSharp.Core.Unit> versionFormat = new global::Microsoft.FSharp.Core.PrintfFormat<global::Microsoft.FSharp.Core.FSharpFunc<string, global::Microsoft.FSharp.Core.Unit>, global::System.IO.TextWriter, global::Microsoft.FSharp.Core.Unit, global::Microsoft.FSharp.Core.Unit, string>("Current Version: %s");
 
-        global::Microsoft.FSharp.Core.PrintfFormat<global::Microsoft.FSharp.Core.FSharpFunc<string, global::Microsoft.FSharp.Core.Unit>, global::System.IO.TextWriter, global::Microsoft.FSharp.Core.Unit, global::Microsoft.FSharp.Core.Unit> formatter = versionFormat;
-        global::Microsoft.FSharp.Core.PrintfModule.PrintFormatLineToTextWriter<global::Microsoft.FSharp.Core.FSharpFunc<string, global::Microsoft.FSharp.Core.Unit>>(global::System.Console.Out, formatter).Invoke(currentVersion);
+        global::Microsoft.FSharp.Core.PrintfModule.PrintFormatLineToTextWriter<global::Microsoft.FSharp.Core.FSharpFunc<string, global::Microsoft.FSharp.Core.Unit>>(global::System.Console.Out, versionFormat).Invoke(currentVersion);
         versionFormat = new global::Microsoft.FSharp.Core.PrintfFormat<global::Microsoft.FSharp.Core.FSharpFunc<string, global::Microsoft.FSharp.Core.Unit>, global::System.IO.TextWriter, global::Microsoft.FSharp.Core.Unit, global::Microsoft.FSharp.Core.Unit, string>("Latest Version: %s");
-        formatter = versionFormat;
-        global::Microsoft.FSharp.Core.PrintfModule.PrintFormatLineToTextWriter<global::Microsoft.FSharp.Core.FSharpFunc<string, global::Microsoft.FSharp.Core.Unit>>(global::System.Console.Out, formatter).Invoke(filteredLatestVersion);
+        global::Microsoft.FSharp.Core.PrintfModule.PrintFormatLineToTextWriter<global::Microsoft.FSharp.Core.FSharpFunc<string, global::Microsoft.FSharp.Core.Unit>>(global::System.Console.Out, versionFormat).Invoke(filteredLatestVersion);
         string lastUpdatePath = this.storage.Get.Invoke("LastUpdatePath");
         global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit> computation1;
         if (!string.IsNullOrEmpty(lastUpdatePath) && lastUpdatePath.StartsWith(global::System.IO.Path.GetTempPath()) && global::System.IO.Directory.Exists(lastUpdatePath))

@@ -29,10 +29,9 @@ namespace FileQuickie.Updater.FuseBridge
             long offset)
         {
             var fileName = ServiceHelper.fileNameCleaner(@this.coreClient.Model, path);
-            ServiceHelper.Context context = null;
             // A known handle reuses the stream rented from its context; otherwise the file is
             // opened by its cleaned name.
-            if (@this.handles.TryGetValue(fi.Handle, out context!))
+            if (@this.handles.TryGetValue(fi.Handle, out ServiceHelper.Context context))
             {
                 var rStream = await context.RentStreamAsync();
                 try
@@ -49,10 +48,10 @@ namespace FileQuickie.Updater.FuseBridge
             }
             else
             {
-                using var sr = await ((FileQuickie.Dependencies.IFileSystem)@this.coreClient.Model.VFS).OpenFile(fileName);
+                using var stream = await ((FileQuickie.Dependencies.IFileSystem)@this.coreClient.Model.VFS).OpenFile(fileName);
                 // Start reading at the requested byte.
-                sr.Position = offset;
-                var res = await sr.ReadAsync(buffer.AsMemory());
+                stream.Position = offset;
+                var res = await stream.ReadAsync(buffer.AsMemory());
                 return FSharpOption<int>.Some(res);
             }
         }
@@ -73,12 +72,12 @@ namespace FileQuickie.Updater.FuseBridge
             string oldPath,
             string newPath)
         {
-            var old = ServiceHelper.fileNameCleaner(@this.coreClient.Model, oldPath);
+            var oldPathFileName = ServiceHelper.fileNameCleaner(@this.coreClient.Model, oldPath);
             var newPathFileName = ServiceHelper.fileNameCleaner(@this.coreClient.Model, newPath);
-            await ((FileQuickie.Dependencies.IFileSystem)@this.coreClient.Model.VFS).MoveFile(old, newPathFileName);
+            await ((FileQuickie.Dependencies.IFileSystem)@this.coreClient.Model.VFS).MoveFile(oldPathFileName, newPathFileName);
             // A rename touches two paths, so cached entries for both the old and the new path and
             // their parents are cleared.
-            @this.removeAndParent(old);
+            @this.removeAndParent(oldPathFileName);
             @this.removeAndParent(newPathFileName);
             return 0;
         }
@@ -89,12 +88,11 @@ namespace FileQuickie.Updater.FuseBridge
             byte[] buffer,
             long offset)
         {
-            ServiceHelper.Context context = null!;
             var fileName = ServiceHelper.fileNameCleaner(@this.coreClient.Model, path);
             FSharpRef<FSharpOption<FileQuickie.Streams.IStream>> rentedStream =
                     new FSharpRef<FSharpOption<FileQuickie.Streams.IStream>>(null!);
             
-            if (@this.handles.TryGetValue(fi.Handle, out context!))
+            if (@this.handles.TryGetValue(fi.Handle, out ServiceHelper.Context context))
             {
                 var rStream = await context.RentStreamAsync();
                 rentedStream.Value = FSharpOption<FileQuickie.Streams.IStream>.Some(rStream);

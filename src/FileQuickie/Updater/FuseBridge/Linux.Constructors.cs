@@ -256,7 +256,7 @@ namespace FileQuickie.Updater.FuseBridge
             /// Deletes the cleaned path through the VFS, then drops it and its parent from the
             /// caches. A failed delete ends the async with its exception.
             /// </summary>
-            public override FSharpAsync<Errno> Invoke(Unit unitVar)
+            public override FSharpAsync<Errno> Invoke(Unit _)
             {
                 FSharpAsync<Unit> delete = ((IFileSystem)@this.coreClient.Model.VFS).Delete(fileName);
                 return AsyncPrimitives.MakeAsync(new BindErrnoAsync(delete, new RemovePathAsync(@this, fileName)));

@@ -60,7 +60,7 @@ namespace FileQuickie.Updater.FuseBridge
             {
             }
 
-            public override FSharpAsync<bool> Invoke(Unit unitVar)
+            public override FSharpAsync<bool> Invoke(Unit _)
             {
                 return AsyncPrimitives.MakeAsync<bool>(FalseActivation.Instance);
             }
@@ -193,7 +193,7 @@ namespace FileQuickie.Updater.FuseBridge
             {
             }
 
-            public override FSharpAsync<bool> Invoke(Unit unitVar)
+            public override FSharpAsync<bool> Invoke(Unit _)
             {
                 return AsyncPrimitives.MakeAsync<bool>(FileFirstFalseActivation.Instance);
             }
@@ -306,7 +306,7 @@ namespace FileQuickie.Updater.FuseBridge
             /// Decides which remote check to run first from the path's shape, then runs the other
             /// only if the first finds nothing. The result is (isDirectory, isFile).
             /// </summary>
-            public override FSharpAsync<Tuple<bool, bool>> Invoke(Unit unitVar)
+            public override FSharpAsync<Tuple<bool, bool>> Invoke(Unit _)
             {
                 // Existence results stay cached while they are read at least every 15 seconds.
                 entry.SlidingExpiration = TimeSpan.FromSeconds(15.0);
@@ -438,7 +438,7 @@ namespace FileQuickie.Updater.FuseBridge
             /// <summary>
             /// Fetches metadata for one path through the virtual file system inside a cache entry.
             /// </summary>
-            public override FSharpAsync<FileMetaData> Invoke(Unit unitVar)
+            public override FSharpAsync<FileMetaData> Invoke(Unit _)
             {
                 // A successful result stays cached while it is read at least every 10 seconds.
                 // HandleMetadataError shortens this to 1 ms when the fetch fails.

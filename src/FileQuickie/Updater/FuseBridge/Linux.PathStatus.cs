@@ -31,7 +31,7 @@ namespace FileQuickie.Updater.FuseBridge
             /// </summary>
             public override AsyncReturn Invoke(AsyncActivation<global::Shared.FileMetaData> ctxt)
             {
-                return AsyncPrimitives.TryWith<global::Shared.FileMetaData>(ctxt, computation, new Linux.MetadataErrorHandler(entry));
+                return AsyncPrimitives.TryWith<global::Shared.FileMetaData>(ctxt, computation, new MetadataErrorHandler(entry));
             }
         }
 
@@ -55,13 +55,10 @@ namespace FileQuickie.Updater.FuseBridge
             /// Builds the load for one cache miss: FetchMetadata for fileName, wrapped in the error
             /// handler. Delay keeps FetchMetadata from running until the returned async starts.
             /// </summary>
-            public override FSharpAsync<global::Shared.FileMetaData> Invoke(Unit unitVar)
+            public override FSharpAsync<global::Shared.FileMetaData> Invoke(Unit _)
             {
-                global::Service.FileQuickieFileSystem @this = this.@this;
-                string fileName = this.fileName;
-                global::Microsoft.Extensions.Caching.Memory.ICacheEntry entry = this.entry;
-                FSharpAsync<global::Shared.FileMetaData> result = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<global::Shared.FileMetaData>(new Linux.FetchMetadata(@this, fileName, entry));
-                return AsyncPrimitives.MakeAsync<global::Shared.FileMetaData>(new Linux.ComputationTryWith(entry, result));
+                FSharpAsync<global::Shared.FileMetaData> result = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<global::Shared.FileMetaData>(new FetchMetadata(@this, fileName, entry));
+                return AsyncPrimitives.MakeAsync<global::Shared.FileMetaData>(new ComputationTryWith(entry, result));
             }
         }
 
@@ -87,9 +84,7 @@ namespace FileQuickie.Updater.FuseBridge
 
             internal Task<global::Shared.FileMetaData> Invoke(ICacheEntry entry)
             {
-                global::Service.FileQuickieFileSystem @this = this.@this;
-                string fileName = this.fileName;
-                FSharpAsync<global::Shared.FileMetaData> result = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<global::Shared.FileMetaData>(new Linux.DelayedFileMetaLoader(@this, fileName, entry));
+                FSharpAsync<global::Shared.FileMetaData> result = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<global::Shared.FileMetaData>(new DelayedFileMetaLoader(@this, fileName, entry));
                 // No token is passed, so the default cancellation token applies. The load starts
                 // on the calling thread, and GetOrCreateAsync awaits this task before storing its
                 // result.
@@ -157,7 +152,7 @@ namespace FileQuickie.Updater.FuseBridge
                 {
                     // A null FSharpOption is F#'s None.
                     result = null;
-                    return AsyncPrimitives.MakeAsync(new Linux.StatOptionSuccess(result));
+                    return AsyncPrimitives.MakeAsync(new StatOptionSuccess(result));
                 }
                 
                 // A regular file with mode 0777, one link and its size taken from fInfo.Size.
@@ -168,13 +163,13 @@ namespace FileQuickie.Updater.FuseBridge
                         st_nlink = 1, st_size = fInfo.Size
                 };
                 result = FSharpOption<global::Mono.Unix.Native.Stat>.Some(stat);
-                return AsyncPrimitives.MakeAsync(new Linux.FileStatSuccess(result));
+                return AsyncPrimitives.MakeAsync(new FileStatSuccess(result));
             }
             
             /// <summary>
             /// FileMetaToStat holds no state, so one shared instance serves every lookup.
             /// </summary>
-            internal static readonly Linux.FileMetaToStat Instance = new Linux.FileMetaToStat();
+            internal static readonly FileMetaToStat Instance = new FileMetaToStat();
         }
         
         /// <summary>
@@ -237,13 +232,13 @@ namespace FileQuickie.Updater.FuseBridge
                 this.fileName = fileName;
             }
 
-            public override FSharpAsync<FSharpOption<global::Mono.Unix.Native.Stat>> Invoke(global::System.Tuple<bool, bool> _arg5)
+            public override FSharpAsync<FSharpOption<global::Mono.Unix.Native.Stat>> Invoke(global::System.Tuple<bool, bool> existence)
             {
-                bool isDir = _arg5.Item2;
+                bool isFile = existence.Item2;
                 FSharpOption<global::Mono.Unix.Native.Stat> result;
                 // Item1 is tested first, so when both flags are true the path is reported as a
                 // directory and no file metadata is fetched.
-                if (_arg5.Item1)
+                if (existence.Item1)
                 {
                     // A directory with mode 0777. A link count of 2 counts its entry in the parent
                     // and its own "." entry.
@@ -253,12 +248,12 @@ namespace FileQuickie.Updater.FuseBridge
                         st_nlink = 2
                     };
                     result = FSharpOption<global::Mono.Unix.Native.Stat>.Some(stat);
-                    return AsyncPrimitives.MakeAsync(new Linux.StatOptionResult(result));
+                    return AsyncPrimitives.MakeAsync(new StatOptionResult(result));
                 }
                 // Reached only when Item1 is false. A true Item2 sends the path to the
                 // file-metadata cache. When both flags are false the result is None, and the path
                 // gets no attributes.
-                if (isDir)
+                if (isFile)
                 {
                     // The metadata cache is keyed by fileName, which PathStatLoader fills with the
                     // cleaned path, so both caches use the same key for one path. GetOrCreateAsync
@@ -266,14 +261,14 @@ namespace FileQuickie.Updater.FuseBridge
                     // CacheEntryStarter.
                     FSharpAsync<global::Shared.FileMetaData> computation = global::Microsoft.FSharp.Control.FSharpAsync
                     .AwaitTask<global::Shared.FileMetaData>(global::Microsoft.Extensions.Caching.Memory.CacheExtensions
-                        .GetOrCreateAsync<global::Shared.FileMetaData>(@this.cacheInfoProvider, fileName, new global::System.Func<global::Microsoft.Extensions.Caching.Memory.ICacheEntry, global::System.Threading.Tasks.Task<global::Shared.FileMetaData>>(new Linux.CacheEntryStarter(this.@this, this.fileName).Invoke)));
-                    FSharpFunc<global::Shared.FileMetaData, FSharpAsync<FSharpOption<global::Mono.Unix.Native.Stat>>> instance = Linux.FileMetaToStat.Instance;
-                    return AsyncPrimitives.MakeAsync(new Linux.StatBindContinuation(computation, instance));
+                        .GetOrCreateAsync<global::Shared.FileMetaData>(@this.cacheInfoProvider, fileName, new global::System.Func<global::Microsoft.Extensions.Caching.Memory.ICacheEntry, global::System.Threading.Tasks.Task<global::Shared.FileMetaData>>(new CacheEntryStarter(this.@this, this.fileName).Invoke)));
+                    FSharpFunc<global::Shared.FileMetaData, FSharpAsync<FSharpOption<global::Mono.Unix.Native.Stat>>> toStat = FileMetaToStat.Instance;
+                    return AsyncPrimitives.MakeAsync(new StatBindContinuation(computation, toStat));
                 }
                 else
                 {
                     result = null;
-                    return AsyncPrimitives.MakeAsync(new Linux.MissingStatResult(result));
+                    return AsyncPrimitives.MakeAsync(new MissingStatResult(result));
                 }
             }
         }
@@ -322,19 +317,18 @@ namespace FileQuickie.Updater.FuseBridge
                 this.path = path;
             }
 
-            public override FSharpAsync<FSharpOption<global::Mono.Unix.Native.Stat>> Invoke(Unit unitVar)
+            public override FSharpAsync<FSharpOption<global::Mono.Unix.Native.Stat>> Invoke(Unit _)
             {
-                global::Service.FileQuickieFileSystem @this = this.@this;
                 // The path is cleaned before it becomes a cache key, so inputs that clean to the
                 // same text share one existence entry.
-                string text = ServiceHelper.fileNameCleaner(@this.coreClient.Model, path);
+                string fileName = ServiceHelper.fileNameCleaner(@this.coreClient.Model, path);
                 // On a hit the stored pair is returned without a new check. StartExistenceCheck
                 // runs only on a miss.
                 FSharpAsync<global::System.Tuple<bool, bool>> computation = global::Microsoft.FSharp.Control.FSharpAsync
                     .AwaitTask<global::System.Tuple<bool, bool>>((global::System.Threading.Tasks.Task<global::System.Tuple<bool, bool>>)global::Microsoft.Extensions.Caching.Memory.CacheExtensions
-                        .GetOrCreateAsync<global::System.Tuple<bool, bool>>(@this.cacheEntryExistsProvider, text, new global::System.Func<global::Microsoft.Extensions.Caching.Memory.ICacheEntry, global::System.Threading.Tasks.Task<global::System.Tuple<bool, bool>>>(new Linux.StartExistenceCheck(@this, text).Invoke)));
-                FSharpFunc<global::System.Tuple<bool, bool>, FSharpAsync<FSharpOption<global::Mono.Unix.Native.Stat>>> binder = new Linux.ExistenceToStat(@this, text);
-                return AsyncPrimitives.MakeAsync(new Linux.ExistenceBindContinuation(computation, binder));
+                        .GetOrCreateAsync<global::System.Tuple<bool, bool>>(@this.cacheEntryExistsProvider, fileName, new global::System.Func<global::Microsoft.Extensions.Caching.Memory.ICacheEntry, global::System.Threading.Tasks.Task<global::System.Tuple<bool, bool>>>(new StartExistenceCheck(@this, fileName).Invoke)));
+                FSharpFunc<global::System.Tuple<bool, bool>, FSharpAsync<FSharpOption<global::Mono.Unix.Native.Stat>>> binder = new ExistenceToStat(@this, fileName);
+                return AsyncPrimitives.MakeAsync(new ExistenceBindContinuation(computation, binder));
             }
         }
 
@@ -372,15 +366,14 @@ namespace FileQuickie.Updater.FuseBridge
                 this.entry = entry;
             }
             
-            public override FSharpAsync<global::Shared.FileMetaData> Invoke(Unit unitVar)
+            public override FSharpAsync<global::Shared.FileMetaData> Invoke(Unit _)
             {
-                TimeSpan? timeSpan = TimeSpan.FromSeconds(10.0);
                 // The expiry is set on the entry inside the factory, before GetOrCreateAsync
                 // stores the value. A later change would not reach the stored entry. With a 10 s
                 // sliding window, an entry created at t=0 and read at t=7 lives until at least
                 // t=17, and one left unread for 10 s expires.
-                entry.SlidingExpiration = timeSpan;
-                return AsyncPrimitives.MakeAsync(new Linux.FileMetaSuccess(fInfo));
+                entry.SlidingExpiration = TimeSpan.FromSeconds(10.0);
+                return AsyncPrimitives.MakeAsync(new FileMetaSuccess(fInfo));
             }
         }
 
@@ -403,10 +396,9 @@ namespace FileQuickie.Updater.FuseBridge
             
             internal Task<global::Shared.FileMetaData> Invoke(ICacheEntry entry)
             {
-                global::Shared.FileMetaData fInfo = this.fInfo;
                 // SlidingExpirationLoader awaits nothing, so StartImmediateAsTask completes the
                 // task on the calling thread. The given fInfo is stored unchanged, null included.
-                FSharpAsync<global::Shared.FileMetaData> result = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<global::Shared.FileMetaData>(new Linux.SlidingExpirationLoader(fInfo, entry));
+                FSharpAsync<global::Shared.FileMetaData> result = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<global::Shared.FileMetaData>(new SlidingExpirationLoader(fInfo, entry));
                 return FSharpAsync.StartImmediateAsTask<global::Shared.FileMetaData>(result, null);
             }
         }
@@ -485,7 +477,7 @@ namespace FileQuickie.Updater.FuseBridge
             /// <summary>
             /// Advances the enumerator shared with the loop body. False ends the loop.
             /// </summary>
-            public override bool Invoke(Unit unitVar0)
+            public override bool Invoke(Unit _)
             {
                 return Enumerator.MoveNext();
             }
@@ -516,7 +508,7 @@ namespace FileQuickie.Updater.FuseBridge
             /// </summary>
             internal bool Invoke(ref ResumableStateMachine<TaskStateMachineData<Tuple<string, global::Shared.EntryMetadata>[]>> sm)
             {
-                return ResumableCode.WhileDynamic<TaskStateMachineData<Tuple<string, global::Shared.EntryMetadata>[]>>(ref sm, new Linux.EntryEnumeratorMoveNext(Enumerator), this.body);
+                return ResumableCode.WhileDynamic<TaskStateMachineData<Tuple<string, global::Shared.EntryMetadata>[]>>(ref sm, new EntryEnumeratorMoveNext(Enumerator), this.body);
             }
         }
 

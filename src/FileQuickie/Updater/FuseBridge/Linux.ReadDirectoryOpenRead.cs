@@ -55,7 +55,7 @@ namespace FileQuickie.Updater.FuseBridge {
             public string path;
             public List<DirectoryEntry> Results;
 
-            public override FSharpAsync<Errno> Invoke (Unit unitVar) {
+            public override FSharpAsync<Errno> Invoke (Unit _) {
                 Task<EntryPair[]> listing;
                 // The root ("" or "/") skips the cache and is enumerated live on every call; every
                 // other path is cached under the raw, uncleaned path.
@@ -80,7 +80,7 @@ namespace FileQuickie.Updater.FuseBridge {
             public FileQuickieFileSystem @this;
             public string fileName;
 
-            public override FSharpAsync<IStream> Invoke (Unit unitVar0) {
+            public override FSharpAsync<IStream> Invoke (Unit _) {
                 // Each call opens a fresh stream, so the context can open more than one stream for
                 // the same path.
                 return ((IFileSystem)@this.coreClient.Model.VFS).OpenFile(fileName);
@@ -104,7 +104,7 @@ namespace FileQuickie.Updater.FuseBridge {
             public string path;
             public OpenedPathInfo Info;
 
-            public override FSharpAsync<Errno> Invoke (Unit unitVar) {
+            public override FSharpAsync<Errno> Invoke (Unit _) {
                 // The cleaned path is the one stored in the context and used to open the stream,
                 // not the path as received.
                 var cleanedPath = ServiceHelper.fileNameCleaner(@this.coreClient.Model, path);
@@ -162,7 +162,7 @@ namespace FileQuickie.Updater.FuseBridge {
             public string path;
             public OpenedPathInfo Info;
 
-            public override FSharpAsync<Errno> Invoke (Unit unitVar) {
+            public override FSharpAsync<Errno> Invoke (Unit _) {
                 // Delay defers cleaning, handle allocation and the Add until the async runs, so
                 // anything they throw is raised inside TryWith and mapped to an errno instead of
                 // escaping to the caller.

@@ -30,7 +30,7 @@ namespace FileQuickie.Updater.FuseBridge
             /// This returns the delayed release body that was built earlier. The Unit argument only
             /// carries the result of the rent step.
             /// </summary>
-            public override FSharpAsync<Errno> Invoke(Unit unitVar0)
+            public override FSharpAsync<Errno> Invoke(Unit _)
             {
                 return computation2;
             }
@@ -74,7 +74,7 @@ namespace FileQuickie.Updater.FuseBridge
                 this.rentedStream = rentedStream;
             }
 
-            public override FSharpAsync<Errno> Invoke(Unit unitVar)
+            public override FSharpAsync<Errno> Invoke(Unit _)
             {
                 // This holds the handle's context in a shared cell, so the continuation that
                 // stores the rented stream sees the same instance that was found here.
@@ -134,7 +134,7 @@ namespace FileQuickie.Updater.FuseBridge
             internal FalseAsyncThunk()
             {
             }
-            public override FSharpAsync<bool> Invoke(Unit unitVar)
+            public override FSharpAsync<bool> Invoke(Unit _)
             {
                 return AsyncPrimitives.MakeAsync(FalseBoolActivation.Instance);
             }
@@ -263,7 +263,7 @@ namespace FileQuickie.Updater.FuseBridge
             internal FalseAsyncValue()
             {
             }
-            public override FSharpAsync<bool> Invoke(Unit unitVar)
+            public override FSharpAsync<bool> Invoke(Unit _)
             {
                 return AsyncPrimitives.MakeAsync(FalseValueActivation.Instance);
             }
@@ -386,7 +386,7 @@ namespace FileQuickie.Updater.FuseBridge
                 this.entry = entry;
             }
 
-            public override FSharpAsync<Tuple<bool, bool>> Invoke(Unit unitVar)
+            public override FSharpAsync<Tuple<bool, bool>> Invoke(Unit _)
             {
                 entry.SlidingExpiration = TimeSpan.FromSeconds(15.0);
                 // Renewing this entry's 15-second sliding expiry on each read keeps a path checked
@@ -432,8 +432,8 @@ namespace FileQuickie.Updater.FuseBridge
             /// </summary>
             internal Task<Tuple<bool, bool>> Invoke(ICacheEntry entry)
             {
-                FSharpAsync<Tuple<bool, bool>> a = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new PathExistenceCheck(this.@this, fileName, entry));
-                return FSharpAsync.StartImmediateAsTask(a, null);
+                FSharpAsync<Tuple<bool, bool>> check = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new PathExistenceCheck(this.@this, fileName, entry));
+                return FSharpAsync.StartImmediateAsTask(check, null);
             }
         }
 
@@ -470,7 +470,7 @@ namespace FileQuickie.Updater.FuseBridge
             /// Any error that removeAndParent raises ends the async computation instead of being
             /// turned into an Errno value.
             /// </summary>
-            public override FSharpAsync<Errno> Invoke(Unit _arg37)
+            public override FSharpAsync<Errno> Invoke(Unit _)
             {
                 @this.removeAndParent(fileName);
                 Errno value = 0;

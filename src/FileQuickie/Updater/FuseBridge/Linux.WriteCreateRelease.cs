@@ -11,7 +11,7 @@ namespace FileQuickie.Updater.FuseBridge
 {
 	/// <summary>
 	/// Another implementation of FileQuickie FileSystem interface
-	/// to use with monofuse on Linux.
+	/// to use with Mono.Fuse on Linux.
 	/// </summary>
 	internal static partial class Linux
 	{
@@ -60,7 +60,7 @@ namespace FileQuickie.Updater.FuseBridge
 			/// file first. The path entries are refreshed afterwards, so they reflect the written
 			/// data.
 			/// </summary>
-			public override FSharpAsync<bool> Invoke(Unit unitVar)
+			public override FSharpAsync<bool> Invoke(Unit _)
 			{
 				Stream.Dispose();
 				// Refreshing after dispose means later lookups of fileName and its parent see the
@@ -91,7 +91,7 @@ namespace FileQuickie.Updater.FuseBridge
 			public string fileName;
 			public IStream Stream;
 
-			public override FSharpAsync<bool> Invoke(Unit unitVar)
+			public override FSharpAsync<bool> Invoke(Unit _)
 			{
 				FSharpAsync<Unit> flush = Stream.FlushAsync();
 				FSharpFunc<Unit, FSharpAsync<bool>> close = new CloseAndRemoveContinuation(this.@this, fileName, Stream);
@@ -163,7 +163,7 @@ namespace FileQuickie.Updater.FuseBridge
 			/// Writes buffer at offset. It returns true once the data
 			/// is flushed and the stream disposed; failures surface as exceptions, never as false.
 			/// </summary>
-			public override FSharpAsync<bool> Invoke(Unit unitVar)
+			public override FSharpAsync<bool> Invoke(Unit _)
 			{
 				string fileName = ServiceHelper.fileNameCleaner(this.@this.coreClient.Model, path);
 				ServiceHelper.Context found;
@@ -205,7 +205,7 @@ namespace FileQuickie.Updater.FuseBridge
 			public Service.FileQuickieFileSystem @this;
 			public string path;
 
-			public override FSharpAsync<Errno> Invoke(Unit unitVar)
+			public override FSharpAsync<Errno> Invoke(Unit _)
 			{
 				this.@this.removeAndParent(path);
 				// Zero is the success Errno. This step is reached only when the create did not
@@ -235,7 +235,7 @@ namespace FileQuickie.Updater.FuseBridge
 			public Service.FileQuickieFileSystem @this;
 			public string path;
 
-			public override FSharpAsync<Errno> Invoke(Unit unitVar)
+			public override FSharpAsync<Errno> Invoke(Unit _)
 			{
 				string fileName = ServiceHelper.fileNameCleaner(this.@this.coreClient.Model, path);
 				// The result of CreateFile is discarded. A failed create throws through the async
@@ -257,7 +257,7 @@ namespace FileQuickie.Updater.FuseBridge
 				this.rentedStream = rentedStream;
 			}
 
-			public override FSharpAsync<Unit> Invoke(Unit unitVar)
+			public override FSharpAsync<Unit> Invoke(Unit _)
 			{
 				// Null is how FSharpOption represents None, so this marks that no stream is held.
 				rentedStream.contents = null;
@@ -291,7 +291,7 @@ namespace FileQuickie.Updater.FuseBridge
 				this.context = context;
 			}
 
-			public override FSharpAsync<Unit> Invoke(Unit unitVar)
+			public override FSharpAsync<Unit> Invoke(Unit _)
 			{
 				// Value throws if the ref holds None, so this step must run only after
 				// StreamFlushStep has filled it.
@@ -382,7 +382,7 @@ namespace FileQuickie.Updater.FuseBridge
 			{
 			}
 
-			public override FSharpAsync<Errno> Invoke(Unit unitVar)
+			public override FSharpAsync<Errno> Invoke(Unit _)
 			{
 				Errno errno = 0;
 				return AsyncPrimitives.MakeAsync<Errno>(new ErrnoSuccess(errno));
