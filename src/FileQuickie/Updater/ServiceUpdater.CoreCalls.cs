@@ -89,10 +89,10 @@ namespace FileQuickie.Updater
             {
                 Service = service;
             }
-            public override global::Microsoft.FSharp.Core.Unit Invoke(global::System.Tuple<global::FileQuickie.CoreTypes.CoreModel, global::FileQuickie.CoreTypes.CoreModel, global::FileQuickie.CoreTypes.CoreMsg> tupledArg)
+            public override global::Microsoft.FSharp.Core.Unit Invoke(global::System.Tuple<global::FileQuickie.CoreTypes.CoreModel, global::FileQuickie.CoreTypes.CoreModel, global::FileQuickie.CoreTypes.CoreMsg> coreEvent)
             {
-                global::FileQuickie.CoreTypes.CoreModel newModel = tupledArg.Item2;
-                global::FileQuickie.CoreTypes.CoreMsg msg = tupledArg.Item3;
+                global::FileQuickie.CoreTypes.CoreModel newModel = coreEvent.Item2;
+                global::FileQuickie.CoreTypes.CoreMsg msg = coreEvent.Item3;
                 // Clients always receive the whole model in each Events message, not only what
                 // changed.
                 global::FileQuickie.CoreTypes.IPCTypes.IPCServerMessage ipcMessage = global::FileQuickie.CoreTypes.IPCTypes.IPCServerMessage.NewEvents(global::FileQuickie.CoreTypes.IPCTypes.coreModelToIPC(newModel), msg);
@@ -307,10 +307,10 @@ namespace FileQuickie.Updater
                 }
                 else if (string.Equals(funcName, "Set"))
                 {
-                    global::System.Tuple<string, string> tupledArg = global::FileQuickie.Updater.ServiceUpdater.DecodeOrFail<global::System.Tuple<string, string>>(args, args);
+                    global::System.Tuple<string, string> keyAndValue = global::FileQuickie.Updater.ServiceUpdater.DecodeOrFail<global::System.Tuple<string, string>>(args, args);
                     // Set is curried over key and value, and InvokeFast applies both in one step.
                     // Item1 of the decoded tuple is passed first.
-                    result = global::Microsoft.FSharp.Core.FSharpFunc<string, string>.InvokeFast<global::Microsoft.FSharp.Core.Unit>(stringStorage.Set, tupledArg.Item1, tupledArg.Item2);
+                    result = global::Microsoft.FSharp.Core.FSharpFunc<string, string>.InvokeFast<global::Microsoft.FSharp.Core.Unit>(stringStorage.Set, keyAndValue.Item1, keyAndValue.Item2);
                 }
                 else if (string.Equals(funcName, "Clear"))
                 {

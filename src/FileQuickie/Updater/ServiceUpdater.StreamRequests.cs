@@ -38,9 +38,9 @@ internal static partial class ServiceUpdater
       this.coreClient = coreClient;
       this.args = args;
     }
-    public override Unit Invoke(Tuple<FSharpFunc<string, Unit>, FSharpFunc<Exception, Unit>, FSharpFunc<OperationCanceledException, Unit>> tupledArg)
+    public override Unit Invoke(Tuple<FSharpFunc<string, Unit>, FSharpFunc<Exception, Unit>, FSharpFunc<OperationCanceledException, Unit>> continuations)
     {
-      FSharpFunc<string, Unit> success = tupledArg.Item1;
+      FSharpFunc<string, Unit> success = continuations.Item1;
       // The decoded LoginModel and both wrappers around success go with the message to the core
       // client. This call only dispatches and returns unit, which is null in compiled F#.
       coreClient.Dispatch(CoreMsg.NewLoginAttempt(ServiceUpdater.DecodeOrFail<LoginModel>(args, args), new UnitSink(success), new SinkWrapper(success)));

@@ -160,8 +160,8 @@ namespace FileQuickie.Updater.FuseBridge
 			public FSharpRef<FSharpOption<IStream>> rentedStream;
 
 			/// <summary>
-			/// Writes buffer at offset. It returns true once the data
-			/// is flushed and the stream disposed; failures surface as exceptions, never as false.
+			/// Writes buffer at offset. It returns true once the data is flushed and the stream
+			/// disposed; failures surface as exceptions, never as false.
 			/// </summary>
 			public override FSharpAsync<bool> Invoke(Unit _)
 			{
