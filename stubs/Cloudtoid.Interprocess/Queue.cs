@@ -48,7 +48,7 @@ namespace Cloudtoid.Interprocess
         public bool TryEnqueue(ReadOnlySpan<byte> message)
         {
             string folder = options.Folder;
-            long waiting = new DirectoryInfo(folder).EnumerateFiles("*.msg").Sum(file => file.Length);
+            long waiting = new DirectoryInfo(folder).EnumerateFiles("*.msg").Sum(WaitingLength);
             if (waiting + message.Length > options.Capacity)
                 return false;
             string name = $"{DateTime.UtcNow.Ticks:D20}-{Interlocked.Increment(ref sequence):D12}-{Environment.ProcessId}";
@@ -56,6 +56,19 @@ namespace Cloudtoid.Interprocess
             File.WriteAllBytes(aside, message.ToArray());
             File.Move(aside, Path.Combine(folder, name + ".msg"));
             return true;
+        }
+
+        /// <summary>A message that a reader takes while the queue is counted no longer counts.</summary>
+        private static long WaitingLength(FileInfo file)
+        {
+            try
+            {
+                return file.Length;
+            }
+            catch (FileNotFoundException)
+            {
+                return 0;
+            }
         }
 
         public void Dispose()
